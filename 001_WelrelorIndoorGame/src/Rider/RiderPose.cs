@@ -53,6 +53,7 @@ namespace Welrelor.Indoor.Game.Rider
             public Vector3 PointLocal, PalmLocal;
             public float PalmM;
             public readonly List<Transform[]> Fingers = new List<Transform[]>();
+            public Transform[] Middle;
             public Transform[] Thumb;
         }
 
@@ -126,7 +127,9 @@ namespace Welrelor.Indoor.Game.Rider
                 foreach (var finger in Fingers)
                 {
                     var joints = new[] { Bone(finger + "_01" + side), Bone(finger + "_02" + side), Bone(finger + "_03" + side) };
-                    if (System.Array.IndexOf(joints, null) < 0) arm.Fingers.Add(joints);
+                    if (System.Array.IndexOf(joints, null) >= 0) continue;
+                    arm.Fingers.Add(joints);
+                    if (finger == "middle") arm.Middle = joints;
                 }
                 arm.Thumb = new[] { Bone("thumb_01" + side), Bone("thumb_02" + side), Bone("thumb_03" + side) };
                 if (System.Array.IndexOf(arm.Thumb, null) >= 0) arm.Thumb = null;
@@ -213,7 +216,7 @@ namespace Welrelor.Indoor.Game.Rider
             arm.End.rotation = Quaternion.LookRotation(point, -palm) * Quaternion.Inverse(Quaternion.LookRotation(arm.PointLocal, -arm.PalmLocal));
 
             var curl = Vector3.Cross(point, palm);
-            var middle = arm.Fingers.Find(f => f[0].name.StartsWith("middle"));
+            var middle = arm.Middle;
             foreach (var finger in arm.Fingers)
             {
                 // Fan scales each finger's own angle from the middle finger about the palm.

@@ -19,7 +19,6 @@ namespace Welrelor.Indoor.Game.Route
         private const float TangentReachM = 2f;
         /// <summary>Spacing of the riding line's offsets along the road.</summary>
         private const float LineStepM = 2f;
-        private const float Gravity = 9.81f;
         private const float MaxLeanDeg = 45f;
 
         private readonly Vector3[] points;
@@ -281,7 +280,7 @@ namespace Welrelor.Indoor.Game.Route
         /// <summary>The lean that balances a turn at this speed, in degrees (positive leans left);
         /// never past <see cref="MaxLeanDeg"/>.</summary>
         public static float LeanDegrees(float speedMs, float curvature)
-            => Mathf.Clamp(Mathf.Atan(speedMs * speedMs * curvature / Gravity) * Mathf.Rad2Deg, -MaxLeanDeg, MaxLeanDeg);
+            => Mathf.Clamp(Mathf.Atan(speedMs * speedMs * curvature / Ride.RidePhysics.G) * Mathf.Rad2Deg, -MaxLeanDeg, MaxLeanDeg);
 
         private static Vector3 Right(Vector3 heading) => new Vector3(heading.z, 0f, -heading.x);
 

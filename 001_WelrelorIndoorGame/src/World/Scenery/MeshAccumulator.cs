@@ -32,12 +32,16 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 byColour[colour] = list = new List<int>();
                 order.Add(colour);
             }
-            foreach (var v in new[] { a, b, c })
-            {
-                list.Add(vertices.Count);
-                vertices.Add(v);
-                vertexColours.Add(colour);
-            }
+            Add(list, colour, a);
+            Add(list, colour, b);
+            Add(list, colour, c);
+        }
+
+        private void Add(List<int> list, Color32 colour, Vector3 v)
+        {
+            list.Add(vertices.Count);
+            vertices.Add(v);
+            vertexColours.Add(colour);
         }
 
         /// <summary>One submesh per colour, the colours in submesh order; null when nothing was drawn.</summary>
