@@ -56,6 +56,7 @@ namespace Welrelor.Indoor.Game
                 LeaveRoom();
             };
             mesh.TelemetryReceived += t => heard[t.PeerId] = t;
+            mesh.HostClaim += (id, epoch) => room.Control("host_claim", new JObject { ["epoch"] = epoch });
             mesh.Start(RoomMembers);
 
             document.rootVisualElement.Add(roster = new RoomRoster());
@@ -137,7 +138,7 @@ namespace Welrelor.Indoor.Game
                 var row = new RoomRoster.Row { Name = member.Name, Connected = !member.Disconnected };
                 if (t != null)
                 {
-                    float at = ProgressOf(t);
+                    float at = member.Disconnected ? (float?)t.Values["progressM"] ?? 0 : ProgressOf(t);
                     // A rider who dropped out keeps the place last heard in the roster, off the course.
                     if (!member.Disconnected)
                         ride.Remotes.Set(member.Id, at, (float?)t.Values["speedKmh"] ?? 0, member.Name,

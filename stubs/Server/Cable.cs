@@ -308,8 +308,8 @@ namespace Welrelor.Indoor.Server
             }
         }
 
-        /// <summary>ready and ride_finished are kept on the member too; every control is relayed to the
-        /// room, or to the one member named in "to".</summary>
+        /// <summary>ready and ride_finished are kept on the member too; a host_claim is taken or not, never
+        /// relayed; every other control is relayed to the room, or to the one member named in "to".</summary>
         static void Control(RoomSubscription sub, JObject data)
         {
             var room = sub.Room;
@@ -324,6 +324,19 @@ namespace Welrelor.Indoor.Server
                 member.Ready = (bool)payload["ready"];
             }
             if (kind == "ride_finished") member.Finished = true;
+            if (kind == "host_claim")
+            {
+                // A member takes over, a step up the epoch, only from a host with no live connection.
+                if (payload["epoch"]?.Type == JTokenType.Integer && (int)payload["epoch"] == room.HostEpoch + 1
+                    && !room.Subscriptions.Any(s => s.Member.Id == room.HostId))
+                {
+                    var away = room.Members.First(m => m.Id == room.HostId);
+                    room.HostId = member.Id;
+                    room.HostEpoch++;
+                    Presence(room, away, "disconnected");
+                }
+                return;
+            }
             var message = new JObject { ["type"] = "control", ["version"] = Version, ["from"] = member.Id, ["kind"] = kind, ["payload"] = payload };
             if (to != null) message["to"] = to.Id;
             room.Send(message, only: to);

@@ -30,6 +30,8 @@ namespace Welrelor.Indoor.Tests.Rooms
             public readonly List<PeerMesh.Telemetry> Heard = new List<PeerMesh.Telemetry>();
             public JToken Snapshot;
             public string Ended;
+            /// <summary>How far ahead of the wall clock this rider's mesh runs.</summary>
+            public long SkewMs;
 
             public string Id => Session.MemberId;
             public IEnumerable<JObject> Members => Session.Members.Values.Select(m => JObject.FromObject(m));
@@ -37,8 +39,10 @@ namespace Welrelor.Indoor.Tests.Rooms
             public void StartMesh(JToken snapshot)
             {
                 Mesh = new PeerMesh(Session.Room.Token, Id, Session.HostId, Session.HostEpoch,
-                    () => LoopbackPeerConnection.Create(null), Session.Signal, () => snapshot);
+                    () => LoopbackPeerConnection.Create(null), Session.Signal, () => snapshot,
+                    now: () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + SkewMs);
                 Session.SignalReceived += signal => _ = Mesh.HandleSignal(signal);
+                Mesh.HostClaim += (id, epoch) => Session.Control("host_claim", new JObject { ["epoch"] = epoch });
                 Session.Changed += () => Mesh.UpdateParticipants(Members, Session.HostId, Session.HostEpoch, authoritativeHost: true);
                 Mesh.TelemetryReceived += Heard.Add;
                 Mesh.SnapshotReceived += s => Snapshot = s;
@@ -118,6 +122,26 @@ namespace Welrelor.Indoor.Tests.Rooms
                 ["hostId"] = host.Id, ["hostEpoch"] = 0,
             });
             Assert.True(guest.Session.IsHost);
+            Leave();
+        }
+
+        [Fact]
+        public void ARiderTakesTheRoomOverFromAHostGoneSilent()
+        {
+            var (host, guest) = Pair();
+            // A claim while the host is still on the cable changes nothing.
+            guest.Session.Control("host_claim", new JObject { ["epoch"] = 1 });
+            host.Session.SetReady(true);
+            Assert.True(Until(() => guest.Session.Members[host.Id].Ready));
+            Assert.Equal((host.Id, 0), (guest.Session.HostId, guest.Session.HostEpoch));
+
+            host.Mesh.Stop();
+            host.Session.Close();
+            Assert.True(Until(() => guest.Session.Members[host.Id].Disconnected));
+            guest.SkewMs = PeerMesh.PeerTimeoutMs + PeerMesh.HeartbeatIntervalMs;
+            Assert.True(Until(() => guest.Session.IsHost && guest.Mesh.IsHost));
+            var room = Frames.Run(() => guest.Api.RoomAsync(guest.Session.Room.Token));
+            Assert.Equal((guest.Id, 1, 1), (room.HostId, room.HostEpoch, guest.Mesh.HostEpoch));
             Leave();
         }
     }
