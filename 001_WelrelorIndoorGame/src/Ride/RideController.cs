@@ -588,6 +588,7 @@ namespace Welrelor.Indoor.Game.Ride
         {
             if (path == null) return;
             distanceM = Mathf.Clamp(distance, 0, path.Length - 1);
+            lastAltitude = float.NaN;
             if (IsAdmin)
             {
                 admin.Freeze = true;
@@ -739,6 +740,7 @@ namespace Welrelor.Indoor.Game.Ride
             pausedOverlay.style.display = paused ? DisplayStyle.Flex : DisplayStyle.None;
             // Stop a smart trainer holding an effort while you're off it.
             if (paused && trainer != simulated) trainer.SetTargetPower(0);
+            ergTarget = -1; // re-send the target
             RenderControls();
         }
         public void Resume()
@@ -752,6 +754,7 @@ namespace Welrelor.Indoor.Game.Ride
             if (workoutList != null) workoutList.style.display = DisplayStyle.Flex;
             // Clearing the last sent target makes the ERG logic send it again on resume.
             ergTarget = -1; // re-send the target
+            PaintErg();
             RenderControls();
         }
 
@@ -894,6 +897,9 @@ namespace Welrelor.Indoor.Game.Ride
                 sensorSpeedMs = s.SpeedMs;
             };
             hub.Changed += RenderControls;
+            // A trainer that becomes current gets the target in force.
+            ITrainer current = hub.Current;
+            hub.Changed += () => { if (hub.Current != current) { current = hub.Current; ergTarget = -1; } };
             hub.HealthChanged += OnTrainerHealth;
         }
 
@@ -1886,9 +1892,9 @@ namespace Welrelor.Indoor.Game.Ride
             PlatformServices.HudLive?.Invoke(true);
             brandTab.RegisterCallback<ClickEvent>(_ =>
             {
-                // During a recorded ride the tab finishes it; otherwise it goes straight back to
-                // the start.
-                if (recorder != null) Finish();
+                // During a recorded ride the tab finishes it; otherwise, or once it is finished, it
+                // goes straight back to the start.
+                if (recorder != null && !finished) Finish();
                 else ExitToStart?.Invoke();
             });
             brandTab.Add(Ui.Logo(15));
@@ -2214,6 +2220,7 @@ namespace Welrelor.Indoor.Game.Ride
                 if (paceHud != null) paceHud.style.display = DisplayStyle.None;
                 if (adminPanel != null) adminPanel.style.display = DisplayStyle.None;
                 settingsPanel.style.display = DisplayStyle.None;
+                ergPanel.style.display = DisplayStyle.None;
                 return;
             }
             // A null style keyword hands the stop button's display back to the stylesheet while

@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
@@ -179,6 +180,33 @@ namespace Welrelor.Indoor.Tests.Ride
             Assert.True(hub.HasRealTrainer);
         }
 
+        /// <summary>The power targets written to the FTMS control point.</summary>
+        static int[] Targets(FakeBle ble) => ble.Writes
+            .Where(w => w.Characteristic == Ftms.ControlPoint && w.Value[0] == Ftms.OpSetTargetPower)
+            .Select(w => w.Value[1] | w.Value[2] << 8).ToArray();
+
+        [Fact]
+        public void TheTargetInForceGoesToATrainerThatBecomesCurrentAndAgainAfterAPause()
+        {
+            var ble = (FakeBle)PlatformServices.Ble;
+            var workout = new Workout { Name = "Steady" };
+            workout.Segments.Add(new Workout.Segment { Seconds = 600, From = 150, To = 150, Zone = "z2" });
+            Begin(workout);
+            Run(2f);
+            Click(Root.Q(className: "icbtn-gear"));
+            Assert.True(Screenshot.Click("Trainer"));
+            Assert.True(Screenshot.Click("Connect"));
+            Assert.True(Screenshot.Click("Test trainer"));
+            Run(1.5f);
+            Assert.Equal(new[] { 150 }, Targets(ble));
+
+            Click(Root.Q(className: "pause-btn"));
+            Run(1.5f);
+            Click(Root.Q(className: "pause-btn"));
+            Run(1.5f);
+            Assert.Equal(new[] { 150, 0, 150 }, Targets(ble));
+        }
+
         [Fact]
         public void TheAdminPanelMakesTheRideDriveItselfAndFreezesIt()
         {
@@ -202,7 +230,10 @@ namespace Welrelor.Indoor.Tests.Ride
         {
             RecordedRide done = null;
             ride.Finished += r => done = r;
+            bool exited = false;
+            ride.ExitToStart = () => exited = true;
             Begin();
+            ride.ToggleErg();
             Run(12f);
             Click(Root.Q(className: "icbtn-stop"));
             Assert.True(done.Saveable && done.Watts.TrueForAll(w => w > 0));
@@ -211,6 +242,24 @@ namespace Welrelor.Indoor.Tests.Ride
             Run(0.5f);
             Assert.Equal(at, ride.DistanceM);
             Assert.Equal(DisplayStyle.None, Root.Q(className: "topbar").resolvedStyle.display);
+            Assert.Equal(DisplayStyle.None, Root.Q(className: "ergpanel").resolvedStyle.display);
+
+            // Once finished, the brand tab goes back to the start.
+            Click(Root.Q(className: "brand-tab"));
+            Assert.True(exited);
+        }
+
+        [Fact]
+        public void AJumpAlongTheCourseIsNoClimb()
+        {
+            Begin();
+            Run(0.5f);
+            var path = new RoutePath(Course);
+            float top = Enumerable.Range(1, 99).Select(i => path.Length * i / 100).OrderBy(d => path.PointAt(d).y).Last();
+            Assert.True(path.PointAt(top).y - path.PointAt(ride.DistanceM).y > 10f);
+            ride.JumpTo(top);
+            Run(0.5f);
+            Assert.True(ride.ClimbM < 1f);
         }
     }
 }
