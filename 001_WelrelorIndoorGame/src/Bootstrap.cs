@@ -56,7 +56,6 @@ namespace Welrelor.Indoor.Game
 
             hub = new TrainerHub();
             ride.Attach(hub);
-            hub.AutoConnect();
 
             api = new WelrelorApi(WelrelorApi.DefaultBaseUrl(), PlatformServices.SecureStore ?? new PreferencesStore());
             api.AdoptToken(PlatformServices.BootToken?.Invoke());
@@ -123,6 +122,8 @@ namespace Welrelor.Indoor.Game
             string url = Application.absoluteURL;
             Workout workout = await WorkoutOf(url);
             if (updater.Level == UpdateLevel.Required) { booted = true; OnUpdateLevel(); return; }
+            // The remembered devices connect once the rider is known, so a trainer is set up with their weight.
+            hub.AutoConnect();
             if (await EnterRoom(url)) { booted = true; return; }
             if (long.TryParse(Query(url, "route"), NumberStyles.Integer, CultureInfo.InvariantCulture, out long routeId) && routeId > 0)
             {
@@ -258,6 +259,8 @@ namespace Welrelor.Indoor.Game
             {
                 wall.RemoveFromHierarchy();
                 wall = null;
+                // The second boot is a start like the first: the update waits until it has chosen.
+                booted = false;
                 Boot();
             }
             if (updater.Level != UpdateLevel.Required || wall != null) return;

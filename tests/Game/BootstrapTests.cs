@@ -4,7 +4,9 @@ using UnityEngine.StandIn;
 using Welrelor.Indoor.Game.Api;
 using Welrelor.Indoor.HeadlessHost;
 using Welrelor.Indoor.Platform;
+using Welrelor.Indoor.Game.Trainers;
 using Welrelor.Indoor.Server;
+using Welrelor.Indoor.Tests.Trainers;
 using Xunit;
 
 namespace Welrelor.Indoor.Tests
@@ -52,6 +54,24 @@ namespace Welrelor.Indoor.Tests
             Assert.True(Screenshot.Click(".icbtn-stop"));
             // Signed out, the finished ride is kept on the device to upload later.
             Assert.True(Player.RunUntil(() => new PendingRides().All().Count == 1, 10));
+        }
+
+        [Fact]
+        public void ARememberedTrainerConnectsWithTheSignedInRidersWeight()
+        {
+            Player.Boot(RuntimePlatform.WindowsPlayer, "http://localhost/indoor", Folder);
+            PlatformServices.BootToken = () => "dev-rider-token";
+            var ble = new FakeBle(Ftms.Service, SmartTrainer.UserData);
+            PlatformServices.Ble = ble;
+            new TrainerHub().ConnectTrainer(FakeBle.Device);
+            ble.Writes.Clear();
+            try
+            {
+                Scene.Build();
+                Assert.True(Player.RunUntil(() => ble.Writes.Exists(w => w.Characteristic == SmartTrainer.Weight), 20));
+                Assert.Equal(SmartTrainer.WeightBytes(72), ble.Writes.Find(w => w.Characteristic == SmartTrainer.Weight).Value);
+            }
+            finally { PlatformServices.BootToken = null; }
         }
 
         [Fact]
