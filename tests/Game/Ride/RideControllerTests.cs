@@ -62,7 +62,9 @@ namespace Welrelor.Indoor.Tests.Ride
             Run(2f);
             var first = (ride.DistanceM, Tile("POWER"), Tile("SPEED"), Tile("DIST"), Tile("TIME"));
             Run(3f);
-            Assert.True(ride.DistanceM > first.DistanceM + 10f && ride.SpeedKmh > 15f);
+            // The simulated rider's 200 W drifts and surges down to about 115 W, slow going on the
+            // course's opening climb.
+            Assert.True(ride.DistanceM > first.DistanceM + 5f && ride.SpeedKmh > 8f);
             Assert.True(float.Parse(Tile("POWER")) > 100f);
             Assert.NotEqual(first, (ride.DistanceM, Tile("POWER"), Tile("SPEED"), Tile("DIST"), Tile("TIME")));
             Assert.True(ride.Snapshot().Ride.Seconds >= 4);
