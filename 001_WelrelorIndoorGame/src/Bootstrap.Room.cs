@@ -107,10 +107,11 @@ namespace Welrelor.Indoor.Game
             catch (ApiException e) { Debug.LogWarning("[room] leaving: " + e.Message); }
         }
 
-        /// <summary>Where a rider is now by their last telemetry, ridden on at its speed since.</summary>
-        static float ProgressOf(PeerMesh.Telemetry t) =>
-            ((float?)t.Values["progressM"] ?? 0) + ((float?)t.Values["speedKmh"] ?? 0) / 3.6f
-            * (System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - t.ReceivedAt) / 1000f;
+        /// <summary>Where a rider is now by their last telemetry, ridden on at its speed since unless
+        /// they dropped out.</summary>
+        static float ProgressOf(PeerMesh.Telemetry t, bool away) =>
+            ((float?)t.Values["progressM"] ?? 0) + (away ? 0 : ((float?)t.Values["speedKmh"] ?? 0) / 3.6f
+            * (System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - t.ReceivedAt) / 1000f);
 
         /// <summary>Each frame: the socket and the peer links, this rider's telemetry out, the others
         /// placed on the course, and the roster twice a second.</summary>
@@ -138,7 +139,7 @@ namespace Welrelor.Indoor.Game
                 var row = new RoomRoster.Row { Name = member.Name, Connected = !member.Disconnected };
                 if (t != null)
                 {
-                    float at = member.Disconnected ? (float?)t.Values["progressM"] ?? 0 : ProgressOf(t);
+                    float at = ProgressOf(t, member.Disconnected);
                     // A rider who dropped out keeps the place last heard in the roster, off the course.
                     if (!member.Disconnected)
                         ride.Remotes.Set(member.Id, at, (float?)t.Values["speedKmh"] ?? 0, member.Name,
