@@ -114,6 +114,8 @@ namespace Welrelor.Indoor.Tests.Ride
         public void APaceGroupJoinedFromSettingsRidesBesideTheRiderAndPullsAway()
         {
             Begin();
+            // Well under the group's 4 W/kg, so no surge of the simulated rider keeps up with it.
+            hub.Simulated.Power = 100f;
             Run(0.5f);
             Click(Root.Q(className: "icbtn-gear"));
             Assert.True(Screenshot.Click("Pace group"));
