@@ -82,7 +82,6 @@ namespace Welrelor.Indoor.Tests
             PlatformServices.BootToken = () => "dev-rider-token";
             try
             {
-                Player.FrameSeconds = 0.1f;
                 var ride = Scene.Build();
                 Assert.True(Player.RunUntil(() => server.Store.Rides.Count > 0, 120));
                 var saved = server.Store.Rides[0].Ride;
