@@ -103,9 +103,12 @@ namespace Welrelor.Indoor.Platform.Windows
         public async Task ConnectAsync(string deviceId)
         {
             await WhenPoweredOn();
-            var tcs = new TaskCompletionSource<bool>();
-            connecting[deviceId] = tcs;
-            welrelor_ble_connect(deviceId);
+            // A second connect to a device still connecting waits for the same result.
+            if (!connecting.TryGetValue(deviceId, out var tcs))
+            {
+                connecting[deviceId] = tcs = new TaskCompletionSource<bool>();
+                welrelor_ble_connect(deviceId);
+            }
             await tcs.Task;
         }
 

@@ -114,11 +114,11 @@ namespace Welrelor.Indoor.Game.Api
         public List<RecordedRide> All()
         {
             var rides = new List<RecordedRide>();
-            // Only *.json files are read. A file that parses to null still gets added, so callers
-            // can receive null entries.
+            // Only *.json files are read. A file that parses to null (empty, or a save cut off
+            // mid-write) holds no ride and is left out, so no caller receives a null entry.
             foreach (string file in Directory.GetFiles(directory, "*.json"))
             {
-                try { rides.Add(JsonConvert.DeserializeObject<RecordedRide>(File.ReadAllText(file))); }
+                try { if (JsonConvert.DeserializeObject<RecordedRide>(File.ReadAllText(file)) is { } ride) rides.Add(ride); }
                 // One corrupt file (a half-written save before the process died,
                 // or a schema we no longer read) shouldn't wedge the queue behind
                 // it. Leave it in place rather than deleting, so a future

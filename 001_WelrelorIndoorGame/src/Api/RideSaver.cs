@@ -86,7 +86,6 @@ namespace Welrelor.Indoor.Game.Api
             // first.
             foreach (RecordedRide ride in pending.All())
             {
-                if (ride == null) continue; // an empty file: a save cut off mid-write
                 try
                 {
                     await api.SaveRideAsync(ride);

@@ -226,6 +226,7 @@ namespace Welrelor.Indoor.Game.Api
             using UnityWebRequest request = UnityWebRequest.Post(baseUrl + "/indoor/sessions/photo", form);
             request.timeout = TimeoutSeconds;
             request.SetRequestHeader("Accept", "application/json");
+            request.SetRequestHeader("X-Welrelor-App", AppHeader);
             if (SignedIn) request.SetRequestHeader("Authorization", "Bearer " + token);
 
             var done = new TaskCompletionSource<bool>();
@@ -235,7 +236,11 @@ namespace Welrelor.Indoor.Game.Api
             await done.Task;
 
             if (request.result != UnityWebRequest.Result.Success)
+            {
+                // A retired build hears so from a photo too, as from every other request.
+                if (request.responseCode == 426) UpdateRequired?.Invoke();
                 throw new ApiException((int)request.responseCode, "photo", request.error);
+            }
         }
 
         public async Task<BeatReply> BeatAsync(string json)

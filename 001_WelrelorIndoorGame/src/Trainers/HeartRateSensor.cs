@@ -22,6 +22,7 @@ namespace Welrelor.Indoor.Game.Trainers
         }
 
         public string Name => device.Name;
+        public BleDevice Device => device;
 
         public event Action<int> Beat;
 

@@ -90,9 +90,13 @@ namespace Welrelor.Indoor.Game.Trainers
             // services above.
             var hasCsc = await TrySubscribe(Sensors.SpeedCadence, Sensors.SpeedCadenceMeasurement, OnSpeedCadence);
 
-            // Failing outright is only right when nothing at all is reachable.
+            // Failing outright is only right when nothing at all is reachable; the link opened
+            // above is closed first.
             if (!hasFtms && !hasPower && !hasCsc)
+            {
+                transport.Disconnect(deviceId);
                 throw new InvalidOperationException("no trainer data on this device");
+            }
 
             // Connected is set before requesting control because Send and EnsureControlAsync write
             // only once connected.

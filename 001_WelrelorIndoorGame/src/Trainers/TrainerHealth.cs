@@ -214,7 +214,9 @@ namespace Welrelor.Indoor.Game.Trainers
 
             var baseline = BaselineMs();
             float? gapFromData = lastPacketAt == null ? null : now - lastPacketAt;
-            float? gapFromAnything = lastAnyPacketAt == null ? null : now - lastAnyPacketAt;
+            // A connection that has sent nothing yet is silent from its first evaluation, so a
+            // trainer that never speaks still stalls.
+            float? gapFromAnything = now - (lastAnyPacketAt ??= now);
 
             // Stalled is about nothing arriving at all. A malformed packet still counts as
             // arriving — it means the module is alive and speaking, just unreadably.

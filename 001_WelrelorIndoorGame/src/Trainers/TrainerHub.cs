@@ -179,8 +179,12 @@ namespace Welrelor.Indoor.Game.Trainers
                 };
                 await fresh.ConnectAsync();
                 // If the user picked another trainer or disconnected during the await, the rebuilt
-                // trainer is not adopted.
-                if (Current != stuck) return; // someone connected something else meanwhile
+                // trainer is not adopted and lets go of its device, unless the user's pick is it.
+                if (Current != stuck) // someone connected something else meanwhile
+                {
+                    if ((Current as SmartTrainer)?.Device.Id != fresh.Device.Id) fresh.Disconnect();
+                    return;
+                }
                 Use(fresh, keepHealth: true);
             }
             catch (Exception e)
@@ -275,6 +279,8 @@ namespace Welrelor.Indoor.Game.Trainers
             try
             {
                 await trainer.ConnectAsync();
+                // The trainer it replaces lets go of its device, unless it is the same one.
+                if (Current is SmartTrainer previous && previous.Device.Id != device.Id) previous.Disconnect();
                 Use(trainer);
                 Remember(TrainerKey, device);
                 Set(null);
@@ -331,6 +337,8 @@ namespace Welrelor.Indoor.Game.Trainers
                 // The Beat handler is attached only after ConnectAsync succeeds, so a failed strap
                 // never writes HeartRate.
                 strap.Beat += bpm => HeartRate = bpm;
+                // The strap it replaces lets go of its device, so only one sensor writes HeartRate.
+                if (Strap != null && Strap.Device.Id != device.Id) Strap.Disconnect();
                 Strap = strap;
                 Remember(StrapKey, device);
                 Set(null);

@@ -24,6 +24,7 @@ namespace Welrelor.Indoor.Tests.Api
             pending.Keep(ride);
             pending.Keep(Ride(3));
             File.WriteAllText(Path.Combine(Application.persistentDataPath, "pending-rides", "broken.json"), "{ not json");
+            File.WriteAllText(Path.Combine(Application.persistentDataPath, "pending-rides", "cut-off.json"), "null");
 
             Assert.Equal(2, new PendingRides().All().Count);
             pending.Forget(ride);

@@ -44,6 +44,14 @@ namespace Welrelor.Indoor.Tests.Trainers
         }
 
         [Fact]
+        public void ATrainerThatNeverSendsAPacketStalls()
+        {
+            // Silent from the first evaluation: stalled at 10 s (ten times the 1 s baseline), shown 1.5 s later.
+            Silence(0, 12000);
+            Assert.Equal(new[] { (11500f, State.Stalled) }, changes);
+        }
+
+        [Fact]
         public void HalfTheWindowUnreadableIsBadDataAndRecoveryNeedsTwoGoodPackets()
         {
             Feed(0, 1000);

@@ -80,6 +80,25 @@ namespace Welrelor.Indoor.Tests.Trainers
         }
 
         [Fact]
+        public void ASecondTrainerOrStrapPickedReplacesTheFirstAndLetsItGo()
+        {
+            var hub = new TrainerHub();
+            var dropped = new List<string>();
+            ble.Disconnected += dropped.Add;
+            var second = new BleDevice("dev-2", "Second trainer");
+            hub.ConnectTrainer(FakeBle.Device);
+            var first = (SmartTrainer)hub.Current;
+            hub.ConnectTrainer(second);
+            Assert.Equal("Second trainer", hub.Current.Name);
+            Assert.False(first.Connected);
+
+            hub.ConnectStrap(FakeBle.Device);
+            hub.ConnectStrap(second);
+            Assert.Equal(new[] { "dev-1", "dev-1" }, dropped);
+            Assert.Equal("Second trainer", hub.Strap.Name);
+        }
+
+        [Fact]
         public void FailedConnectSaysSoUnlessItWasTheQuietAutoConnect()
         {
             var hub = new TrainerHub();
