@@ -156,6 +156,9 @@ namespace Welrelor.Indoor.Game
             // Leaving free mode clears placed so the chase snaps to the bike instead of easing
             // from wherever the fly camera was.
             if (!on) { placed = false; return; }
+            // The free camera flies with the Inspector's field of view, not the cockpit's.
+            var cam = GetComponent<Camera>();
+            if (cam != null && defaultFov > 0f) cam.fieldOfView = defaultFov;
             // Taking over from wherever the last view left it, so toggling it on
             // is not a jump to somewhere unrelated.
             var e = transform.rotation.eulerAngles;

@@ -1169,6 +1169,8 @@ namespace Welrelor.Indoor.Game.Ride
             remotes?.Clear();
             bunch?.Clear();
             pace.Leave();
+            // The riding line's mesh is not a child of the world, so it goes on its own.
+            if (lineRibbon != null) Destroy(lineRibbon.GetComponent<MeshFilter>().sharedMesh);
             if (world != null) Destroy(world);
             world = null;
             streamer = null;

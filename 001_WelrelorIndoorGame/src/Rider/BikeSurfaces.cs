@@ -408,7 +408,7 @@ namespace Welrelor.Indoor.Game.Rider
         }
         
         private static Texture2D Carbon() =>
-            ToNormal("bike-carbon", CarbonHeights(1024, 10), 1024, 1024, 2.2f);
+            ToNormal("bike-carbon", CarbonHeights(1024, 8), 1024, 1024, 2.2f);
         
         /// <summary>
         /// The rubber texture is 2048 by 128, a long strip, so the tread repeats along the tyre's

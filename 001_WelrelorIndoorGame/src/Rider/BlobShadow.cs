@@ -20,6 +20,7 @@ namespace Welrelor.Indoor.Game.Rider
 
         private Transform follow;
         private Transform blob;
+        private Material material;
 
         /// <summary>
         ///     Turns off shadow casting on every renderer of the given models and adds the blob
@@ -57,10 +58,11 @@ namespace Welrelor.Indoor.Game.Rider
             go.transform.SetParent(follow, false);
             go.AddComponent<MeshFilter>().sharedMesh = quad;
             MeshRenderer mr = go.AddComponent<MeshRenderer>();
-            mr.material = new Material(shader);
-            // Reading mr.material creates an instance of the material for this renderer, so _Size
-            // affects only this shadow.
-            mr.material.SetVector("_Size", new Vector4(WidthM, LengthM, 0f, 0f));
+            // Each shadow has its own material, so _Size affects only this shadow; it is
+            // destroyed with the shadow.
+            Material material = new Material(shader);
+            material.SetVector("_Size", new Vector4(WidthM, LengthM, 0f, 0f));
+            mr.sharedMaterial = material;
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             mr.receiveShadows = false;
             // The mesh is a unit quad, so this scale alone sets its 0.85 m by 2.3 m size on the
@@ -69,7 +71,10 @@ namespace Welrelor.Indoor.Game.Rider
             BlobShadow shadow = go.AddComponent<BlobShadow>();
             shadow.follow = follow;
             shadow.blob = go.transform;
+            shadow.material = material;
         }
+
+        private void OnDestroy() => Destroy(material);
 
         private static Mesh MakeQuad()
         {

@@ -210,6 +210,12 @@ namespace Welrelor.Indoor.Game.Rider
                 // its texture.
                 if (key == "bike:decal")
                 {
+                    // A decal cloned by an earlier index is reused, and was lifted then.
+                    if (owned.Contains(materials[i]))
+                    {
+                        decals.Add(materials[i]);
+                        continue;
+                    }
                     materials[i] = new Material(materials[i]) { name = key };
                     owned.Add(materials[i]);
                     decals.Add(materials[i]);
@@ -303,14 +309,17 @@ namespace Welrelor.Indoor.Game.Rider
             // A missing style is fetched once; while it loads, further calls
             // do nothing.
             if (!FetchHair || wanted == "none" || hair.Any(h => h.style == wanted) || !fetching.Add(wanted)) return;
-            // Fire and forget; exceptions from the fetch are not observed here.
+            // Fire and forget; Fetch logs its own failure.
             _ = Fetch(wanted);
         }
 
         async Task Fetch(string style)
         {
-            var fetched = await RiderHair.Attach(gameObject, style);
-            // Cleared before the destroyed check, so a later rider can ask for the style again.
+            List<SkinnedMeshRenderer> fetched = null;
+            try { fetched = await RiderHair.Attach(gameObject, style); }
+            catch (Exception e) { Debug.LogWarning("[rider] hair \"" + style + "\" failed: " + e.Message); }
+            // Cleared before the destroyed check, and after a failed fetch too, so the style can
+            // be asked for again.
             fetching.Remove(style);
             // Unity's overloaded equality makes this true once the component has been destroyed
             // during the await.

@@ -25,6 +25,8 @@ namespace Welrelor.Indoor.Game.UI
         public static Func<string, int?, System.Threading.Tasks.Task<float>> SaveWheel;
         private bool customOpen;
         private string wheelNote;
+        // The custom size as typed, kept until it is saved so a rebuild does not lose it.
+        private int? typedMm;
 
         public DevicesPanel(TrainerHub hub)
         {
@@ -47,7 +49,7 @@ namespace Welrelor.Indoor.Game.UI
         private void Render()
         {
             // Every change rebuilds the whole card from hub state, so no element reference
-            // survives a Render; local state lives in customOpen and wheelNote.
+            // survives a Render; local state lives in customOpen, wheelNote and typedMm.
             card.Clear();
             var head = Ui.Box("devices-hd");
             var text = Ui.Box();
@@ -144,8 +146,9 @@ namespace Welrelor.Indoor.Game.UI
             {
                 // Sizes not in the list are entered as a circumference in mm.
                 var row = Ui.Box("wheel-custom");
-                var mm = new IntegerField { value = (int)hub.WheelCircumferenceMm };
+                var mm = new IntegerField { value = typedMm ?? (int)hub.WheelCircumferenceMm };
                 mm.AddToClassList("wheel-mm");
+                mm.RegisterValueChangedCallback(e => typedMm = e.newValue);
                 row.Add(mm);
                 row.Add(Ui.Text("mm", "devrow-state"));
                 row.Add(Ui.Action("Save", () =>
@@ -182,6 +185,7 @@ namespace Welrelor.Indoor.Game.UI
                 hub.WheelCircumferenceMm = stored;
                 wheelNote = null;
                 customOpen = false;
+                typedMm = null;
                 Render();
             }
             catch (Api.ApiException e)

@@ -55,13 +55,15 @@ namespace Welrelor.Indoor.Game.UI
         public int Shapes => land.Count + water.Count + roads.Count + bridges.Count + buildings.Count;
 
         // The sea and relief grids are cached; they are rebuilt only when the image
-        // size (or, for the sea, its version) changes.
+        // size or region (or, for the sea, its version) changes.
         bool[] seaMask;           // per ReliefCellPx cell
         float[] seaGrid;          // the mask as floats, for bilinear sampling
         int seaW, seaH, seaMaskVersion = -1;
+        (float, float, float) seaRegion;    // the image's MinX, MinZ and Scale the mask is for
 
         float[] relief;           // signed slope per ReliefCellPx cell
         int reliefW, reliefH;
+        (float, float, float) reliefRegion; // the image's MinX, MinZ and Scale the grid is for
 
         public void AddLand(List<Vector2> ring, uint colour)
         {
@@ -317,12 +319,14 @@ namespace Welrelor.Indoor.Game.UI
         {
             var cw = (img.W + ReliefCellPx - 1) / ReliefCellPx;
             var ch = (img.H + ReliefCellPx - 1) / ReliefCellPx;
-            // The sea callback is only queried again when the image size or the caller's version
-            // changes; a new shape for the same size needs a new version.
-            if (seaMask == null || seaW != img.W || seaH != img.H || seaMaskVersion != version)
+            // The sea callback is only queried again when the image size or region or the
+            // caller's version changes; a new shape for the same region needs a new version.
+            if (seaMask == null || seaW != img.W || seaH != img.H || seaMaskVersion != version
+                || seaRegion != (img.MinX, img.MinZ, img.Scale))
             {
                 seaW = img.W;
                 seaH = img.H;
+                seaRegion = (img.MinX, img.MinZ, img.Scale);
                 seaMaskVersion = version;
                 seaMask = new bool[cw * ch];
                 // Metres per cell: three pixels divided by pixels per metre.
@@ -350,12 +354,13 @@ namespace Welrelor.Indoor.Game.UI
         /// cell, then pale where it is positive and dark where it is negative.</summary>
         void Relief(Image img, Func<float, float, float?> height)
         {
-            // Unlike the sea, this cache has no version; new height data at the same image size is
-            // never sampled again.
-            if (relief == null || reliefW != img.W || reliefH != img.H)
+            // Unlike the sea, this cache has no version; new height data for the same image size
+            // and region is never sampled again.
+            if (relief == null || reliefW != img.W || reliefH != img.H || reliefRegion != (img.MinX, img.MinZ, img.Scale))
             {
                 reliefW = img.W;
                 reliefH = img.H;
+                reliefRegion = (img.MinX, img.MinZ, img.Scale);
                 var cw = (img.W + ReliefCellPx - 1) / ReliefCellPx;
                 var ch = (img.H + ReliefCellPx - 1) / ReliefCellPx;
                 relief = new float[cw * ch];

@@ -66,6 +66,18 @@ namespace Welrelor.Indoor.Tests.Rider
             Assert.Equal(new Color(0f, 0f, 1f), jersey.GetColor("baseColorFactor"));
             Assert.True(paint == null);
             Assert.Equal("rim-paint-edge", rim.GetTexture("baseColorTexture").name);
+
+            // A decal is cloned and lifted off the frame once; indexing again reuses that clone where it is.
+            var decal = new GameObject("decal").transform;
+            decal.SetParent(Find(built.Bike, "Frame_02"), false);
+            decal.localPosition = new Vector3(0f, 0.05f, 0f);
+            decal.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Lit")) { name = "bike:decal" };
+            var bike = built.Bike.GetComponent<RiderAppearance>();
+            bike.Reindex();
+            var (clone, lifted) = (decal.GetComponent<Renderer>().sharedMaterial, decal.localPosition);
+            bike.Reindex();
+            Assert.Same(clone, decal.GetComponent<Renderer>().sharedMaterial);
+            Assert.Equal(lifted, decal.localPosition);
         }
 
         [Fact]

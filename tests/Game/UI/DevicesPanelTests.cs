@@ -52,7 +52,9 @@ namespace Welrelor.Indoor.Tests.UI
             Assert.NotNull(Screenshot.Find("That doesn't look like a wheel size in mm"));
             Assert.Equal(2136f, hub.WheelCircumferenceMm);
 
+            // What is typed outlives a rebuild of the card while it waits to be saved.
             panel.Q<IntegerField>().value = 2222;
+            hub.AutoConnectOn = false;
             Screenshot.Click("Save");
             Assert.Equal(2222f, hub.WheelCircumferenceMm);
             Assert.NotNull(Screenshot.Find("2222 mm"));

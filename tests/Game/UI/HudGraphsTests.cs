@@ -38,6 +38,19 @@ namespace Welrelor.Indoor.Tests.UI
             Assert.Equal(held, ElevationProfile.ClampOffset(offset, progress, length, closed));
 
         [Fact]
+        public void BackdropShadesTheHillsOfTheRegionItDraws()
+        {
+            // Flat west of x = 5 km, a steady slope east of it; both regions rasterise to the same size.
+            var backdrop = new MiniBackdrop();
+            System.Func<float, float, float?> height = (x, z) => x < 5000f ? 0f : (5000f - x) * 0.1f;
+            var flat = backdrop.Rasterise(new Vector2(0f, 0f), new Vector2(1000f, 1000f), height);
+            var hill = backdrop.Rasterise(new Vector2(8000f, 0f), new Vector2(9000f, 1000f), height);
+            Assert.Equal((flat.W, flat.H), (hill.W, hill.H));
+            int middle = hill.W * hill.H / 2;
+            Assert.NotEqual(flat.Pixels[middle], hill.Pixels[middle]);
+        }
+
+        [Fact]
         public void MapZoomsOutNoFurtherThanTheWholeRouteAndInNoCloserThan400Metres()
         {
             var map = new MiniMap();
