@@ -238,7 +238,7 @@ namespace Welrelor.Indoor.Game.Route
                 // The centre is tested first, so a rectangle sitting on the road is rejected
                 // before its outline is walked.
                 if (!IsClear(CtrPt, need)) return false;
-                var corners = new[] { (-w / 2, -d / 2), (w / 2, -d / 2), (w / 2, d / 2), (-w / 2, d / 2) };
+                var corners = new[] { (-d / 2, -w / 2), (d / 2, -w / 2), (d / 2, w / 2), (-d / 2, w / 2) };
                 for (int k = 0; k < 4; k++)
                 {
                     var (ax, az) = corners[k];
@@ -420,7 +420,7 @@ namespace Welrelor.Indoor.Game.Route
                             // Max(1, …) avoids dividing by zero.
                             double a = (r / (double)Math.Max(1, rows - 1) - 0.5) * iw * 0.7; // spread along the yard
                             double eyaw = Syaw(ist);
-                            var ep = new Pt(ic.X + Math.Cos(eyaw) * a, ic.Z - Math.Sin(eyaw) * a);
+                            var ep = new Pt(ic.X + Math.Sin(eyaw) * a, ic.Z + Math.Cos(eyaw) * a);
                             if (!IsClear(ep, 40)) continue;
                             // The shed size is capped by the yard, at 28% of its width and half
                             // its depth.
@@ -477,9 +477,10 @@ namespace Welrelor.Indoor.Game.Route
                 double pick = rnd();
                 int s = rnd() < 0.5 ? -1 : 1;
                 double side = 24 + rnd() * 40;
-                // Forest always takes this branch. Other biomes, except farmland, take it on a
-                // pick below 0.42.
-                if (biome == "forest" || (biome != "farmland" && pick < 0.42))
+                // Forest always takes this branch. Other biomes take it on a pick below 0.42 that
+                // their own branch below leaves: heath from 0.35, riverside from 0.1 (farmland,
+                // meadow and wine use every pick below 0.42 themselves).
+                if (biome == "forest" || (pick < 0.42 && (biome == "heath" ? pick >= 0.35 : biome == "riverside" && pick >= 0.1)))
                 { // woodland or a few loose trees
                     // Because the outer test already needs pick < 0.42 for non-forest biomes, this
                     // split only varies for forest.
@@ -496,7 +497,7 @@ namespace Welrelor.Indoor.Game.Route
                     }
                     else
                     {
-                        for (int m = 0; m < 1 + (int)(rnd() * 4); m++)
+                        for (int m = 0, trees = 1 + (int)(rnd() * 4); m < trees; m++)
                         {
                             var tp = Ptat(Ahead(st, (rnd() - 0.5) * 60), s, side + rnd() * 40);
                             if (!IsClear(tp, 17)) continue;
@@ -615,7 +616,7 @@ namespace Welrelor.Indoor.Game.Route
                     var gp = Ptat(st, s, side + 22);
                     if (IsClear(gp, 28))
                     {
-                        for (int g = 0; g < 2 + (int)(rnd() * 3); g++)
+                        for (int g = 0, greenhouses = 2 + (int)(rnd() * 3); g < greenhouses; g++)
                         {
                             var gq = Ptat(Ahead(st, g * 16), s, side + 22);
                             if (IsClear(gq, 28)) AddBuilding(gq, Syaw(st), 26, 8, 3.4, "greenhouse");
@@ -668,10 +669,12 @@ namespace Welrelor.Indoor.Game.Route
                     int okN = 0;
                     foreach (var st in coastStations)
                         if (IsClear(Ptat(st, coast.Side, 130 + 40 * Math.Sin(st.F * 95)), 45)) okN++;
-                    if (okN < 3) return output;
-                    var mid = coastStations[coastStations.Count / 2];
-                    var bp = Ptat(mid, coast.Side, 100);
-                    AddLand(RectRing(bp.X, bp.Z, 400, 60, Syaw(mid)), "beach");
+                    if (okN >= 3)
+                    {
+                        var mid = coastStations[coastStations.Count / 2];
+                        var bp = Ptat(mid, coast.Side, 100);
+                        AddLand(RectRing(bp.X, bp.Z, 400, 60, Syaw(mid)), "beach");
+                    }
                 }
             }
             // Occasional transmission tower in the open
@@ -697,12 +700,13 @@ namespace Welrelor.Indoor.Game.Route
         /// </summary>
         static double Syaw(Station st) => Math.Atan2(st.Tx, st.Tz);
 
-        /// <summary>The four corners of a w x d rectangle centred on (cx, cz) and turned by yaw.</summary>
+        /// <summary>The four corners of a w x d rectangle centred on (cx, cz) and turned by yaw:
+        /// w along the heading the yaw gives (oz), d across it (ox), as callers set lots back by d / 2.</summary>
         static List<double[]> RectRing(double cx, double cz, double w, double d, double yaw)
         {
             double c = Math.Cos(yaw), sN = Math.Sin(yaw);
             var ring = new List<double[]>(4);
-            foreach (var (ox, oz) in new[] { (-w / 2, -d / 2), (w / 2, -d / 2), (w / 2, d / 2), (-w / 2, d / 2) })
+            foreach (var (ox, oz) in new[] { (-d / 2, -w / 2), (d / 2, -w / 2), (d / 2, w / 2), (-d / 2, w / 2) })
                 ring.Add(ToGeo(cx + ox * c + oz * sN, cz - ox * sN + oz * c));
             return ring;
         }

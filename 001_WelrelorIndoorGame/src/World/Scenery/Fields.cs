@@ -274,9 +274,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 // A wider 10.5 road clearance than other items, since hulls reach 5 to either side
                 // of the pontoon.
                 if (ctx.Road.Within(at.x, at.y, 10.5f)) continue;
-                // A new grid row always closes the pontoon being built, so pontoons never bridge
-                // rows.
-                if (r != row) { CloseRow(); row = r; }
+                // A new grid row, or a gap of skipped cells (land, road or the ring's edge) in
+                // this one, closes the pontoon being built, so pontoons never bridge rows or gaps.
+                if (r != row || (at - rowEnd.Value).magnitude > 4.3f) { CloseRow(); row = r; }
                 y = sea ?? ctx.Ground.HeightAt(at.x, at.y);
                 rowStart ??= at;
                 rowEnd = at;
@@ -301,7 +301,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                     // boat length less 1.4.
                     Vector3 l0 = hullAt + bow * ((length - 1.4f) / 2f) - A * 1.2f;
                     Vector3 l1 = hullAt + bow * ((length - 1.4f) / 2f) + A * 1.2f;
-                    Vector3 tip = hullAt + bow * (length / 2f + 0.7f);
+                    Vector3 tip = hullAt + bow * (length / 2f);
                     foreach (float lift in new[] { -0.15f, 0.75f })
                     {
                         Vector3 up = Vector3.up * lift;

@@ -211,9 +211,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 b.Box(0.18f, 5.20f, 0.18f, b.X, b.Y + 2.6f, b.Z, 0, pole);
                 float yaw = rand() * Mathf.PI * 2;
                 float hx = Mathf.Cos(yaw) * 0.7f, hz = Mathf.Sin(yaw) * 0.7f;
-                // The arm is centred halfway to the head, and Atan2(hx, hz) turns its 1.4 m length
+                // The arm is centred halfway to the head, and Atan2(hx, hz) turns its 0.7 m length
                 // along that direction, so it reaches from the pole to the lamp head at 0.7 m out.
-                b.Box(0.12f, 0.12f, 1.40f, b.X + hx / 2, b.Y + 5.2f - 0.2f, b.Z + hz / 2,
+                b.Box(0.12f, 0.12f, 0.70f, b.X + hx / 2, b.Y + 5.2f - 0.2f, b.Z + hz / 2,
                       Mathf.Atan2(hx, hz), pole);                                  // arm
                 b.Box(0.50f, 0.30f, 0.50f, b.X + hx, b.Y + 5.2f - 0.35f, b.Z + hz, 0, lamp);
             },
@@ -269,8 +269,10 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 var roofCol = Hex(0x8A4A38);
                 var door = Hex(0x5F4632);
                 float yaw = rand() * Mathf.PI * 2;
+                float cos = Mathf.Cos(yaw), sin = Mathf.Sin(yaw);
                 b.Box(0.9f, 2.2f, 0.9f, b.X, b.Y + 1.1f, b.Z, yaw, walls);
-                b.Box(0.5f, 0.6f, 0.12f, b.X, b.Y + 1.55f, b.Z, yaw, door);
+                // The door stands on the front wall, 0.46 m out along Box's local z (sin, cos).
+                b.Box(0.5f, 0.6f, 0.12f, b.X + 0.46f * sin, b.Y + 1.55f, b.Z + 0.46f * cos, yaw, door);
                 b.Box(1.2f, 0.16f, 1.2f, b.X, b.Y + 2.28f, b.Z, yaw, roofCol);     // eaves
                 b.Box(0.08f, 0.5f, 0.08f, b.X, b.Y + 2.28f + 0.32f, b.Z, yaw, door); // finial
                 b.Box(0.3f, 0.08f, 0.08f, b.X, b.Y + 2.28f + 0.38f, b.Z, yaw, door);
@@ -285,12 +287,12 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 float cos = Mathf.Cos(yaw), sin = Mathf.Sin(yaw);
                 // four legs standing on the ground
                 foreach (var (s, t) in new[] { (-0.7f, -0.7f), (0.7f, -0.7f), (-0.7f, 0.7f), (0.7f, 0.7f) })
-                    b.Box(0.14f, 2.8f, 0.14f, b.X + s * cos - t * sin, b.Y + 1.4f, b.Z + s * sin + t * cos, yaw, wood);
+                    b.Box(0.14f, 2.8f, 0.14f, b.X + s * cos + t * sin, b.Y + 1.4f, b.Z - s * sin + t * cos, yaw, wood);
                 // the cabin on top of the legs, a window in front and the roof over it
                 b.Box(1.9f, 1.4f, 1.9f, b.X, b.Y + 2.8f + 0.7f, b.Z, yaw, wood);
-                // The window is pushed 0.5 m along (−sin, cos), the box's local z direction, so it
-                // stays inside the 1.9 m cabin. Its colour is the one named ladderCol.
-                b.Box(0.9f, 0.5f, 0.12f, b.X - 0.5f * sin, b.Y + 2.8f + 0.9f, b.Z + 0.5f * cos, yaw, ladderCol);
+                // The window is pushed 0.96 m along (sin, cos), the box's local z direction, so it
+                // sits on the front of the 1.9 m cabin. Its colour is the one named ladderCol.
+                b.Box(0.9f, 0.5f, 0.12f, b.X + 0.96f * sin, b.Y + 2.8f + 0.9f, b.Z + 0.96f * cos, yaw, ladderCol);
                 b.Box(2.2f, 0.1f, 2.2f, b.X, b.Y + 2.8f + 1.45f, b.Z, yaw, ladderCol);
             },
 
@@ -330,7 +332,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 float yaw = rand() * Mathf.PI * 2;
                 float cos = Mathf.Cos(yaw), sin = Mathf.Sin(yaw);
                 foreach (float s in new[] { -1.3f, 1.3f })
-                    b.Box(1.2f, 2.6f, 1.4f, b.X + s * cos, b.Y + 1.3f, b.Z + s * sin, yaw, stone);
+                    b.Box(1.2f, 2.6f, 1.4f, b.X + s * cos, b.Y + 1.3f, b.Z - s * sin, yaw, stone);
                 b.Box(3.6f, 1.1f, 1.5f, b.X, b.Y + 2.9f, b.Z, yaw, stone);
                 b.Box(1.6f, 2.3f, 0.5f, b.X, b.Y + 1.15f, b.Z, yaw, dark);
             },
@@ -341,7 +343,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 var screen = Hex(0x3F9B57);
                 float yaw = rand() * Mathf.PI * 2;
                 b.Box(0.45f, 1.5f, 0.30f, b.X, b.Y + 0.75f, b.Z, yaw, pedestal);
-                b.Box(0.34f, 0.5f, 0.05f, b.X, b.Y + 1.1f, b.Z - 0.14f, yaw, screen);
+                b.Box(0.34f, 0.5f, 0.05f, b.X - 0.14f * Mathf.Sin(yaw), b.Y + 1.1f, b.Z - 0.14f * Mathf.Cos(yaw), yaw, screen);
             },
 
             ["chimney"] = (b, rand) =>
@@ -366,10 +368,10 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 float cos = Mathf.Cos(yaw), sin = Mathf.Sin(yaw);
                 // the drum in the middle, guide posts at its corners and a ring on top
                 b.Box(14f, 13f, 14f, b.X, b.Y + 6.5f, b.Z, yaw, drum);
-                // The corner offsets use the standard rotation, unlike Box's local frame, so the
-                // posts only sit at the drum corners when yaw is a multiple of π/2.
+                // The corner offsets turn with Box's local frame, so the posts sit at the drum
+                // corners at any yaw.
                 foreach (var (x, z) in new[] { (-7.4f, -7.4f), (7.4f, -7.4f), (-7.4f, 7.4f), (7.4f, 7.4f) })
-                    b.Box(0.5f, 15f, 0.5f, b.X + x * cos - z * sin, b.Y + 7.5f, b.Z + x * sin + z * cos, yaw, frame);
+                    b.Box(0.5f, 15f, 0.5f, b.X + x * cos + z * sin, b.Y + 7.5f, b.Z - x * sin + z * cos, yaw, frame);
                 b.Box(14.4f, 0.6f, 14.4f, b.X, b.Y + 13.2f, b.Z, yaw, frame);
             },
 
@@ -380,7 +382,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 float yaw = rand() * Mathf.PI;
                 float cos = Mathf.Cos(yaw), sin = Mathf.Sin(yaw);
                 foreach (float t in new[] { -1.6f, 1.6f })
-                    b.Box(0.2f, 1.2f, 0.2f, b.X + t * cos, b.Y + 0.6f, b.Z + t * sin, yaw, iron);
+                    b.Box(0.2f, 1.2f, 0.2f, b.X + t * cos, b.Y + 0.6f, b.Z - t * sin, yaw, iron);
                 b.Box(3.4f, 0.14f, 0.08f, b.X, b.Y + 0.95f, b.Z, yaw, iron);
                 b.Box(3.4f, 0.14f, 0.08f, b.X, b.Y + 0.55f, b.Z, yaw, iron);
             },
@@ -402,23 +404,23 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 // the top (the ends of the beams are local ± span/2 and ± 6)
                 foreach (float px in new[] { -span / 2, span / 2 })
                     foreach (float pz in new[] { -6f, 6f })
-                        b.Box(1.5f, h, 1.5f, b.X + px * cos - pz * sin, b.Y + h / 2, b.Z + px * sin + pz * cos, yaw, steel);
+                        b.Box(1.5f, h, 1.5f, b.X + px * cos + pz * sin, b.Y + h / 2, b.Z - px * sin + pz * cos, yaw, steel);
 
-                // The beam is 1.5 m longer than the span, one full leg width, so it covers the
-                // outer faces of the legs.
-                b.Box(span + 1.5f, 2.2f, 3.2f, b.X, b.Y + h + 1.1f, b.Z, yaw, dark);          // the box beam
-                b.Box(6.5f, 3.0f, 4.0f, b.X - 2f * sin, b.Y + h + 3.6f, b.Z + 2f * cos, yaw, steel); // cab at one end
+                // The beam is 1.5 m longer than the span and 1.5 m deeper than the 12 m between
+                // the leg lines, one full leg width each way, so it covers the outer faces of the legs.
+                b.Box(span + 1.5f, 2.2f, 12f + 1.5f, b.X, b.Y + h + 1.1f, b.Z, yaw, dark);    // the box beam
+                b.Box(6.5f, 3.0f, 4.0f, b.X + 2f * sin, b.Y + h + 3.6f, b.Z + 2f * cos, yaw, steel); // cab at one end
 
                 // the jib
                 float jib = 30f + rand() * 14f;
-                // The jib is centred at jib/2 − 6 along the yaw direction, so it starts 6 m behind
-                // the crane centre and reaches jib − 6 m ahead.
-                b.Box(3.0f, 1.6f, jib, b.X + (jib / 2 - 6f) * -sin, b.Y + h + 3.0f, b.Z + (jib / 2 - 6f) * cos, yaw, steel);
-                b.Box(2.6f, 1.4f, 14f, b.X + 11f * sin, b.Y + h + 3.0f, b.Z - 11f * cos, yaw, steel);          // counterweight
+                // The jib is centred at jib/2 − 6 along Box's local z (sin, cos), so it starts 6 m
+                // behind the crane centre and reaches jib − 6 m ahead.
+                b.Box(3.0f, 1.6f, jib, b.X + (jib / 2 - 6f) * sin, b.Y + h + 3.0f, b.Z + (jib / 2 - 6f) * cos, yaw, steel);
+                b.Box(2.6f, 1.4f, 14f, b.X - 11f * sin, b.Y + h + 3.0f, b.Z - 11f * cos, yaw, steel);          // counterweight
                 float tower = 12f + rand() * 5f;       // the trolley hangs up there
                 b.Box(1.1f, tower, 1.1f, b.X, b.Y + h + 3.0f + tower / 2, b.Z, yaw, steel);
                 // The trolley line sits at 62% of the tower height and is centred at 0.34 × jib.
-                b.Box(0.5f, 0.5f, jib * 0.75f, b.X + jib * 0.34f * -sin, b.Y + h + 3.0f + tower * 0.62f, b.Z + jib * 0.34f * cos, yaw, dark);
+                b.Box(0.5f, 0.5f, jib * 0.75f, b.X + jib * 0.34f * sin, b.Y + h + 3.0f + tower * 0.62f, b.Z + jib * 0.34f * cos, yaw, dark);
             },
 
             ["lattice_tower"] = (b, rand) =>
@@ -434,12 +436,12 @@ namespace Welrelor.Indoor.Game.World.Scenery
                     // Each section's legs are inset less than the one below (2.2, 1.5, then 0.9
                     // m), and every section ends with a deck at its top height.
                     foreach (var (x, z) in new[] { (-inset, -inset), (inset, -inset), (-inset, inset), (inset, inset) })
-                        b.Box(0.22f, to - from, 0.22f, b.X + x * cos - z * sin, b.Y + (from + to) / 2, b.Z + x * sin + z * cos, yaw, steel);
+                        b.Box(0.22f, to - from, 0.22f, b.X + x * cos + z * sin, b.Y + (from + to) / 2, b.Z - x * sin + z * cos, yaw, steel);
                     b.Box(inset * 2 + 0.3f, 0.25f, inset * 2 + 0.3f, b.X, b.Y + to, b.Z, yaw, steel);  // a deck
                 }
                 b.Box(0.18f, 6f, 0.18f, b.X, b.Y + 26f + 3f, b.Z, yaw, steel);                // the mast
                 // The cab hangs 1.5 m below the top deck at 26 m.
-                b.Box(1.1f, 1.1f, 0.3f, b.X + 0.8f * cos, b.Y + 26f - 1.5f, b.Z + 0.8f * sin, yaw, cab);
+                b.Box(1.1f, 1.1f, 0.3f, b.X + 0.8f * cos, b.Y + 26f - 1.5f, b.Z - 0.8f * sin, yaw, cab);
             },
 
             ["monument"] = (b, rand) =>
@@ -482,9 +484,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 float yaw = rand() * Mathf.PI * 2;
                 b.Box(9f, 7f, 9f, b.X, b.Y + 3.5f, b.Z, yaw, steel);             // the tank
                 b.Box(9.4f, 0.5f, 9.4f, b.X, b.Y + 7.2f, b.Z, yaw, rim);          // the lid, proud of it
-                // The pipe offset is not rotated with the yaw, so it always sits at world (+4.4,
-                // +4.4) from the centre.
-                b.Box(0.3f, 8.2f, 0.3f, b.X + 4.4f, b.Y + 4.1f, b.Z + 4.4f, yaw, rim); // a line down the side
+                // The pipe stands against the middle of one side, 4.65 m out along Box's local x
+                // (cos, −sin), just past the tank's 4.5 m half-width.
+                b.Box(0.3f, 8.2f, 0.3f, b.X + 4.65f * Mathf.Cos(yaw), b.Y + 4.1f, b.Z - 4.65f * Mathf.Sin(yaw), yaw, rim); // a line down the side
             },
 
             ["summit"] = (b, rand) =>
@@ -502,7 +504,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 float yaw = rand() * Mathf.PI * 2;
                 float cos = Mathf.Cos(yaw), sin = Mathf.Sin(yaw);
                 foreach (var (x, z) in new[] { (-1.5f, -1.5f), (1.5f, -1.5f), (-1.5f, 1.5f), (1.5f, 1.5f) })
-                    b.Box(0.45f, 11f, 0.45f, b.X + x * cos - z * sin, b.Y + 5.5f, b.Z + x * sin + z * cos, yaw, pale);
+                    b.Box(0.45f, 11f, 0.45f, b.X + x * cos + z * sin, b.Y + 5.5f, b.Z - x * sin + z * cos, yaw, pale);
                 b.Box(0.5f, 11f, 0.5f, b.X, b.Y + 5.5f, b.Z, yaw, pale);                       // the centre pipe
                 b.Box(4.6f, 3.4f, 4.6f, b.X, b.Y + 11f + 1.7f, b.Z, yaw, Hex(0x9AA4AE)); // the tank
                 b.Box(5.0f, 0.3f, 5.0f, b.X, b.Y + 11f + 3.5f, b.Z, yaw, pale);                 // the lid
@@ -546,13 +548,15 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 var walls = Hex(0x5D4A36);
                 var roofCol = Hex(0x4A4038);
                 float yaw = rand() * Mathf.PI * 2;
+                float cos = Mathf.Cos(yaw), sin = Mathf.Sin(yaw);
                 b.Box(4.2f, 2.4f, 3.2f, b.X, b.Y + 1.2f, b.Z, yaw, walls);                       // the walls
-                // the roof — two slabs leaning out from the ridge line, each over an eave
-                b.Tilted(4.6f, 0.16f, 2.05f, b.X, b.Y + 3.0f, b.Z, yaw, +0.62f, roofCol);
-                b.Tilted(4.6f, 0.16f, 2.05f, b.X, b.Y + 3.0f, b.Z, yaw, -0.62f, roofCol);
-                // The door offset is not rotated, so it only sits on the wall face when yaw is
-                // near zero.
-                b.Box(0.8f, 1.5f, 0.08f, b.X, b.Y + 0.75f, b.Z + 1.58f, yaw, roofCol);           // the door
+                // the roof — two slabs leaning out from the ridge line, each over an eave: each is
+                // centred 0.83 m (half its 2.05 m slope, times cos 0.62) to its own side along
+                // Box's local z (sin, cos), so it runs from the ridge down past the wall.
+                b.Tilted(4.6f, 0.16f, 2.05f, b.X + 0.83f * sin, b.Y + 3.0f, b.Z + 0.83f * cos, yaw, +0.62f, roofCol);
+                b.Tilted(4.6f, 0.16f, 2.05f, b.X - 0.83f * sin, b.Y + 3.0f, b.Z - 0.83f * cos, yaw, -0.62f, roofCol);
+                // The door offset turns with the walls, so it sits on the front wall face.
+                b.Box(0.8f, 1.5f, 0.08f, b.X + 1.58f * sin, b.Y + 0.75f, b.Z + 1.58f * cos, yaw, roofCol); // the door
             },
 
             ["bike_rack"] = (b, rand) =>
@@ -565,9 +569,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 {
                     // For i = 0, 1, 2 this gives −0.9, 0 and 0.9 m.
                     float off = (i - 1) * 0.9f;                    // 0 and ±0.9 m across
-                    float hx = b.X + off * cos, hz = b.Z + off * sin;
+                    float hx = b.X + off * cos, hz = b.Z - off * sin;
                     foreach (float side in new[] { -0.35f, 0.35f })
-                        b.Box(0.06f, 0.75f, 0.06f, hx - side * sin, b.Y + 0.37f, hz + side * cos, yaw, metal);
+                        b.Box(0.06f, 0.75f, 0.06f, hx + side * sin, b.Y + 0.37f, hz + side * cos, yaw, metal);
                     b.Box(0.06f, 0.06f, 0.82f, hx, b.Y + 0.75f, hz, yaw, metal);
                 }
             },

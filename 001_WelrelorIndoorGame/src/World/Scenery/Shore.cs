@@ -111,9 +111,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 var material = zones.MaterialAt(p.x, p.y, out var ring);
 
                 // A break in the strip: marinas, materials with no Character, and ground more than
-                // 6 m above sea level 10 m along the perpendicular.
+                // 6 m above sea level 10 m landward, the side the beach extends to.
                 if ((material == "marina" || !Characters.TryGetValue(material, out bed))
-                    || ctx.Ground.RawAt(p.x + inland.x * 10f, p.y + inland.y * 10f) > b + 6f)
+                    || ctx.Ground.RawAt(p.x - inland.x * 10f, p.y - inland.y * 10f) > b + 6f)
                 {
                     Flush();
                     fromRock = float.MaxValue;

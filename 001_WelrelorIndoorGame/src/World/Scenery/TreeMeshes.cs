@@ -69,8 +69,8 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 var a1 = Ring(a, r, y1); var b1 = Ring(b, r, y1);
                 // Wound so faces point outward from the axis; swapping two corners would turn the
                 // trunk inside out.
-                Tri(v, t, a0, b1, a1);
-                Tri(v, t, a0, b0, b1);
+                Tri(v, t, a0, a1, b1);
+                Tri(v, t, a0, b1, b0);
             }
         }
 
