@@ -269,10 +269,8 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 var roofCol = Hex(0x8A4A38);
                 var door = Hex(0x5F4632);
                 float yaw = rand() * Mathf.PI * 2;
-                float cos = Mathf.Cos(yaw), sin = Mathf.Sin(yaw);
                 b.Box(0.9f, 2.2f, 0.9f, b.X, b.Y + 1.1f, b.Z, yaw, walls);
-                // The door stands on the front wall, 0.46 m out along Box's local z (sin, cos).
-                b.Box(0.5f, 0.6f, 0.12f, b.X + 0.46f * sin, b.Y + 1.55f, b.Z + 0.46f * cos, yaw, door);
+                b.Piece(yaw, 0, 1.55f, 0.46f, 0.5f, 0.6f, 0.12f, door);            // on the front wall
                 b.Box(1.2f, 0.16f, 1.2f, b.X, b.Y + 2.28f, b.Z, yaw, roofCol);     // eaves
                 b.Box(0.08f, 0.5f, 0.08f, b.X, b.Y + 2.28f + 0.32f, b.Z, yaw, door); // finial
                 b.Box(0.3f, 0.08f, 0.08f, b.X, b.Y + 2.28f + 0.38f, b.Z, yaw, door);
@@ -290,9 +288,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
                     b.Box(0.14f, 2.8f, 0.14f, b.X + s * cos + t * sin, b.Y + 1.4f, b.Z - s * sin + t * cos, yaw, wood);
                 // the cabin on top of the legs, a window in front and the roof over it
                 b.Box(1.9f, 1.4f, 1.9f, b.X, b.Y + 2.8f + 0.7f, b.Z, yaw, wood);
-                // The window is pushed 0.96 m along (sin, cos), the box's local z direction, so it
-                // sits on the front of the 1.9 m cabin. Its colour is the one named ladderCol.
-                b.Box(0.9f, 0.5f, 0.12f, b.X + 0.96f * sin, b.Y + 2.8f + 0.9f, b.Z + 0.96f * cos, yaw, ladderCol);
+                // The window is pushed 0.96 m along the box's local z, so it sits on the front of
+                // the 1.9 m cabin. Its colour is the one named ladderCol.
+                b.Piece(yaw, 0, 2.8f + 0.9f, 0.96f, 0.9f, 0.5f, 0.12f, ladderCol);
                 b.Box(2.2f, 0.1f, 2.2f, b.X, b.Y + 2.8f + 1.45f, b.Z, yaw, ladderCol);
             },
 
@@ -343,7 +341,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 var screen = Hex(0x3F9B57);
                 float yaw = rand() * Mathf.PI * 2;
                 b.Box(0.45f, 1.5f, 0.30f, b.X, b.Y + 0.75f, b.Z, yaw, pedestal);
-                b.Box(0.34f, 0.5f, 0.05f, b.X - 0.14f * Mathf.Sin(yaw), b.Y + 1.1f, b.Z - 0.14f * Mathf.Cos(yaw), yaw, screen);
+                b.Piece(yaw, 0, 1.1f, -0.14f, 0.34f, 0.5f, 0.05f, screen);
             },
 
             ["chimney"] = (b, rand) =>
@@ -484,9 +482,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 float yaw = rand() * Mathf.PI * 2;
                 b.Box(9f, 7f, 9f, b.X, b.Y + 3.5f, b.Z, yaw, steel);             // the tank
                 b.Box(9.4f, 0.5f, 9.4f, b.X, b.Y + 7.2f, b.Z, yaw, rim);          // the lid, proud of it
-                // The pipe stands against the middle of one side, 4.65 m out along Box's local x
-                // (cos, −sin), just past the tank's 4.5 m half-width.
-                b.Box(0.3f, 8.2f, 0.3f, b.X + 4.65f * Mathf.Cos(yaw), b.Y + 4.1f, b.Z - 4.65f * Mathf.Sin(yaw), yaw, rim); // a line down the side
+                // The pipe stands against the middle of one side, 4.65 m out along the tank's local
+                // x, just past its 4.5 m half-width.
+                b.Piece(yaw, 4.65f, 4.1f, 0, 0.3f, 8.2f, 0.3f, rim);                  // a line down the side
             },
 
             ["summit"] = (b, rand) =>
@@ -556,7 +554,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 b.Tilted(4.6f, 0.16f, 2.05f, b.X + 0.83f * sin, b.Y + 3.0f, b.Z + 0.83f * cos, yaw, +0.62f, roofCol);
                 b.Tilted(4.6f, 0.16f, 2.05f, b.X - 0.83f * sin, b.Y + 3.0f, b.Z - 0.83f * cos, yaw, -0.62f, roofCol);
                 // The door offset turns with the walls, so it sits on the front wall face.
-                b.Box(0.8f, 1.5f, 0.08f, b.X + 1.58f * sin, b.Y + 0.75f, b.Z + 1.58f * cos, yaw, roofCol); // the door
+                b.Piece(yaw, 0, 0.75f, 1.58f, 0.8f, 1.5f, 0.08f, roofCol);                     // the door
             },
 
             ["bike_rack"] = (b, rand) =>
