@@ -185,7 +185,7 @@ namespace Welrelor.Indoor.Platform.Windows
                 // The plugin may report a short 16-bit id; it is expanded so it matches the full
                 // GUID the subscriber was stored under, e.g. "2A37" becomes
                 // 00002a37-0000-1000-8000-00805f9b34fb.
-                if (instance.subscribers.TryGetValue((id, CoreBluetoothUuid(characteristic)), out var onValue))
+                if (instance.subscribers.TryGetValue((id, FullUuid(characteristic)), out var onValue))
                     onValue(copy);
             });
         }
@@ -201,7 +201,7 @@ namespace Welrelor.Indoor.Platform.Windows
         });
 
         // Short 16-bit UUIDs are expanded to the Bluetooth base UUID; subscribers are keyed by the full UUID.
-        static Guid CoreBluetoothUuid(string uuid)
+        static Guid FullUuid(string uuid)
             => uuid.Length == 4 ? new Guid("0000" + uuid.ToLowerInvariant() + "-0000-1000-8000-00805f9b34fb") : new Guid(uuid);
     }
 }
