@@ -20,14 +20,14 @@ namespace Welrelor.Indoor.Game.Ride
         }
 
         // RideController places each bunch row 13 m further on, so the lag counts in those rows.
-        const float RowM = 13f;
+        public const float RowM = 13f;
         // Matches the HUD, where a gap that rounds to 2 m or less either way is "in the bunch".
         const float InBunchM = 2.5f;
         // Sitting in behind the bunch's wheels takes about a third of the wind off.
         const float DraftInBunch = 0.65f;
         // A bunch shares the wind by taking turns: each of its riders carries about 72% of the
         // drag of riding alone (the settings panel's estimate assumes the same).
-        const float PackTechnique = 0.72f;
+        public const float PackTechnique = 0.72f;
         const float MinWkg = 1f;
         const float MaxWkg = 6f;
 

@@ -29,7 +29,7 @@ namespace Welrelor.Indoor.Game.Ride
         PlayableGraph stageGraph;
         AnimationClipPlayable stagePedal;
         GameObject stageRoot;
-        bool stageRevealed;
+        bool stageSpawned;
         BikeComputer stageComputer;
         CyclistStage stageCamera;
         float stageClock;
@@ -139,8 +139,8 @@ namespace Welrelor.Indoor.Game.Ride
             // The bike's parent is the rider root holding both bike and body, so hiding its
             // renderers hides the whole cyclist.
             if (stageRider?.Bike == null) return;
-            var body = stageRider.Bike.transform.parent;
-            foreach (var r in body.GetComponentsInChildren<Renderer>(true)) r.forceRenderingOff = !visible;
+            var riderRoot = stageRider.Bike.transform.parent;
+            foreach (var r in riderRoot.GetComponentsInChildren<Renderer>(true)) r.forceRenderingOff = !visible;
         }
 
         string stageBody;
@@ -212,8 +212,8 @@ namespace Welrelor.Indoor.Game.Ride
 
             // The first spawn is revealed by ShowCyclistStage's own coroutine. Only later respawns
             // start a reveal here, and that one never announces.
-            if (stageRoot != null && stageRevealed) StartCoroutine(RevealWhenFitted(false));
-            stageRevealed = true;
+            if (stageRoot != null && stageSpawned) StartCoroutine(RevealWhenFitted(false));
+            stageSpawned = true;
         }
 
         void StageTick()
@@ -653,7 +653,7 @@ namespace Welrelor.Indoor.Game.Ride
                 var (row, spread, kit) = PaceGroup.Bunch[i];
                 // Each bunch row sits 13 m further on, offset by the group's lag. Spread puts
                 // riders 2.2 m apart sideways.
-                bunch.Set($"pace{i}", distanceM + (row + pace.Lag) * 13f, paceSpeedMs * 3.6f, null,
+                bunch.Set($"pace{i}", distanceM + (row + pace.Lag) * PaceGroup.RowM, paceSpeedMs * 3.6f, null,
                     spread * 2.2f, PaceGroup.Kits[kit]);
             }
             bunch.Update(path);
@@ -813,7 +813,7 @@ namespace Welrelor.Indoor.Game.Ride
             Vector2? viewport = preset == null ? (Vector2?)null : new Vector2(preset.W, preset.H);
             if (UiScale.Viewport != viewport) UiScale.Viewport = viewport;
             // Touch devices and touch device presets draw detail at 55% range.
-            DetailRange.Share = Application.isMobilePlatform || preset != null && preset.Touch ? 0.55f : 1f;
+            DetailRange.Share = Application.isMobilePlatform || preset != null && preset.Touch ? DetailRange.MobileShare : 1f;
             if (adminPanel != null) adminPanel.style.display = admin.Visible ? DisplayStyle.Flex : DisplayStyle.None;
             if (fpsLabel != null)
                 fpsLabel.style.display = IsAdmin && (admin.ShowFps || ShowFps()) && !AdminHidden && !cleanFrame
@@ -1094,7 +1094,7 @@ namespace Welrelor.Indoor.Game.Ride
                     : default;
             CarryingRide = false;
             carryCoach = null;
-            var holdingCamera = Holding;
+            var wasHolding = Holding;
 
             // Photos are detached before End, which clears them, and re-attached afterwards for a
             // carried ride.
@@ -1102,7 +1102,7 @@ namespace Welrelor.Indoor.Game.Ride
             if (preservedPhotos != null) Photos = null;
             if (path != null) End();
             // End clears Holding; the caller's hold is put back.
-            Holding = holdingCamera;
+            Holding = wasHolding;
             Photos?.Clear();
             if (preservedPhotos == null)
             {
@@ -1237,7 +1237,7 @@ namespace Welrelor.Indoor.Game.Ride
         void BuildWorld(RiderLook look, ISceneryFeed scenery)
         {
             world = new GameObject("World");
-            if (Application.isMobilePlatform) DetailRange.Share = 0.55f;
+            if (Application.isMobilePlatform) DetailRange.Share = DetailRange.MobileShare;
 
             var proximity = new RouteProximity(path);
             var ground = new TerrainField(path, route.Dem, proximity);
@@ -1358,7 +1358,7 @@ namespace Welrelor.Indoor.Game.Ride
                 if (Time.unscaledTime >= labLogAt)
                 {
                     labLogAt = Time.unscaledTime + 5f;
-                    UnityEngine.Debug.Log($"[lab] {admin.Device}: {RenderStats.DrawCalls} calls, {RenderStats.Triangles / 1000}k tris · {TriangleBreakdown()}");
+                    Debug.Log($"[lab] {admin.Device}: {RenderStats.DrawCalls} calls, {RenderStats.Triangles / 1000}k tris · {TriangleBreakdown()}");
                 }
             }
             if (objectLabels != null)
@@ -1685,7 +1685,7 @@ namespace Welrelor.Indoor.Game.Ride
             double avg = statsSum / statsIdx;
             // NP is the fourth root of the mean of those fourth powers. Before any full window
             // exists, it falls back to the plain average.
-            double np = statsN4 > 0 ? System.Math.Pow(statsSum4 / statsN4, 0.25) : avg;
+            double np = statsN4 > 0 ? Math.Pow(statsSum4 / statsN4, 0.25) : avg;
             // FTP is floored at 1 so an FTP of zero cannot divide by zero.
             int d = Mathf.Max(1, Ftp);
             // TSS is hours × (NP/FTP)² × 100. For example, one hour at NP 250 with FTP 250 gives
@@ -1706,9 +1706,8 @@ namespace Welrelor.Indoor.Game.Ride
 
             avgMenu = Ui.Box("avgmenu");
             avgMenu.Add(Ui.Text("AVERAGE", "avgmenu-title"));
-            foreach (int opt in PowerAverage.Options)
+            foreach (int seconds in PowerAverage.Options)
             {
-                int seconds = opt;
                 var b = Ui.Action($"{seconds} s", () =>
                 {
                     ChoosePowerAverage(seconds);
@@ -1865,7 +1864,7 @@ namespace Welrelor.Indoor.Game.Ride
             profile = new ElevationProfile(d => path.PointAt(closed ? path.WrapDistance(d) : Mathf.Clamp(d, 0, length - 0.01f)).y, length, closed);
             AddHud(profile);
             rideStats = Ui.Box("ridestats");
-            Label StatTring(string name)
+            Label StatTile(string name)
             {
                 var t = Ui.Box("ridestat");
                 t.Add(Ui.Text(name, "ridestat-name"));
@@ -1874,10 +1873,10 @@ namespace Welrelor.Indoor.Game.Ride
                 rideStats.Add(t);
                 return value;
             }
-            statNp = StatTring("NP");
-            statAvg = StatTring("AVG");
-            statTss = StatTring("TSS");
-            statKcal = StatTring("KCAL");
+            statNp = StatTile("NP");
+            statAvg = StatTile("AVG");
+            statTss = StatTile("TSS");
+            statKcal = StatTile("KCAL");
             rideStats.tooltip = "This ride so far: normalised power, average power, training stress, energy";
             AddHud(rideStats);
             climbs = Climbs.Of(path);
@@ -1973,10 +1972,10 @@ namespace Welrelor.Indoor.Game.Ride
 
             buttons.Add(settingsToggle = IconButton("settings", () =>
             {
-                bool wasOpen = settingsPanel.style.display == DisplayStyle.None;
-                settingsPanel.style.display = wasOpen ? DisplayStyle.Flex : DisplayStyle.None;
-                if (wasOpen) settingsPanel.Refresh();
-                if (wasOpen && adminPanel != null)
+                bool opening = settingsPanel.style.display == DisplayStyle.None;
+                settingsPanel.style.display = opening ? DisplayStyle.Flex : DisplayStyle.None;
+                if (opening) settingsPanel.Refresh();
+                if (opening && adminPanel != null)
                 {
                     admin.Visible = false;
                     AdminChanged();
@@ -2093,10 +2092,9 @@ namespace Welrelor.Indoor.Game.Ride
                     // How fast the pack rides, from the same model that drives them.
                     float watts = d.Wkg * rider.WeightKg;
                     float grade = gradePercent / 100f;
-                    const float technique = 0.72f;
                     float? altitude = path != null ? path.BaseAltM + path.PointAt(distanceM).y : 0f;
                     var conditions = RidePhysics.Conditions(rider, null, altitude, null);
-                    return PaceGroup.EstimateSpeed(watts, grade, technique, conditions) * 3.6f;
+                    return PaceGroup.EstimateSpeed(watts, grade, PaceGroup.PackTechnique, conditions) * 3.6f;
                 }
             });
 
@@ -2201,7 +2199,7 @@ namespace Welrelor.Indoor.Game.Ride
             }
         }
 
-        UnityEngine.UIElements.Button IconButton(string icon, Action onClick, params string[] classes)
+        Button IconButton(string icon, Action onClick, params string[] classes)
         {
             var b = Ui.Action("", onClick, "icbtn");
             foreach (var c in classes) b.AddToClassList(c);

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
-using Application = UnityEngine.Application;
 
 namespace Welrelor.Indoor.Game.Ride
 {
@@ -42,7 +41,7 @@ namespace Welrelor.Indoor.Game.Ride
         // The fitted computer's corners, so the host can overlay the route picture (and the screen) on it.
         public void ReportComputer(string unused) => Stage.ReportStageComputer();
 
-        // The route feed: ride-distance metres as a string (SendMessage carries one string).
+        // The screen settings as JSON, passed on to BikeComputer.Adjust (SendMessage carries one string).
         public void SetScreen(string json) => Stage.SetStageScreen(json);
     }
 

@@ -13,7 +13,7 @@ namespace Welrelor.Indoor.Game.Ride
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         public long Route;
-        public float At;                          // seconds; 0 = current
+        public float At;                          // metres along the course
         public Vector3 Cam;                       // camPos
         public Quaternion Rotation = Quaternion.identity;
         public string Mood;                       // seed the rider's mood
@@ -29,8 +29,8 @@ namespace Welrelor.Indoor.Game.Ride
             string F(float v, string fmt) => v.ToString(fmt, Inv);
             // Any existing query string on the page URL is dropped, so old view parameters don't
             // pile up.
-            var root = pageUrl.IndexOf('?');
-            var baseUrl = root >= 0 ? pageUrl.Substring(0, root) : pageUrl;
+            var queryAt = pageUrl.IndexOf('?');
+            var baseUrl = queryAt >= 0 ? pageUrl.Substring(0, queryAt) : pageUrl;
             // Position is written to 2 decimals and the quaternion to 4, which keeps the link
             // short.
             var s = $"{baseUrl}?route={Route}&at={Mathf.RoundToInt(At)}" +   // whole s — the WebGL build can't parse a fractional `at` (parse_fail at 1262.89s)
