@@ -44,9 +44,9 @@ namespace Welrelor.Indoor.Game
             Debug.Log($"[room] {info.Token} ({info.Status}): invite {info.InviteUrl}");
 
             room = new RoomSession(api.Cable(), info);
-            var peers = PlatformServices.PeerConnection;
+            var makePeer = PlatformServices.PeerConnection;
             mesh = new PeerMesh(info.Token, room.MemberId, room.HostId, room.HostEpoch,
-                peers == null ? null : () => peers("browser"), room.Signal);
+                makePeer == null ? null : () => makePeer("browser"), room.Signal);
             room.SignalReceived += signal => _ = mesh.HandleSignal(signal);
             room.Changed += OnRoomChanged;
             room.Notice += notice => Debug.Log("[room] " + notice);

@@ -70,7 +70,7 @@ namespace Welrelor.Indoor.Game
             };
 
             updater = new AppUpdater(api.VersionAsync, Application.version, UpdatePolicy.Platform(Application.platform));
-            api.UpdateRequired += updater.RequiredBySever;
+            api.UpdateRequired += updater.RequiredByServer;
             updater.Changed += OnUpdateLevel;
 
             ride.Finished += OnFinished;

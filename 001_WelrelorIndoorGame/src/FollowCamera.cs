@@ -231,11 +231,11 @@ namespace Welrelor.Indoor.Game
             // down at that point from close by.
             if (view == View.Cockpit && BikeComputer.DebugFocus != null)
             {
-                var line = BikeComputer.DebugFocus();
+                var focus = BikeComputer.DebugFocus();
                 // 0.22 m behind and 0.2 m above the focus point, looking straight down onto it
                 // with a narrow 40° field of view.
-                transform.position = line - fwd * 0.22f + Vector3.up * 0.2f;
-                transform.LookAt(line, Vector3.up);
+                transform.position = focus - fwd * 0.22f + Vector3.up * 0.2f;
+                transform.LookAt(focus, Vector3.up);
                 if (cam != null) cam.fieldOfView = 40f;
                 placed = false;
                 return;

@@ -81,9 +81,8 @@ namespace Welrelor.Indoor.Game.Api
         public static string Describe(RecordedRide ride)
         {
             string name = string.IsNullOrWhiteSpace(ride.Name) ? "Welrelor Indoor ride" : ride.Name.Trim();
-            // Rounded to whole minutes with a floor of 1. For example, 20 s shows as 1 min and 150
-            // s as 3 min (2.5 rounds to 2 under banker's rounding? no: Math.Round(2.5) gives 2),
-            // so 150 s shows as 2 min.
+            // Rounded to whole minutes with a floor of 1: 20 s shows as 1 min, and 150 s as 2 min
+            // (Math.Round takes 2.5 to the even 2).
             int minutes = System.Math.Max(1, (int)System.Math.Round(ride.Seconds / 60.0));
             string read = $"“{name}” — {minutes} min";
             // StartedAt is read as UTC, then converted to local time for display. A start that

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Welrelor.Indoor.Game.Api;
 using Welrelor.Indoor.Game.Ride;
 
 namespace Welrelor.Indoor.Game.Api

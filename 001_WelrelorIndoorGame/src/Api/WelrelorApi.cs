@@ -41,7 +41,7 @@ namespace Welrelor.Indoor.Game.Api
         /// <summary>The identifier we send on every request, so a build the server has
         /// since retired shows up by name instead of as a stranger.</summary>
         public static string AppHeader =>
-            "indoor/" + Application.version + " (" + Welrelor.Indoor.Game.Updates.UpdatePolicy.Platform(Application.platform) + ")";
+            "indoor/" + Application.version + " (" + UpdatePolicy.Platform(Application.platform) + ")";
 
         /// <summary>Fires when the backend answers 426 — this build is retired and
         /// nothing we send will be served. The app puts an update wall in front of
@@ -160,13 +160,13 @@ namespace Welrelor.Indoor.Game.Api
                 ? JsonConvert.SerializeObject(new { wheel_size = key })
                 : JsonConvert.SerializeObject(new { wheel_circumference_mm = mm });
 
-            var line = ServerJson.Read<WheelReply>(await Send("PATCH", "/profile/wheel-size", body));
+            var reply = ServerJson.Read<WheelReply>(await Send("PATCH", "/profile/wheel-size", body));
             // A reply that arrives but says not ok is reported as a 422. Only its first error is
             // surfaced.
-            if (line == null || !line.Ok)
+            if (reply == null || !reply.Ok)
                 throw new ApiException(422, "wheel_size",
-                    line?.Errors != null && line.Errors.Count > 0 ? line.Errors[0] : "Couldn't save the wheel size.");
-            return line.Mm;
+                    reply?.Errors != null && reply.Errors.Count > 0 ? reply.Errors[0] : "Couldn't save the wheel size.");
+            return reply.Mm;
         }
 
         private sealed class WheelReply
@@ -239,7 +239,7 @@ namespace Welrelor.Indoor.Game.Api
             {
                 // A retired build hears so from a photo too, as from every other request.
                 if (request.responseCode == 426) UpdateRequired?.Invoke();
-                throw new ApiException((int)request.responseCode, "photo", request.error);
+                throw new ApiException(request.responseCode, "photo", request.error);
             }
         }
 

@@ -45,7 +45,7 @@ namespace Welrelor.Indoor.Game.Rooms
         {
             public string Id;
             public IPeerConnection Pc;
-            public IDataChannel State;
+            public IDataChannel StateChannel;
             public IDataChannel TelemetryChannel;
             public string Attempt;
             public string PendingAttempt;
@@ -66,7 +66,7 @@ namespace Welrelor.Indoor.Game.Rooms
             public long LastSnapshotRequestAt = long.MinValue / 2;
             public Rate TelemetryRate;
             public Rate StateRate;
-            public IDataChannel Channel(string label) => label == "state" ? State : TelemetryChannel;
+            public IDataChannel Channel(string label) => label == "state" ? StateChannel : TelemetryChannel;
         }
 
         private sealed class Retry
@@ -155,8 +155,7 @@ namespace Welrelor.Indoor.Game.Rooms
             // A connection id passed in must match ConnectionIdPattern. The generated Guid string
             // is 36 characters of hex digits and hyphens, which also matches.
             ConnectionId = connectionId ?? Guid.NewGuid().ToString();
-            var global = new Random();
-            this.random = random ?? global.NextDouble;
+            this.random = random ?? new Random().NextDouble;
             this.now = now ?? (() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             participants[MemberId] = new JObject { ["id"] = MemberId };
             HostId = string.IsNullOrWhiteSpace(hostId) ? MemberId : hostId;
@@ -185,7 +184,7 @@ namespace Welrelor.Indoor.Game.Rooms
             => ids.Where(i => !string.IsNullOrEmpty(i)).Distinct()
                 .OrderBy(i => i, Comparer<string>.Create(CompareMemberIds)).FirstOrDefault();
 
-        public IReadOnlyList<string> ConnectedPeerIds => peers.Values.Where(p => p.State?.IsOpen == true)
+        public IReadOnlyList<string> ConnectedPeerIds => peers.Values.Where(p => p.StateChannel?.IsOpen == true)
             .Select(p => p.Id).OrderBy(i => i, Comparer<string>.Create(CompareMemberIds)).ToList();
         public string PeerState(string id) => peers.TryGetValue(id, out var p) ? p.ConnectionState : "waiting";
 
@@ -317,7 +316,7 @@ namespace Welrelor.Indoor.Game.Rooms
             {
                 // A ready payload must carry a boolean ready. Everything else is stripped before
                 // it is sent.
-                if (!(payload is JObject r) || !((JToken)r["ready"] is { Type: JTokenType.Boolean }))
+                if (!(payload is JObject r) || !(r["ready"] is { Type: JTokenType.Boolean }))
                     return false;
                 payload = new JObject { ["ready"] = r["ready"] };
             }
@@ -549,11 +548,11 @@ namespace Welrelor.Indoor.Game.Rooms
                 peer.LastSnapshotRevision = -1;
                 peer.HelloConnectionId = null;
             }
-            if (channel.Label == "state") peer.State = channel;
+            if (channel.Label == "state") peer.StateChannel = channel;
             else peer.TelemetryChannel = channel;
             // Handlers stay attached to replaced channels. This check makes events from a channel
             // that is no longer this peer's current one do nothing.
-            bool Current() => peers.TryGetValue(peer.Id, out var now) && now == peer &&
+            bool Current() => peers.TryGetValue(peer.Id, out var registered) && registered == peer &&
                 peer.Channel(channel.Label) == channel;
             Action opened = () =>
             {
@@ -566,11 +565,11 @@ namespace Welrelor.Indoor.Game.Rooms
             channel.Closed += () =>
             {
                 if (!Current()) return;
-                if (channel.Label == "state") peer.State = null;
+                if (channel.Label == "state") peer.StateChannel = null;
                 else peer.TelemetryChannel = null;
                 // The peer counts as disconnected only when the state channel is gone. Losing the
                 // telemetry channel alone leaves it connected.
-                if (peer.State == null || !peer.State.IsOpen)
+                if (peer.StateChannel == null || !peer.StateChannel.IsOpen)
                 {
                     peer.DisconnectedAt ??= now();
                     SetPeerState(peer, "disconnected");
@@ -685,7 +684,7 @@ namespace Welrelor.Indoor.Game.Rooms
                             if (evt == "ready")
                             {
                                 if (!(payload is JObject r) ||
-                                    !((JToken)r["ready"] is { Type: JTokenType.Boolean }))
+                                    !(r["ready"] is { Type: JTokenType.Boolean }))
                                     break;
                                 payload = new JObject { ["ready"] = r["ready"] };
                             }
@@ -742,14 +741,14 @@ namespace Welrelor.Indoor.Game.Rooms
         {
             if (peerId == null || !peers.TryGetValue(peerId, out var p)) return false;
             var encoded = Encode(Envelope(message), StateMessageLimit);
-            return encoded != null && SendEncoded(p.State, encoded);
+            return encoded != null && SendEncoded(p.StateChannel, encoded);
         }
         private int BroadcastState(JObject message)
         {
             var encoded = Encode(Envelope(message), StateMessageLimit);
             if (encoded == null) return 0;
             int sent = 0;
-            foreach (var p in peers.Values) if (SendEncoded(p.State, encoded)) sent++;
+            foreach (var p in peers.Values) if (SendEncoded(p.StateChannel, encoded)) sent++;
             return sent;
         }
         private bool SendEncoded(IDataChannel channel, string encoded)
@@ -905,7 +904,7 @@ namespace Welrelor.Indoor.Game.Rooms
                 // still arrives.
                 bool missingFirstState =
                     t - p.CreatedAt > PeerTimeoutMs &&
-                    (p.State?.IsOpen != true || p.LastStateSeenAt == null ||
+                    (p.StateChannel?.IsOpen != true || p.LastStateSeenAt == null ||
                      t - p.LastStateSeenAt > PeerTimeoutMs);
                 if (missingFirstState || t - p.LastSeenAt > PeerTimeoutMs)
                 { p.DisconnectedAt ??= t; SetPeerState(p, "stale"); }
@@ -942,7 +941,7 @@ namespace Welrelor.Indoor.Game.Rooms
         private bool HostTimedOut(long t)
         {
             if (HostId == MemberId) return false;
-            return !(peers.TryGetValue(HostId, out var p) && p.State?.IsOpen == true &&
+            return !(peers.TryGetValue(HostId, out var p) && p.StateChannel?.IsOpen == true &&
                      p.LastStateSeenAt != null && t - p.LastStateSeenAt <= PeerTimeoutMs);
         }
         /// <summary>
@@ -957,7 +956,7 @@ namespace Welrelor.Indoor.Game.Rooms
                 MemberId,
             };
             foreach (var p in peers.Values)
-                if (p.State?.IsOpen == true && p.LastStateSeenAt != null &&
+                if (p.StateChannel?.IsOpen == true && p.LastStateSeenAt != null &&
                     t - p.LastStateSeenAt <= PeerTimeoutMs)
                     alive.Add(p.Id);
             var ready = alive.Where(id => participants.TryGetValue(id, out var p) && p["ready"] is { Type: JTokenType.Boolean } && (bool)p["ready"]).ToList();
@@ -1000,7 +999,7 @@ namespace Welrelor.Indoor.Game.Rooms
         {
             if (id == null || !peers.TryGetValue(id, out var p)) return;
             if (remove) peers.Remove(id);
-            try { p.State?.Close(); } catch { }
+            try { p.StateChannel?.Close(); } catch { }
             try { p.TelemetryChannel?.Close(); } catch { }
             try { p.Pc.Close(); } catch { }
             ConnectionChanged?.Invoke(id, "disconnected");

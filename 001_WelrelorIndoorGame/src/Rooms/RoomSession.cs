@@ -124,7 +124,7 @@ public sealed class RoomSession {
                     Members.Remove(m.Id);
                 }
                 else if (action == "endpoint_changed") Members[m.Id] = m;
-                else if (m.Id != MemberId && Members.TryGetValue(m.Id, out var temp)) temp.Disconnected = true;
+                else if (m.Id != MemberId && Members.TryGetValue(m.Id, out var known)) known.Disconnected = true;
                 Changed?.Invoke();
                 break;
             }

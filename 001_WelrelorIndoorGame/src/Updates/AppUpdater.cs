@@ -85,7 +85,7 @@ namespace Welrelor.Indoor.Game.Updates
         }
 
         /// <summary>A 426 while the banner was still deferring to an optional update: the gate has the word.</summary>
-        public void RequiredBySever()
+        public void RequiredByServer()
         {
             // Skips a redundant Changed when already required.
             if (Level == UpdateLevel.Required) return;

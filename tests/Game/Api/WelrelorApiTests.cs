@@ -142,7 +142,7 @@ namespace Welrelor.Indoor.Tests.Api
         {
             var api = Api();
             var updater = new AppUpdater(api.VersionAsync, Application.version, "windows");
-            api.UpdateRequired += updater.RequiredBySever;
+            api.UpdateRequired += updater.RequiredByServer;
             string minimum = server.Store.Version.Minimum;
             lock (server.Store.Gate) server.Store.Version.Minimum = "9.0";
             try

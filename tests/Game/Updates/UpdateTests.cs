@@ -60,7 +60,7 @@ namespace Welrelor.Indoor.Tests.Updates
             reply.Latest = "1.3";
             updater.Check(200f);
             Assert.Equal(UpdateLevel.Optional, updater.Level);
-            updater.RequiredBySever();
+            updater.RequiredByServer();
             Assert.Equal(UpdateLevel.Required, updater.Level);
         }
 
