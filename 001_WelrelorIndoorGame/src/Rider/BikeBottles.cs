@@ -284,7 +284,7 @@ namespace Welrelor.Indoor.Game.Rider
                 // The ring round the bottle's base.
                 Strip(R, 0.014f, w, clear, clear, 0f, 360f),
                 // The spine up the back.
-                Strip(R, BottleClearM, w, CageGapM, SeatTubeFromBracketM, 180f, 180f),
+                Strip(R, 0.012f, w, 0.006f, 0.150f, 180f, 180f),
                 // The top tab.
                 Strip(R, 0.010f, w, 0.152f, 0.152f, 160f, 200f),
                 // The upper hoop, its ends running down to the front band.

@@ -19,7 +19,7 @@ namespace Welrelor.Indoor.Game.Rider
         Transform ring;
         Quaternion lastRing;
         float travel;
-        float ringRadius = 0.1f;
+        float ringRadius = RingRadiusFallback;
 
         public sealed class Part
         {

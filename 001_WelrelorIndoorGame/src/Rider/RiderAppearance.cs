@@ -106,8 +106,7 @@ namespace Welrelor.Indoor.Game.Rider
                 {
                     if (material.HasProperty(RoughnessFactor)) material.SetFloat(RoughnessFactor, 0.93f);
                     if (material.HasProperty(MetallicFactor)) material.SetFloat(MetallicFactor, 0f);
-                    // The normal strength reuses ExportedBuild (1.1) as its value.
-                    if (material.HasProperty(NormalScale)) material.SetFloat(NormalScale, ExportedBuild);
+                    if (material.HasProperty(NormalScale)) material.SetFloat(NormalScale, 1.1f);
                 }
             }
             ShowHair();
@@ -253,7 +252,7 @@ namespace Welrelor.Indoor.Game.Rider
                     materials[i] = new Material(source) { name = MaterialPrefix + tint };
                     // Set on the clone, so the template itself stays untouched.
                     if (materials[i].HasProperty(MetallicFactor))
-                        materials[i].SetFloat(MetallicFactor, key == "glasses:lens" ? SlimBuild : 0.35f);
+                        materials[i].SetFloat(MetallicFactor, key == "glasses:lens" ? 0.8f : 0.35f);
                     if (materials[i].HasProperty(RoughnessFactor))
                         materials[i].SetFloat(RoughnessFactor, key == "glasses:lens" ? 0.06f : 0.28f);
                     owned.Add(materials[i]);
