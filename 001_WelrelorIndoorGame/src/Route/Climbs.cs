@@ -201,7 +201,7 @@ namespace Welrelor.Indoor.Game.Route
     }
 
     /// <summary>
-    /// The headline numbers for a route, for the ride-setup screen (contracts.md § 7.1): the same
+    /// The headline numbers for a route, for the ride-setup screen: the same
     /// profile, surface_mix and feature counts the Data Report shows, condensed to one line each.
     ///
     /// Pure, so it is testable without a device or a scene.
@@ -258,7 +258,7 @@ namespace Welrelor.Indoor.Game.Route
                 steepestDrop = Mathf.Min(steepestDrop, g);
                 // The first point sets the extremes but owns no distance.
                 if (i == 0) continue;
-                // gradient is a curve (contracts.md § 5): the metres a point owns are the gap since the previous one
+                // gradient is a curve: the metres a point owns are the gap since the previous one
                 float step = Mathf.Max(0f, p[i].D - p[i - 1].D);
                 // Grades between -2 % and 2 % count towards neither climbing nor descending.
                 if (g >= 0.02f) climbing += step;

@@ -48,7 +48,7 @@ namespace Welrelor.Indoor.Game.Route
             var loop = new List<Vector3>(pts.Count);
             // The Z axis is negated on the way in, so SyntheticLoop's points become local points
             // in this class's orientation.
-            foreach (var p in pts) loop.Add(new Vector3((float)p.X, (float)p.Y, (float)-p.Z));   // conform flips Z
+            foreach (var p in pts) loop.Add(new Vector3((float)p.X, (float)p.Y, (float)-p.Z));   // Generated flips Z
             // An unknown type string is still named "Mixed", while SynthType keeps the original
             // string.
             string name = type switch
@@ -72,9 +72,9 @@ namespace Welrelor.Indoor.Game.Route
     public sealed class GradeSmoothing
     {
         /// <summary>metres of road over which each grade blends with its neighbours</summary>
-        [JsonProperty("reach")] public float Reach = 65f;
+        [JsonProperty("reach")] public float Reach = RouteGrades.SmoothingReach;
         /// <summary>the steepest climb the profile allows (fraction)</summary>
-        [JsonProperty("max_grade")] public float MaxGrade = 0.2f;
+        [JsonProperty("max_grade")] public float MaxGrade = RouteGrades.MaxIncline;
         /// <summary>fastest the grade can change, per metre of road (0.0008 ≈ 8% per 100 m)</summary>
         [JsonProperty("max_change_per_metre")] public float MaxChangePerMetre = 0.0008f;
     }
@@ -128,7 +128,7 @@ namespace Welrelor.Indoor.Game.Route
             // unclamped.
             if (n < 2) return pts;
 
-            var all = new float[n];
+            var medians = new float[n];
             var soft = new float[n];
             var local = new List<float>(5);
 
@@ -141,7 +141,7 @@ namespace Welrelor.Indoor.Game.Route
                 local.Sort();
                 // Middle element for odd counts and the lower middle for even counts, e.g. index 1
                 // of a four-point window.
-                all[i] = local[(local.Count - 1) >> 1];
+                medians[i] = local[(local.Count - 1) >> 1];
             }
             // The incline cap is the smaller of the server's MaxGrade and MaxIncline, so the
             // server can lower the cap but cannot raise it; the decline cap always stays at
@@ -151,7 +151,7 @@ namespace Welrelor.Indoor.Game.Route
             for (int i = 0; i < n; i++)
             {
                 // distance-weighted average of the median-filtered grades within the reach
-                float us = 0, tot = 0;
+                float sum = 0, tot = 0;
                 // Each side stops at the first point beyond the reach; the point itself has weight
                 // 1, so tot is at least 1 and the fallback below is not reached while Reach is
                 // positive.
@@ -160,14 +160,14 @@ namespace Welrelor.Indoor.Game.Route
                     // Linear falloff: with a reach of 65 m, a point 13 m away weighs 0.8 and one
                     // 65 m away drops out.
                     float w = 1f - (pts[j].D - pts[i].D) / s.Reach;
-                    us += all[j] * w; tot += w;
+                    sum += medians[j] * w; tot += w;
                 }
                 for (int j = i - 1; j >= 0 && pts[i].D - pts[j].D < s.Reach; j--)
                 {
                     float w = 1f - (pts[i].D - pts[j].D) / s.Reach;
-                    us += all[j] * w; tot += w;
+                    sum += medians[j] * w; tot += w;
                 }
-                soft[i] = tot > 0 ? us / tot : all[i];
+                soft[i] = tot > 0 ? sum / tot : medians[i];
             }
 
             // forward pass: no point may differ from the one before by more than the allowed

@@ -384,7 +384,7 @@ namespace Welrelor.Indoor.Game.Route
                     wt[i] = Math.Max(0, Math.Min(1, 1 - r / radiusM));
                 }
                 if (worst >= radiusM) break;
-                P[] radii = new P[n];
+                P[] peaks = new P[n];
                 for (int i = 0; i < n; i++)
                 {
                     double mx = 0;
@@ -392,9 +392,9 @@ namespace Welrelor.Indoor.Game.Route
                     // smooth plateau, so neighbouring points move with it and no step appears at
                     // the edge of the smoothed zone.
                     for (int d = -half; d <= half; d++) mx = Math.Max(mx, wt[((i + d) % n + n) % n]);
-                    radii[i] = new P { X = mx };
+                    peaks[i] = new P { X = mx };
                 }
-                List<P> mask = BoxSmoothLoop(radii.ToList(), half);
+                List<P> mask = BoxSmoothLoop(peaks.ToList(), half);
                 List<P> blur = BoxSmoothLoop(cur, half);
                 cur = cur
                     .Select((p, i) =>
@@ -495,13 +495,12 @@ namespace Welrelor.Indoor.Game.Route
         {
             int n = pts?.Count ?? 0;
             if (n < 16) return pts;
-            double[] segLen = new double[n], heading = new double[n], cumM = new double[n + 1];
+            double[] segLen = new double[n], grade = new double[n], cumM = new double[n + 1];
             for (int i = 0; i < n; i++)
             {
                 P a = pts[i], b = pts[(i + 1) % n];
                 segLen[i] = Math.Max(1e-6, Hypot(b.X - a.X, b.Z - a.Z));
-                // This holds the grade (rise over run) of each segment, not a compass heading.
-                heading[i] = (b.Y - a.Y) / segLen[i];
+                grade[i] = (b.Y - a.Y) / segLen[i];
                 cumM[i + 1] = cumM[i] + segLen[i];
             }
             double loopM = cumM[n];
@@ -514,7 +513,7 @@ namespace Welrelor.Indoor.Game.Route
             double[] flatW = new double[n];
             for (int i = 0; i < n; i++)
             {
-                double a = Math.Abs(Box9(heading, i));
+                double a = Math.Abs(Box9(grade, i));
                 // Smoothed grades up to 0.4% count as fully flat and 1.2% or more as not flat,
                 // with a smoothstep blend between. Example: 0.8% gives t = 0.5 and a weight of
                 // 0.5.
@@ -560,7 +559,7 @@ namespace Welrelor.Indoor.Game.Route
                 // The sum of both ripples is clamped to ±0.95, so the texture grade stays strictly
                 // inside ±FlatMaxGrade.
                 double g = Math.Max(-0.95, Math.Min(0.95, KnotValueAt(terrain, mid) + KnotValueAt(roll, mid))) * FlatMaxGrade;
-                natural[i] = (1 - window[i]) * heading[i] + window[i] * g;
+                natural[i] = (1 - window[i]) * grade[i] + window[i] * g;
             }
             double remaining = 0;
             for (int i = 0; i < n; i++) remaining += window[i] * segLen[i];
@@ -574,7 +573,7 @@ namespace Welrelor.Indoor.Game.Route
                 double mean = net / remaining;
                 for (int i = 0; i < n; i++)
                 {
-                    double lo = (1 - window[i]) * heading[i], hi = window[i] * FlatMaxGrade * 0.96;
+                    double lo = (1 - window[i]) * grade[i], hi = window[i] * FlatMaxGrade * 0.96;
                     natural[i] = Math.Max(lo - hi, Math.Min(lo + hi, natural[i] - mean * window[i]));
                 }
             }
@@ -1156,11 +1155,11 @@ namespace Welrelor.Indoor.Game.Route
             int n = pts.Count;
             List<P> raw = pts.Select((p, i) =>
             {
-                double y = (double)i / n;
-                double dy = T.Relief * 0.4 * Math.Sin(y * 2 * Math.PI * 2 + ph)
-                          + T.Relief * 0.2 * Math.Sin(y * 2 * Math.PI * 5 + ph * 1.7);
-                dy += T.Rollers * Math.Sin(y * 2 * Math.PI * Math.Max(8L, JsRound(targetKm / 1.3)) + ph * 3.1);
-                dy += T.Relief * 1.1 * (0.5 - 0.5 * Math.Cos(y * 2 * Math.PI + ph * 0.6));
+                double f = (double)i / n;
+                double dy = T.Relief * 0.4 * Math.Sin(f * 2 * Math.PI * 2 + ph)
+                          + T.Relief * 0.2 * Math.Sin(f * 2 * Math.PI * 5 + ph * 1.7);
+                dy += T.Rollers * Math.Sin(f * 2 * Math.PI * Math.Max(8L, JsRound(targetKm / 1.3)) + ph * 3.1);
+                dy += T.Relief * 1.1 * (0.5 - 0.5 * Math.Cos(f * 2 * Math.PI + ph * 0.6));
                 // Cyclic index distance to the crossover. A smoothstep bump of up to 8.5 m over
                 // about 500 m of arc lifts one pass so SelfHits' height exemption applies.
                 int s = Math.Min(Math.Abs(i - liftIdx), n - Math.Abs(i - liftIdx));

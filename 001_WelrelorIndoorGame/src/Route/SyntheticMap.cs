@@ -42,9 +42,9 @@ namespace Welrelor.Indoor.Game.Route
             ("suburban", 3, new[] { "village", "town", "town", "town" }, "city"),
             ("metro", 3, new[] { "village", "town", "town", "city" }, "city"),
         };
-        static readonly string[] NameA = { "Zgornja ", "Spodnja ", "Mala ", "Velika ", "Nova ", "Stara ", "", "", "" };
-        static readonly string[] NameB = { "Bistr", "Dobr", "Golo", "Kamn", "Lip", "Polj", "Rav", "Sel", "Vrb", "Zel", "Bor" };
-        static readonly string[] NameC = { "ica", "no", "je", "ova vas", "nik", "šče", "a Gora", "ov Breg" };
+        static readonly string[] NameModifiers = { "Zgornja ", "Spodnja ", "Mala ", "Velika ", "Nova ", "Stara ", "", "", "" };
+        static readonly string[] NameStems = { "Bistr", "Dobr", "Golo", "Kamn", "Lip", "Polj", "Rav", "Sel", "Vrb", "Zel", "Bor" };
+        static readonly string[] NameSuffixes = { "ica", "no", "je", "ova vas", "nik", "šče", "a Gora", "ov Breg" };
 
         public sealed class World
         {
@@ -144,7 +144,7 @@ namespace Welrelor.Indoor.Game.Route
             double f0 = rnd() * 0.6;
             // The width rounds to 14–32 m and the offset from the road to 160–240 m. The start
             // lies in [0,0.6) and the span is 0.22–0.42.
-            return new River { F0 = Fixed(f0, 4), F1 = Fixed(f0 + 0.22 + rnd() * 0.2, 4), Side = rnd() < 0.5 ? 1 : -1, W = JsRound(RoadClearM + rnd() * 18), Off = JsRound(160 + rnd() * 80) };
+            return new River { F0 = Fixed(f0, 4), F1 = Fixed(f0 + 0.22 + rnd() * 0.2, 4), Side = rnd() < 0.5 ? 1 : -1, W = JsRound(14 + rnd() * 18), Off = JsRound(160 + rnd() * 80) };
         }
 
         public static string RouteCharacter(uint seed)
@@ -167,22 +167,22 @@ namespace Welrelor.Indoor.Game.Route
             var rnd = Rnd(seed ^ 335582u);
             string character = RouteCharacter(seed);
             var def = Array.Find(Characters, c => c.name == character);
-            var sizes = def.Item3;
+            var sizes = def.villages;
             var villages = new List<Village>();
             double f = 0.03 + rnd() * 0.025;
             // The capstone falls between 0.3 and 0.7 of the loop. −1 marks a character without
             // one, and the capstoneF > 0 test skips it.
-            double capstoneF = def.Item4 != null ? 0.3 + rnd() * 0.4 : -1;
+            double capstoneF = def.capstone != null ? 0.3 + rnd() * 0.4 : -1;
             bool placedCapstone = false;
             while (f < 0.97)
             {
-                string prefix = NameB[(int)(rnd() * NameB.Length)];
+                string prefix = NameStems[(int)(rnd() * NameStems.Length)];
                 string tier = sizes[(int)(rnd() * sizes.Length)];
                 // Only the first village at or past capstoneF is upgraded to the capstone tier.
-                if (!placedCapstone && capstoneF > 0 && f >= capstoneF) { tier = def.Item4; placedCapstone = true; }
+                if (!placedCapstone && capstoneF > 0 && f >= capstoneF) { tier = def.capstone; placedCapstone = true; }
                 var spec = Tiers[tier];
-                string modifier = NameA[(int)(rnd() * NameA.Length)];
-                string suffix = NameC[(int)(rnd() * NameC.Length)];
+                string modifier = NameModifiers[(int)(rnd() * NameModifiers.Length)];
+                string suffix = NameSuffixes[(int)(rnd() * NameSuffixes.Length)];
                 // The upper house bound is never reached. For example, hamlet gives 9..19.
                 villages.Add(new Village { F = Fixed(f, 4), Name = (modifier + prefix + suffix).Trim(), Tier = tier, Size = spec.Houses[0] + (int)(rnd() * (spec.Houses[1] - spec.Houses[0])) });
                 // The gap grows with tier spread and shrinks as a fraction on longer loops. For
@@ -208,7 +208,7 @@ namespace Welrelor.Indoor.Game.Route
             // stations anchor scenery.
             foreach (var st in allStations) roadPts.Add(st.X, st.Z);
             var stations = allStations.FindAll(st => !st.Pad);
-            Station Ahead(Station st, double bls) => new Station { X = st.X + st.Tx * bls, Z = st.Z + st.Tz * bls, Tx = st.Tx, Tz = st.Tz, F = st.F };
+            Station Ahead(Station st, double metres) => new Station { X = st.X + st.Tx * metres, Z = st.Z + st.Tz * metres, Tx = st.Tx, Tz = st.Tz, F = st.F };
             // If every station is padding, there is no anchor left and the chunk stays empty.
             if (stations.Count == 0) return output;
             double loopKm = world.LoopKm;
@@ -234,10 +234,9 @@ namespace Welrelor.Indoor.Game.Route
             {
                 double c = Math.Cos(yaw), sN = Math.Sin(yaw);
                 Pt Near(double ox, double oz) => new Pt(cx + ox * c + oz * sN, cz - ox * sN + oz * c);
-                Pt CtrPt = Near(0, 0);
                 // The centre is tested first, so a rectangle sitting on the road is rejected
                 // before its outline is walked.
-                if (!IsClear(CtrPt, need)) return false;
+                if (!IsClear(Near(0, 0), need)) return false;
                 var corners = new[] { (-d / 2, -w / 2), (d / 2, -w / 2), (d / 2, w / 2), (-d / 2, w / 2) };
                 for (int k = 0; k < 4; k++)
                 {
@@ -282,16 +281,16 @@ namespace Welrelor.Indoor.Game.Route
                 for (int j = 0; j < n; j++)
                 {
                     double w = 80 + rnd() * 120, d = 60 + rnd() * 90;
-                    Pt c = Ptat(st, s, off + d / 2);
-                    if (!IsRectClear(c.X, c.Z, w, d, Syaw(st), 11))
+                    Pt c = PointBeside(st, s, off + d / 2);
+                    if (!IsRectClear(c.X, c.Z, w, d, StationYaw(st), 11))
                     {
                         if (j > 0) break; // past the first field, just stop short
                         // The retry uses 55% of the size and sits 24 m further out. For example, a
                         // 150×100 field becomes 82.5×55.
-                        w *= 0.55; d *= 0.55; c = Ptat(st, s, off + 24 + d / 2); // first field: retry smaller before giving up
-                        if (!IsRectClear(c.X, c.Z, w, d, Syaw(st), 11)) break;
+                        w *= 0.55; d *= 0.55; c = PointBeside(st, s, off + 24 + d / 2); // first field: retry smaller before giving up
+                        if (!IsRectClear(c.X, c.Z, w, d, StationYaw(st), 11)) break;
                     }
-                    AddLand(RectRing(c.X, c.Z, w, d, Syaw(st)), kinds[(int)(rnd() * kinds.Length)]);
+                    AddLand(RectRing(c.X, c.Z, w, d, StationYaw(st)), kinds[(int)(rnd() * kinds.Length)]);
                     // Each next field starts behind the previous one's depth, plus a 4–14 m gap.
                     placed++; off += d + 4 + rnd() * 10;
                 }
@@ -352,11 +351,11 @@ namespace Welrelor.Indoor.Game.Route
                     // that clears is used and the rest are skipped for that side.
                     foreach (var (depth, gap) in new[] { (110.0, 55.0), (80.0, 95.0), (60.0, 150.0), (45.0, 210.0) })
                     {
-                        var pc = Ptat(anchor, side, RoadClearM + gap + depth / 2);
+                        var pc = PointBeside(anchor, side, RoadClearM + gap + depth / 2);
                         double hw = span * 1.7;
-                        if (IsRectClear(pc.X, pc.Z, hw, depth, Syaw(anchor), 11))
+                        if (IsRectClear(pc.X, pc.Z, hw, depth, StationYaw(anchor), 11))
                         {
-                            AddLand(RectRing(pc.X, pc.Z, hw, depth, Syaw(anchor)), "residential"); break;
+                            AddLand(RectRing(pc.X, pc.Z, hw, depth, StationYaw(anchor)), "residential"); break;
                         }
                     }
                 }
@@ -365,7 +364,7 @@ namespace Welrelor.Indoor.Game.Route
                     var st = At((rv() - 0.5) * span * 2);
                     int side = rv() < 0.5 ? -1 : 1;
                     double far = tier.Spread > 1.5 ? rv() * 60 : rv() * 26;
-                    var p = Ptat(st, side, 18 + far);
+                    var p = PointBeside(st, side, 18 + far);
                     // The storey count includes both ends of the range. For example, town gives
                     // 2..5.
                     int lv = tier.Levels[0] + (int)(rv() * (tier.Levels[1] - tier.Levels[0] + 1));
@@ -376,14 +375,14 @@ namespace Welrelor.Indoor.Game.Route
                     // 17.5 m.
                     if (!IsClear(p, RoadClearM + Math.Max(w, d) * 0.35)) continue;
                     string kind = lv >= 4 ? "apartments" : (lv == 3 && rv() < 0.5 ? "apartments" : "house");
-                    AddBuilding(p, Syaw(st), w, d, 3.2 * lv + rv() * 1.5, kind);
+                    AddBuilding(p, StationYaw(st), w, d, 3.2 * lv + rv() * 1.5, kind);
                 }
                 if (tier.Church)
                 {
                     // church
-                    var cy = At(span * (rv() - 0.5));
-                    var cp = Ptat(cy, rv() < 0.5 ? -1 : 1, 44 + rv() * 20);
-                    if (IsClear(cp, 22)) { AddBuilding(cp, Syaw(cy), 9, 16, 13, "church"); }
+                    var churchSt = At(span * (rv() - 0.5));
+                    var cp = PointBeside(churchSt, rv() < 0.5 ? -1 : 1, 44 + rv() * 20);
+                    if (IsClear(cp, 22)) { AddBuilding(cp, StationYaw(churchSt), 9, 16, 13, "church"); }
                 }
                 if (tier.Works)
                 {
@@ -403,9 +402,9 @@ namespace Welrelor.Indoor.Game.Route
                             var st = At(span * nx);
                             // The yard goes to the opposite side depending on whether the position
                             // is ahead of or behind the anchor.
-                            var ip = Ptat(st, nx < 0 ? side : -side, 89 + cd / 2);
-                            if (!IsRectClear(ip.X, ip.Z, cw, cd, Syaw(st), 11)) continue;
-                            AddLand(RectRing(ip.X, ip.Z, cw, cd, Syaw(st)), "industrial"); ist = st; ic = ip; iw = cw; id = cd; found = true;
+                            var ip = PointBeside(st, nx < 0 ? side : -side, 89 + cd / 2);
+                            if (!IsRectClear(ip.X, ip.Z, cw, cd, StationYaw(st), 11)) continue;
+                            AddLand(RectRing(ip.X, ip.Z, cw, cd, StationYaw(st)), "industrial"); ist = st; ic = ip; iw = cw; id = cd; found = true;
                             break;
                         }
                     }
@@ -419,13 +418,13 @@ namespace Welrelor.Indoor.Game.Route
                             // Sheds are spread evenly from −0.35·iw to +0.35·iw along the yard.
                             // Max(1, …) avoids dividing by zero.
                             double a = (r / (double)Math.Max(1, rows - 1) - 0.5) * iw * 0.7; // spread along the yard
-                            double eyaw = Syaw(ist);
+                            double eyaw = StationYaw(ist);
                             var ep = new Pt(ic.X + Math.Sin(eyaw) * a, ic.Z + Math.Cos(eyaw) * a);
                             if (!IsClear(ep, 40)) continue;
                             // The shed size is capped by the yard, at 28% of its width and half
                             // its depth.
-                            double y = eyaw + (rv() - 0.5) * 0.3, w = Math.Min(iw * 0.28, 24 + rv() * 22), d = Math.Min(id * 0.5, 15 + rv() * RoadClearM);
-                            AddBuilding(ep, y, w, d, 8 + rv() * 4, "industrial");
+                            double yaw = eyaw + (rv() - 0.5) * 0.3, w = Math.Min(iw * 0.28, 24 + rv() * 22), d = Math.Min(id * 0.5, 15 + rv() * 14);
+                            AddBuilding(ep, yaw, w, d, 8 + rv() * 4, "industrial");
                         }
                     }
                 }
@@ -442,29 +441,29 @@ namespace Welrelor.Indoor.Game.Route
                             var st = At(span * off);
                             foreach (var (cw, cd, cof) in new[] { (150.0, 60.0, 60.0), (110.0, 45.0, 85.0), (80.0, 40.0, 120.0) })
                             {
-                                var cp = Ptat(st, side, RoadClearM + cof + cd / 2);
-                                if (!IsRectClear(cp.X, cp.Z, cw, cd, Syaw(st), 11)) continue;
-                                AddLand(RectRing(cp.X, cp.Z, cw, cd, Syaw(st)), rv() < 0.5 ? "retail" : "commercial"); built++; break;
+                                var cp = PointBeside(st, side, RoadClearM + cof + cd / 2);
+                                if (!IsRectClear(cp.X, cp.Z, cw, cd, StationYaw(st), 11)) continue;
+                                AddLand(RectRing(cp.X, cp.Z, cw, cd, StationYaw(st)), rv() < 0.5 ? "retail" : "commercial"); built++; break;
                             }
                         }
                     }
                     // school
                     var sc = At(-span * 0.25);
-                    var scp = Ptat(sc, rv() < 0.5 ? 1 : -1, 40);
-                    if (IsClear(scp, 34)) { AddBuilding(scp, Syaw(sc), 22, 16, 11, "school"); }
+                    var scp = PointBeside(sc, rv() < 0.5 ? 1 : -1, 40);
+                    if (IsClear(scp, 34)) { AddBuilding(scp, StationYaw(sc), 22, 16, 11, "school"); }
                     // parking draws; nothing is placed
-                    var pk = Ptat(At(span * 0.5), rv() < 0.5 ? 1 : -1, 42);
-                    if (rv() < 0.6) { Ptat(At(-span * 0.6), rv() < 0.5 ? 1 : -1, 60); }
+                    PointBeside(At(span * 0.5), rv() < 0.5 ? 1 : -1, 42);
+                    if (rv() < 0.6) { PointBeside(At(-span * 0.6), rv() < 0.5 ? 1 : -1, 60); }
                 }
-                if (!tier.Church && rv() < 0.5) { AddProp(Ptat(At(span * 0.4), rv() < 0.5 ? 1 : -1, 8), rv() < 0.5 ? "wayside_shrine" : "wayside_cross"); }
+                if (!tier.Church && rv() < 0.5) { AddProp(PointBeside(At(span * 0.4), rv() < 0.5 ? 1 : -1, 8), rv() < 0.5 ? "wayside_shrine" : "wayside_cross"); }
                 // Villages of ten houses or more get a bus stop at each end, on opposite sides,
                 // named after the village.
                 if (v.Size >= 10)
                 {
-                    foreach (var sp in new[] { Ptat(At(-span * 0.7), 1, 9), Ptat(At(span * 0.7), -1, 9) }) output.BusStops.Add(new MapProp { Centre = ToGeo(sp.X, sp.Z), Name = v.Name });
-                    AddProp(Ptat(At(-span), 1, 10), "info_board");
+                    foreach (var sp in new[] { PointBeside(At(-span * 0.7), 1, 9), PointBeside(At(span * 0.7), -1, 9) }) output.BusStops.Add(new MapProp { Centre = ToGeo(sp.X, sp.Z), Name = v.Name });
+                    AddProp(PointBeside(At(-span), 1, 10), "info_board");
                 }
-                if (v.Size >= 14 && rv() < 0.4) { Ptat(At(span * 1.15), rv() < 0.5 ? 1 : -1, 26); }
+                if (v.Size >= 14 && rv() < 0.4) { PointBeside(At(span * 1.15), rv() < 0.5 ? 1 : -1, 26); }
             }
             // Every 3rd station outside a village rolls a field, woodland corner, vineyard,
             // orchard, meadow, heath or bench — whatever the route's biome says this
@@ -476,7 +475,7 @@ namespace Welrelor.Indoor.Game.Route
                 string biome = BiomeAt(biomes, st.F);
                 double pick = rnd();
                 int s = rnd() < 0.5 ? -1 : 1;
-                double side = 24 + rnd() * 40;
+                double setback = 24 + rnd() * 40;
                 // Forest always takes this branch. Other biomes take it on a pick below 0.42 that
                 // their own branch below leaves: heath from 0.35, riverside from 0.1 (farmland,
                 // meadow and wine use every pick below 0.42 themselves).
@@ -486,7 +485,7 @@ namespace Welrelor.Indoor.Game.Route
                     // split only varies for forest.
                     if (pick < 0.68)
                     {
-                        var ct = Ptat(st, s, side + 70 + rnd() * 170);
+                        var ct = PointBeside(st, s, setback + 70 + rnd() * 170);
                         double rr = 120 + rnd() * 210;
                         var wr = WoodRing(ct, rr);
                         // The ring's vertices are drawn before the clearance test, so a rejected
@@ -499,7 +498,7 @@ namespace Welrelor.Indoor.Game.Route
                     {
                         for (int m = 0, trees = 1 + (int)(rnd() * 4); m < trees; m++)
                         {
-                            var tp = Ptat(Ahead(st, (rnd() - 0.5) * 60), s, side + rnd() * 40);
+                            var tp = PointBeside(Ahead(st, (rnd() - 0.5) * 60), s, setback + rnd() * 40);
                             if (!IsClear(tp, 17)) continue;
                             var tc = ToGeo(tp.X, tp.Z);
                             output.Trees.Add(new JArray(tc[0], tc[1]));
@@ -507,7 +506,7 @@ namespace Welrelor.Indoor.Game.Route
                     }
                     if (biome == "forest" && rnd() < 0.4)
                     {
-                        var ct = Ptat(st, s, side + 250 + rnd() * 200);
+                        var ct = PointBeside(st, s, setback + 250 + rnd() * 200);
                         double rr = 180 + rnd() * 220;
                         // As above, the ring is built before the test, so its rolls are consumed
                         // even when the wood is dropped.
@@ -519,64 +518,64 @@ namespace Welrelor.Indoor.Game.Route
                 else if (biome == "farmland" && pick < 0.82)
                 {
                     // a patchwork of up to 4 fields plus roughly 1-in-5 a fence/hedge line
-                    if (Along(st, s, side, new[] { "farmland", "farmland", "greenfield", "farmland", "meadow", "farmyard", "grass", "farmland" }) == 0) continue;
+                    if (Along(st, s, setback, new[] { "farmland", "farmland", "greenfield", "farmland", "meadow", "farmyard", "grass", "farmland" }) == 0) continue;
                     if (rnd() < 0.22)
                     {
-                        var a = Ptat(st, s, side);
-                        var b = Ptat(Ahead(st, 70), s, side);
+                        var a = PointBeside(st, s, setback);
+                        var b = PointBeside(Ahead(st, 70), s, setback);
                         output.Barriers.Add(new MapBarrier { Line = new List<double[]> { ToGeo(a.X, a.Z), ToGeo(b.X, b.Z) }, Kind = rnd() < 0.5 ? "fence" : "hedge" });
                     }
                     // ~1-in-14 chance of a barn set back beside the patchwork
                     if (rnd() < 0.07)
                     {
-                        var c = Ptat(st, s, side + 26);
-                        double ycut = Syaw(st) + 0.3, w = 9 + rnd() * 4, d = RoadClearM + rnd() * 8;
-                        AddBuilding(c, ycut, w, d, 6, "barn");
+                        var c = PointBeside(st, s, setback + 26);
+                        double yaw = StationYaw(st) + 0.3, w = 9 + rnd() * 4, d = 14 + rnd() * 8;
+                        AddBuilding(c, yaw, w, d, 6, "barn");
                     }
-                    if (rnd() < 0.04) { AddBuilding(Ptat(st, s, side + 30), Syaw(st), RoadClearM, 7, 3.4, "greenhouse"); }
+                    if (rnd() < 0.04) { AddBuilding(PointBeside(st, s, setback + 30), StationYaw(st), 14, 7, 3.4, "greenhouse"); }
                 }
                 else if (biome == "meadow" && pick >= 0.4 && pick < 0.62)
                 { // smallholding
-                    Along(st, s, side, new[] { "farmland", "meadow", "grass", "greenfield" }, 2);
+                    Along(st, s, setback, new[] { "farmland", "meadow", "grass", "greenfield" }, 2);
                 }
                 else if (biome == "wine" && pick < 0.72)
                 { // wider lots, retried smaller once
                     double nw = 110 + rnd() * 130, nd = 80 + rnd() * 110;
-                    var c = Ptat(st, s, side + nd / 2);
-                    if (!IsRectClear(c.X, c.Z, nw, nd, Syaw(st), 11)) { nw *= 0.55; nd *= 0.55; c = Ptat(st, s, side + 30 + nd / 2); if (!IsRectClear(c.X, c.Z, nw, nd, Syaw(st), 11)) continue; }
-                    AddLand(RectRing(c.X, c.Z, nw, nd, Syaw(st)), rnd() < 0.55 ? "vineyard" : "orchard");
+                    var c = PointBeside(st, s, setback + nd / 2);
+                    if (!IsRectClear(c.X, c.Z, nw, nd, StationYaw(st), 11)) { nw *= 0.55; nd *= 0.55; c = PointBeside(st, s, setback + 30 + nd / 2); if (!IsRectClear(c.X, c.Z, nw, nd, StationYaw(st), 11)) continue; }
+                    AddLand(RectRing(c.X, c.Z, nw, nd, StationYaw(st)), rnd() < 0.55 ? "vineyard" : "orchard");
                 }
                 else if (biome == "meadow" && pick < 0.4)
                 {
                     double nw = 130 + rnd() * 130, nd = 100 + rnd() * 100;
-                    var c = Ptat(st, s, side + 30 + nd / 2);
-                    if (!IsRectClear(c.X, c.Z, nw, nd, Syaw(st), 11)) continue;
-                    AddLand(RectRing(c.X, c.Z, nw, nd, Syaw(st)), "meadow");
+                    var c = PointBeside(st, s, setback + 30 + nd / 2);
+                    if (!IsRectClear(c.X, c.Z, nw, nd, StationYaw(st), 11)) continue;
+                    AddLand(RectRing(c.X, c.Z, nw, nd, StationYaw(st)), "meadow");
                     rnd(); // discarded draw keeps the sequence aligned
-                    if (rnd() < 0.05) AddProp(Ptat(st, s, side + 5), rnd() < 0.5 ? "wayside_cross" : "wayside_shrine");
+                    if (rnd() < 0.05) AddProp(PointBeside(st, s, setback + 5), rnd() < 0.5 ? "wayside_cross" : "wayside_shrine");
                 }
                 else if (biome == "heath" && pick < 0.35)
                 {
                     double nw = 150 + rnd() * 120, nd = 110 + rnd() * 90;
-                    var c = Ptat(st, s, side + 30 + nd / 2);
-                    if (!IsRectClear(c.X, c.Z, nw, nd, Syaw(st), 11)) continue;
-                    AddLand(RectRing(c.X, c.Z, nw, nd, Syaw(st)), rnd() < 0.5 ? "heath" : "scrub");
+                    var c = PointBeside(st, s, setback + 30 + nd / 2);
+                    if (!IsRectClear(c.X, c.Z, nw, nd, StationYaw(st), 11)) continue;
+                    AddLand(RectRing(c.X, c.Z, nw, nd, StationYaw(st)), rnd() < 0.5 ? "heath" : "scrub");
                 }
-                else if (biome == "riverside" && pick < 0.1) { AddProp(Ptat(st, s, side), "bench"); }
+                else if (biome == "riverside" && pick < 0.1) { AddProp(PointBeside(st, s, setback), "bench"); }
 
                 // ~5% a lone farmstead.
                 if (rnd() < 0.05)
                 {
-                    var big = Ptat(st, s, side + 8 + rnd() * 18);
-                    double y = Syaw(st) + (rnd() - 0.5) * 0.9, hw = 8 + rnd() * 5, hd = 7 + rnd() * 4;
-                    AddBuilding(big, y, hw, hd, 5 + rnd() * 2.5, "house");
+                    var big = PointBeside(st, s, setback + 8 + rnd() * 18);
+                    double yaw = StationYaw(st) + (rnd() - 0.5) * 0.9, hw = 8 + rnd() * 5, hd = 7 + rnd() * 4;
+                    AddBuilding(big, yaw, hw, hd, 5 + rnd() * 2.5, "house");
                     if (rnd() < 0.55)
                     {
-                        var shed = Ptat(st, s, side + 40 + rnd() * 22);
+                        var shed = PointBeside(st, s, setback + 40 + rnd() * 22);
                         double tw = 10 + rnd() * 5, td = 13 + rnd() * 7;
-                        AddBuilding(shed, y + 0.3, tw, td, 6, "barn");
+                        AddBuilding(shed, yaw + 0.3, tw, td, 6, "barn");
                     }
-                    if (rnd() < 0.25) { AddProp(Ptat(Ahead(st, 30), s, side + 6), "info_board"); }
+                    if (rnd() < 0.25) { AddProp(PointBeside(Ahead(st, 30), s, setback + 6), "info_board"); }
                 }
                 // Linear tree alignment along a road stretch: a 4-point tree row line.
                 if (rnd() < 0.07)
@@ -584,15 +583,15 @@ namespace Welrelor.Indoor.Game.Route
                     var line = new List<double[]>(4);
                     foreach (double drn in new[] { 0.0, 0.35, 0.7, 1.0 })
                     {
-                        var tp = Ptat(Ahead(st, drn * 130), s, side);
+                        var tp = PointBeside(Ahead(st, drn * 130), s, setback);
                         line.Add(ToGeo(tp.X, tp.Z));
                     }
                     output.TreeRows.Add(new MapLine { Line = line });
                 }
                 // Rare roadside props.
-                if (rnd() < 0.012) AddProp(Ptat(st, s, side + 20), "picnic_table");
-                if (rnd() < 0.01) AddProp(Ptat(st, s, side + 30 + rnd() * 40), "hunting_stand");
-                if (rnd() < 0.012) AddProp(Ptat(st, s, side + 4), "bench");
+                if (rnd() < 0.012) AddProp(PointBeside(st, s, setback + 20), "picnic_table");
+                if (rnd() < 0.01) AddProp(PointBeside(st, s, setback + 30 + rnd() * 40), "hunting_stand");
+                if (rnd() < 0.012) AddProp(PointBeside(st, s, setback + 4), "bench");
                 // These two draws are taken on every pass, whatever happened above. Removing them
                 // shifts every later roll and changes the scenery that a given seed produces.
                 rnd(); rnd();
@@ -600,32 +599,32 @@ namespace Welrelor.Indoor.Game.Route
                 if (rnd() < 0.014)
                 {
                     double w = 40 + rnd() * 60, d = 30 + rnd() * 50;
-                    var c = Ptat(st, s, side + 40 + d / 2);
-                    if (IsRectClear(c.X, c.Z, w, d, Syaw(st), 16)) { output.Water.Add(new MapRing { Ring = RectRing(c.X, c.Z, w, d, Syaw(st)) }); }
+                    var c = PointBeside(st, s, setback + 40 + d / 2);
+                    if (IsRectClear(c.X, c.Z, w, d, StationYaw(st), 16)) { output.Water.Add(new MapRing { Ring = RectRing(c.X, c.Z, w, d, StationYaw(st)) }); }
                 }
                 // Quarry — rare, set well back from the road.
                 if (rnd() < 0.006)
                 {
                     double w = 130 + rnd() * 90, d = 110 + rnd() * 70;
-                    var c = Ptat(st, s, side + 70 + d / 2);
-                    if (IsRectClear(c.X, c.Z, w, d, Syaw(st), RoadClearM)) { AddLand(RectRing(c.X, c.Z, w, d, Syaw(st)), "quarry"); }
+                    var c = PointBeside(st, s, setback + 70 + d / 2);
+                    if (IsRectClear(c.X, c.Z, w, d, StationYaw(st), RoadClearM)) { AddLand(RectRing(c.X, c.Z, w, d, StationYaw(st)), "quarry"); }
                 }
                 // A short row of greenhouses.
                 if (rnd() < 0.01)
                 {
-                    var gp = Ptat(st, s, side + 22);
+                    var gp = PointBeside(st, s, setback + 22);
                     if (IsClear(gp, 28))
                     {
                         for (int g = 0, greenhouses = 2 + (int)(rnd() * 3); g < greenhouses; g++)
                         {
-                            var gq = Ptat(Ahead(st, g * 16), s, side + 22);
-                            if (IsClear(gq, 28)) AddBuilding(gq, Syaw(st), 26, 8, 3.4, "greenhouse");
+                            var gq = PointBeside(Ahead(st, g * 16), s, setback + 22);
+                            if (IsClear(gq, 28)) AddBuilding(gq, StationYaw(st), 26, 8, 3.4, "greenhouse");
                         }
                     }
                 }
                 // Allotments and the odd cemetery.
-                if (rnd() < 0.007) { double w = 70 + rnd() * 50, d = 50 + rnd() * 40; var c = Ptat(st, s, side + 26 + d / 2); if (IsRectClear(c.X, c.Z, w, d, Syaw(st), 12)) { AddLand(RectRing(c.X, c.Z, w, d, Syaw(st)), "allotments"); } }
-                if (rnd() < 0.004) { double w = 55 + rnd() * 35, d = 45 + rnd() * 30; var c = Ptat(st, s, side + 30 + d / 2); if (IsRectClear(c.X, c.Z, w, d, Syaw(st), 12)) { AddLand(RectRing(c.X, c.Z, w, d, Syaw(st)), "cemetery"); } }
+                if (rnd() < 0.007) { double w = 70 + rnd() * 50, d = 50 + rnd() * 40; var c = PointBeside(st, s, setback + 26 + d / 2); if (IsRectClear(c.X, c.Z, w, d, StationYaw(st), 12)) { AddLand(RectRing(c.X, c.Z, w, d, StationYaw(st)), "allotments"); } }
+                if (rnd() < 0.004) { double w = 55 + rnd() * 35, d = 45 + rnd() * 30; var c = PointBeside(st, s, setback + 30 + d / 2); if (IsRectClear(c.X, c.Z, w, d, StationYaw(st), 12)) { AddLand(RectRing(c.X, c.Z, w, d, StationYaw(st)), "cemetery"); } }
                 // These are unconditional draws like the ones above. Their count is part of the
                 // per-station sequence, so keep them.
                 rnd(); rnd();
@@ -642,7 +641,7 @@ namespace Welrelor.Indoor.Game.Route
             {
                 int s = rnd() < 0.5 ? -1 : 1;
                 // The stream sways ±22 m around 150 m off the road and keeps 125 m clear of it.
-                Branch(riverChunk, st => Ptat(st, s, 150 + 22 * Math.Sin(st.F * 210)), 125, 7);
+                Branch(riverChunk, st => PointBeside(st, s, 150 + 22 * Math.Sin(st.F * 210)), 125, 7);
             }
             // The route's one dominant waterway: a long branch paralleling a run of stations,
             // broken cleanly wherever it would sit too close to the road.
@@ -653,7 +652,7 @@ namespace Welrelor.Indoor.Game.Route
                 for (int j = 0; j < stations.Count; j += 2)
                     if (stations[j].F >= bigRiver.F0 && stations[j].F <= bigRiver.F1) riverStations.Add(stations[j]);
                 if (riverStations.Count > 4)
-                    Branch(riverStations, st => { var a = Ptat(st, bigRiver.Side, bigRiver.Off + 30 * Math.Sin(st.F * 130)); return a; }, bigRiver.Off * 0.7, bigRiver.W);
+                    Branch(riverStations, st => PointBeside(st, bigRiver.Side, bigRiver.Off + 30 * Math.Sin(st.F * 130)), bigRiver.Off * 0.7, bigRiver.W);
             }
             // Optional coast: a beach strip on the sea side
             var coast = CoastPlan(seed, type);
@@ -668,12 +667,12 @@ namespace Welrelor.Indoor.Game.Route
                 {
                     int okN = 0;
                     foreach (var st in coastStations)
-                        if (IsClear(Ptat(st, coast.Side, 130 + 40 * Math.Sin(st.F * 95)), 45)) okN++;
+                        if (IsClear(PointBeside(st, coast.Side, 130 + 40 * Math.Sin(st.F * 95)), 45)) okN++;
                     if (okN >= 3)
                     {
                         var mid = coastStations[coastStations.Count / 2];
-                        var bp = Ptat(mid, coast.Side, 100);
-                        AddLand(RectRing(bp.X, bp.Z, 400, 60, Syaw(mid)), "beach");
+                        var bp = PointBeside(mid, coast.Side, 100);
+                        AddLand(RectRing(bp.X, bp.Z, 400, 60, StationYaw(mid)), "beach");
                     }
                 }
             }
@@ -681,7 +680,7 @@ namespace Welrelor.Indoor.Game.Route
             if (rnd() < 0.3)
             {
                 var st = stations[(int)(rnd() * stations.Count)];
-                var p = Ptat(st, rnd() < 0.5 ? -1 : 1, 150 + rnd() * 200);
+                var p = PointBeside(st, rnd() < 0.5 ? -1 : 1, 150 + rnd() * 200);
                 AddProp(p, "lattice_tower");
             }
 
@@ -692,13 +691,13 @@ namespace Welrelor.Indoor.Game.Route
         static double[] ToGeo(double x, double z) => new[] { -z / MetresPerDegree, x / MetresPerDegree };
 
         /// <summary>A point d metres to side s of a station, square to its heading.</summary>
-        static Pt Ptat(Station st, double s, double d) => new Pt(st.X + -st.Tz * s * d, st.Z + st.Tx * s * d);
+        static Pt PointBeside(Station st, double s, double d) => new Pt(st.X + -st.Tz * s * d, st.Z + st.Tx * s * d);
 
         /// <summary>
         /// This is 0 when heading +Z and π/2 when heading +X. It is the same yaw that RectRing and
         /// IsRectClear turn by.
         /// </summary>
-        static double Syaw(Station st) => Math.Atan2(st.Tx, st.Tz);
+        static double StationYaw(Station st) => Math.Atan2(st.Tx, st.Tz);
 
         /// <summary>The four corners of a w x d rectangle centred on (cx, cz) and turned by yaw:
         /// w along the heading the yaw gives (oz), d across it (ox), as callers set lots back by d / 2.</summary>

@@ -107,8 +107,7 @@ namespace Welrelor.Indoor.Game.Trainers
         {
             short Clamp16(float x)
             {
-                var r = MathF.Round(x);
-                return (short)Math.Clamp(r, short.MinValue, short.MaxValue);
+                return (short)Math.Clamp(MathF.Round(x), short.MinValue, short.MaxValue);
             }
             // Unsigned one-byte fields clamp to 0..255 after scaling, so a negative coefficient
             // becomes 0 and a Crr of 0.004 becomes 40.
@@ -122,7 +121,7 @@ namespace Welrelor.Indoor.Game.Trainers
             // Layout after the opcode: wind (s16 mm/s), grade (s16 0.01%), crr (u8 0.0001), cw (u8 0.01 kg/m).
             return new[]
             {
-                (byte)OpSetSimulation,
+                OpSetSimulation,
                 (byte)(wind & 0xff), (byte)((wind >> 8) & 0xff),
                 (byte)(grade & 0xff), (byte)((grade >> 8) & 0xff),
                 Byte(crr, 0.0001f),

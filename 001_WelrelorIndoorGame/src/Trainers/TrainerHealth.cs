@@ -221,7 +221,7 @@ namespace Welrelor.Indoor.Game.Trainers
             // Stalled is about nothing arriving at all. A malformed packet still counts as
             // arriving — it means the module is alive and speaking, just unreadably.
             if (gapFromAnything >= Mathf.Max(StalledFloorMs, baseline * StalledFactor))
-                return (State.Stalled, $"no data for {Mathf.Round(gapFromAnything.Value / 100) / StalledFactor}s");
+                return (State.Stalled, $"no data for {Mathf.Round(gapFromAnything.Value / 100) / 10f}s");
 
             // No verdict is reached until the window is full, so early garbled packets alone never
             // count.

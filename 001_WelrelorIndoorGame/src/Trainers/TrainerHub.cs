@@ -6,7 +6,7 @@ using Welrelor.Indoor.Platform;
 namespace Welrelor.Indoor.Game.Trainers
 {
     /// <summary>
-    /// Owns the "which trainer" choice for the whole app (contracts.md § 7). Singleton living in
+    /// Owns the "which trainer" choice for the whole app. Singleton living in
     /// Bootstrap so the choice survives every View (STAT, routes, riding, results).
     ///
     /// <see cref="Simulated"/> is always wired and is the fallback: <see cref="Current"/> is it until a
