@@ -106,7 +106,7 @@ namespace Welrelor.Indoor.Game.UI
             // anything in the auto-connect or wheel rows are left alone.
             foreach (var b in card.Query<Button>().ToList())
                 if (!b.ClassListContains("icbtn") && b.GetFirstAncestorOfType<VisualElement>() != null
-                    && !InWheelRow(b))
+                    && !InWrappedRow(b))
                     b.SetEnabled(!hub.Busy && hub.BluetoothAvailable);
         }
 
@@ -129,20 +129,20 @@ namespace Welrelor.Indoor.Game.UI
 
             // While the custom entry is open the dropdown stays on "custom", even if the stored
             // size matches a listed wheel.
-            var current = customOpen ? "custom" : WheelSizes.KeyFor(hub.WheelCircumferenceMm);
+            var current = customOpen ? WheelSizes.Custom : WheelSizes.KeyFor(hub.WheelCircumferenceMm);
             var select = new DropdownField(WheelSizes.Choices(), WheelSizes.Label(current));
             select.AddToClassList("devselect");
             select.RegisterValueChangedCallback(e =>
             {
                 var key = WheelSizes.KeyOfLabel(e.newValue);
                 // Choosing "custom" saves nothing; it only opens the mm field for the next Render.
-                if (key == "custom") { customOpen = true; Render(); return; }
+                if (key == WheelSizes.Custom) { customOpen = true; Render(); return; }
                 customOpen = false;
                 Save(key, null);
             });
             wrap.Add(select);
 
-            if (current == "custom")
+            if (current == WheelSizes.Custom)
             {
                 // Sizes not in the list are entered as a circumference in mm.
                 var row = Ui.Box("wheel-custom");
@@ -155,7 +155,7 @@ namespace Welrelor.Indoor.Game.UI
                 {
                     // Checking the range here keeps a typo from making the
                     // button do nothing.
-                    if (mm.value < 800 || mm.value > 3500)
+                    if (mm.value < WheelSizes.MinMm || mm.value > WheelSizes.MaxMm)
                     { wheelNote = "That doesn't look like a wheel size in mm"; Render(); return; }
                     Save(null, mm.value);
                 }, "primary", "btn-sm"));
@@ -180,8 +180,8 @@ namespace Welrelor.Indoor.Game.UI
                 // -1, which throws.
                 var stored = SaveWheel != null
                     ? await SaveWheel(key, mm)
-                    : (float)(key == null ? mm ?? hub.WheelCircumferenceMm
-                                          : WheelSizes.All[Array.FindIndex(WheelSizes.All, w => w.key == key)].mm);
+                    : key == null ? mm ?? hub.WheelCircumferenceMm
+                                  : WheelSizes.All[Array.FindIndex(WheelSizes.All, w => w.key == key)].mm;
                 hub.WheelCircumferenceMm = stored;
                 wheelNote = null;
                 customOpen = false;
@@ -242,7 +242,7 @@ namespace Welrelor.Indoor.Game.UI
         /// True when the element sits inside a wrapped row (the auto-connect or
         /// wheel-size row), whose buttons don't need Bluetooth.
         /// </summary>
-        private static bool InWheelRow(VisualElement e)
+        private static bool InWrappedRow(VisualElement e)
         {
             for (; e != null; e = e.parent)
                 if (e.ClassListContains("devrow-wrap")) return true;

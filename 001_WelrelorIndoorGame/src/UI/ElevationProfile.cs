@@ -273,10 +273,9 @@ namespace Welrelor.Indoor.Game.UI
             // margin each side, so it fills 40/140 of the height.
             var bottom = lowest - (range - (highest - lowest)) / 2f;
 
-            var plotW  = r.width  - 14f;
-            // 14 px is Pad on both sides; HeadH is also removed so the plot stays clear of the
-            // head band.
-            var plotH  = r.height - 14f - HeadH;
+            var plotW  = r.width  - 2 * Pad;
+            // HeadH is also removed so the plot stays clear of the head band.
+            var plotH  = r.height - 2 * Pad - HeadH;
             var xScale = span / n;  // metres per horizontal step
 
             float X(int i) => Pad + plotW * i / n;

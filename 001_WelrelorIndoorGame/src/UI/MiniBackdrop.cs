@@ -21,7 +21,7 @@ namespace Welrelor.Indoor.Game.UI
         public const int BuildingCap = 40_000;
         public const int ReliefCellPx = 3;    // cell size of the sea and relief grids, in pixels
         /// <summary>
-        /// Nothing in the shown code reads this; the scale is set by MaxPx and a 0.4 px/m ceiling
+        /// Nothing reads this; the scale is set by MaxPx and a 0.4 px/m ceiling
         /// in Rasterise.
         /// </summary>
         public const float MinMPerPx = 2.5f;
@@ -190,7 +190,7 @@ namespace Welrelor.Indoor.Game.UI
             var h = Mathf.Max(1f, max.y - min.y);
             // Example: a 10 km by 2 km box plus margins is 11.8 km wide, so s = 1600 / 11800 ≈
             // 0.136 px/m; short spans cap at 0.4 px/m.
-            var s = Mathf.Min(new[] { (float)MaxPx / w, 1600f / h, 0.4f });
+            var s = Mathf.Min(new[] { MaxPx / w, MaxPx / h, 0.4f });
             // At least 2 px per side so the image is never empty.
             var pw = Mathf.Max(2, Mathf.RoundToInt(w * s));
             var ph = Mathf.Max(2, Mathf.RoundToInt(h * s));
@@ -252,14 +252,14 @@ namespace Welrelor.Indoor.Game.UI
             var x0 = Mathf.Max(0, Mathf.FloorToInt(minX));
             var x1 = Mathf.Min(img.W - 1, Mathf.CeilToInt(maxX));
             if (y1 < y0 || x1 < x0) return;
-            var rowCount = x1 - x0 + 1;
-            var acc = new float[rowCount];
+            var rowWidth = x1 - x0 + 1;
+            var acc = new float[rowWidth];
             var xs = new List<float>();
             var step = 1f / SubRows;
 
             for (var y = y0; y <= y1; y++)
             {
-                Array.Clear(acc, 0, rowCount);
+                Array.Clear(acc, 0, rowWidth);
                 var any = false;
                 for (var sub = 0; sub < SubRows; sub++)
                 {
@@ -302,7 +302,7 @@ namespace Welrelor.Indoor.Game.UI
                 }
                 if (!any) continue;
 
-                for (var x = 0; x < rowCount; x++)
+                for (var x = 0; x < rowWidth; x++)
                 {
                     var cov = acc[x];
                     // Near-zero coverage is skipped to avoid writing faint noise across the row.

@@ -161,8 +161,8 @@ namespace Welrelor.Indoor.Game.UI
         Vector2 Screen(float dx, float dy, float scale)
         {
             float cos = Mathf.Cos(heading), sin = Mathf.Sin(heading);
-            float screenX = dx * cos - dy * sin, screenRight = dx * sin + dy * cos;
-            return new Vector2(screenX * scale, -screenRight * scale);
+            float screenX = dx * cos - dy * sin, screenUp = dx * sin + dy * cos;
+            return new Vector2(screenX * scale, -screenUp * scale);
         }
 
         public void SetBackdrop(MiniBackdrop.Image image)
@@ -201,7 +201,7 @@ namespace Welrelor.Indoor.Game.UI
             if (image == null || float.IsNaN(box.width) || box.width <= 0) return;
             // Must match the scale in Draw, 8 px of padding each side, or the image and the trace
             // drift apart.
-            float scale = (Mathf.Min(box.width, box.height) - 16) / ViewM;
+            float scale = (Mathf.Min(box.width, box.height) - 2 * PadPx) / ViewM;
             float width = image.W / image.Scale, height = image.H / image.Scale;
             float left = box.width / 2 + (image.MinX - you.x) * scale;
             // Map y grows upward while the panel's grows downward, so the top edge comes from the
@@ -222,21 +222,21 @@ namespace Welrelor.Indoor.Game.UI
         {
             // Downhill counts as flat, so only climbs change the colour.
             float uphill = Mathf.Max(0, grade);
-            int argb =
+            int rgb =
                 uphill >= 0.12f ? 14698559 :
                 uphill >= 0.09f ? 15690300 :
                 uphill >= 0.06f ? 15573308 :
                 uphill >= 0.035f ? 14930256 :
                 uphill >= 0.015f ? 9424725 : 10134450;
             // Unpacks the 0xRRGGBB integer; alpha is always opaque.
-            return new Color32((byte)((argb >> 16) & 0xff), (byte)((argb >> 8) & 0xff), (byte)(argb & 0xff), 255);
+            return new Color32((byte)((rgb >> 16) & 0xff), (byte)((rgb >> 8) & 0xff), (byte)(rgb & 0xff), 255);
         }
 
         void Draw(MeshGenerationContext context)
         {
             if (points.Count < 2) return;
             var box = lines.contentRect;
-            float scale = (Mathf.Min(box.width, box.height) - 16) / ViewM;
+            float scale = (Mathf.Min(box.width, box.height) - 2 * PadPx) / ViewM;
             Vector2 center = box.size / 2;
             Vector2 Px(Vector3 p) => center + Screen(p.x - you.x, p.y - you.y, scale);
             // A 40 px margin keeps segments that only cross the edge from being cut off.

@@ -65,10 +65,10 @@ namespace Welrelor.Indoor.Game.UI
                 var point = RuntimePanelUtils.CameraTransformWorldToPanel(panel, tag.At, camera);
                 chip.style.display = DisplayStyle.Flex;
                 chip.text = ObjectTags.Text(tag);
-                var tone = ObjectTags.Describe(tag.Kind).Item2;
+                var tone = ObjectTags.Describe(tag.Kind).swatch;
                 // The kind's colour goes on the border, not the background.
                 chip.style.borderTopColor = chip.style.borderBottomColor =
-                    chip.style.borderLeftColor = chip.style.borderRightColor = (StyleColor)tone;
+                    chip.style.borderLeftColor = chip.style.borderRightColor = tone;
                 chip.style.left = point.x;
                 chip.style.top = point.y;
             }

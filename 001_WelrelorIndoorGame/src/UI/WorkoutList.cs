@@ -33,20 +33,20 @@ namespace Welrelor.Indoor.Game.UI
 
             foreach (var segment in workout.Segments)
             {
-                var zone = Ui.Box("wr");
+                var row = Ui.Box("wr");
 
                 var bar = Ui.Box("wr-bar");
-                zone.Add(bar);
+                row.Add(bar);
 
                 var dot = Ui.Box("wr-dot");
                 dot.style.backgroundColor = (Color)OnTargetMeter.ZoneColour(segment.Zone);
-                zone.Add(dot);
-                zone.Add(Ui.Text(Duration(segment.Seconds), "wr-dur"));
-                zone.Add(Ui.Text(segment.From == segment.To ? $"{segment.From}" :
+                row.Add(dot);
+                row.Add(Ui.Text(Duration(segment.Seconds), "wr-dur"));
+                row.Add(Ui.Text(segment.From == segment.To ? $"{segment.From}" :
                     $"{Mathf.Min(segment.From, segment.To)}-{Mathf.Max(segment.From, segment.To)}", "wr-wt"));
-                zone.Add(Ui.Text("W", "wr-unit"));
-                body.Add(zone);
-                rows.Add(zone);
+                row.Add(Ui.Text("W", "wr-unit"));
+                body.Add(row);
+                rows.Add(row);
                 bars.Add(bar);
             }
         }
