@@ -6,8 +6,9 @@ using UnityEngine.Rendering;
 namespace Welrelor.Indoor.Game.World
 {
     /// <summary>
-    /// 바다와 수면.
-    /// 해안선으로 수위를 정하고 칸을 물과 땅으로 가르며, 지형을 물가에 맞춰 다듬고 수면 메시를 만든다.
+    /// The sea and its surface.
+    /// Sets the water level from the coast lines, splits cells into water and land, shapes the
+    /// ground to the shore and builds the water surface mesh.
     /// </summary>
     public sealed class Sea
     {
@@ -51,7 +52,8 @@ namespace Welrelor.Indoor.Game.World
         }
 
         /// <summary>
-        /// 해안선 조각들을 받아 칸 색인에 넣고, 수위를 다시 재어 칸을 가른다.
+        /// Takes coast line pieces and puts them in the grid index, then measures the level again and
+        /// splits the cells.
         /// </summary>
         public void Add(List<List<Vector2>> coast)
         {
@@ -98,7 +100,8 @@ namespace Welrelor.Indoor.Game.World
         }
 
         /// <summary>
-        /// 해안선 표본의 지형 높이로 수위를 정한다. 가까운 길의 높이를 얻을 수 있으면 그것을 믿는다.
+        /// Sets the water level from the ground height at sampled coast points. Where the height of a
+        /// nearby road is available, that is trusted instead.
         /// </summary>
         private void MeasureLevel()
         {
@@ -117,14 +120,14 @@ namespace Welrelor.Indoor.Game.World
                 {
                     if (n++ % step != 0) continue;
                     if (!this.ground.Contains(p.x, p.y)) continue;
-                    var cap = this.ground.RawAt(p.x, p.y);
-                    any.Add(cap);
+                    var groundY = this.ground.RawAt(p.x, p.y);
+                    any.Add(groundY);
                     if (this.road == null) continue;
                     var (d, l) = this.road.Nearest(p.x, p.y, TrustRadiusM);
                     // A road height counts only when the road is within TrustRadiusM and no more
                     // than TrustMaxRiseM above the raw ground under the coast point.
                     if (d > TrustRadiusM) continue;
-                    if (l - cap > TrustMaxRiseM) continue;
+                    if (l - groundY > TrustMaxRiseM) continue;
                     trusted.Add(l);
                 }
             }
@@ -156,37 +159,37 @@ namespace Welrelor.Indoor.Game.World
         }
 
         /// <summary>
-        /// 칸을 땅과 물로 가른다. 해안선의 물 쪽에 있고, 지형이 수위보다 크게 높지 않으며,
-        /// 길에서 떨어진 칸만 물이다.
+        /// Splits the cells into land and water. Only cells on the water side of the coast, whose
+        /// ground is not far above the level and which are away from the road, are water.
         /// </summary>
         private void Classify()
         {
             this.wet.Clear();
-            float minx = float.MaxValue, miny = float.MaxValue, maxx = float.MinValue, maxz = float.MinValue;
+            float minx = float.MaxValue, minz = float.MaxValue, maxx = float.MinValue, maxz = float.MinValue;
             foreach (var line in this.lines)
             {
                 foreach (var p in line)
                 {
                     minx = Mathf.Min(minx, p.x);
-                    miny = Mathf.Min(miny, p.y);
+                    minz = Mathf.Min(minz, p.y);
                     maxx = Mathf.Max(maxx, p.x);
                     maxz = Mathf.Max(maxz, p.y);
                 }
             }
-            var end = this.ground.Min + new Vector2((this.ground.Nx - 1) * CellM, (this.ground.Nz - 1) * CellM);
+            var end = this.ground.Min + new Vector2((this.ground.Nx - 1) * TerrainField.CellM, (this.ground.Nz - 1) * TerrainField.CellM);
             // Beyond KeepM from the coast, a whole block takes the side of its centre and is
             // checked once instead of per cell.
             const float KeepM = 120f;
             minx = Mathf.Max(minx - ReachM, this.ground.Min.x);
-            miny = Mathf.Max(miny - ReachM, this.ground.Min.y);
+            minz = Mathf.Max(minz - ReachM, this.ground.Min.y);
             maxx = Mathf.Min(maxx + ReachM, end.x);
             maxz = Mathf.Min(maxz + ReachM, end.y);
 
-            var difmin = float.MaxValue; var difmin2 = float.MaxValue;
-            var difmax = float.MinValue; var difmax2 = float.MinValue;
+            var wetMinX = float.MaxValue; var wetMinZ = float.MaxValue;
+            var wetMaxX = float.MinValue; var wetMaxZ = float.MinValue;
             for (int cx0 = Mathf.FloorToInt(minx / NearM); cx0 <= Mathf.FloorToInt(maxx / NearM); cx0++)
             {
-                for (int cz0 = Mathf.FloorToInt(miny / NearM); cz0 <= Mathf.FloorToInt(maxz / NearM); cz0++)
+                for (int cz0 = Mathf.FloorToInt(minz / NearM); cz0 <= Mathf.FloorToInt(maxz / NearM); cz0++)
                 {
                     var cs = this.Side((cx0 + .5f) * NearM, (cz0 + .5f) * NearM, float.MaxValue, out var cd);
                     // Blocks whose centre lies more than ReachM + KeepM from any coast are
@@ -207,21 +210,21 @@ namespace Welrelor.Indoor.Game.World
                             if (this.ground.RawAt(px, pz) > this.Level.Value + FloodAboveM) continue;
                             if (this.road != null && this.road.Within(px, pz, DryRouteM)) continue;
                             this.wet.Add((gx, gz));
-                            difmin = Mathf.Min(difmin, gx * CellM); difmin2 = Mathf.Min(difmin2, gz * CellM);
-                            difmax = Mathf.Max(difmax, (gx + 1) * CellM);
-                            difmax2 = Mathf.Max(difmax2, (gz + 1) * CellM);
+                            wetMinX = Mathf.Min(wetMinX, gx * CellM); wetMinZ = Mathf.Min(wetMinZ, gz * CellM);
+                            wetMaxX = Mathf.Max(wetMaxX, (gx + 1) * CellM);
+                            wetMaxZ = Mathf.Max(wetMaxZ, (gz + 1) * CellM);
                         }
                     }
                 }
             }
             // The area is padded by NearM so that Covers and Shape still reach the shore cells
             // just outside the wet set.
-            this.Area = this.wet.Count == 0 ? Rect.zero : Rect.MinMaxRect(difmin - NearM, difmin2 - NearM, difmax + NearM, difmax2 + NearM);
+            this.Area = this.wet.Count == 0 ? Rect.zero : Rect.MinMaxRect(wetMinX - NearM, wetMinZ - NearM, wetMaxX + NearM, wetMaxZ + NearM);
         }
 
         /// <summary>
-        /// 해안선의 어느 쪽인가. 물 쪽이면 1, 땅 쪽이면 -1, 범위 안에 해안선이 없으면 0.
-        /// 가장 가까운 해안선까지의 거리를 함께 낸다.
+        /// Which side of the coast a point is on: 1 on the water side, -1 on the land side, and 0 when
+        /// no coast line is within range. Also gives the distance to the nearest coast line.
         /// </summary>
         private float Side(float x, float z, float range, out float distance)
         {
@@ -237,11 +240,11 @@ namespace Welrelor.Indoor.Game.World
                 var line = this.lines[li];
                 var a = line[s];
                 var d = line[s + 1] - a;
-                var length = d.sqrMagnitude;
+                var lengthSq = d.sqrMagnitude;
                 // Segments shorter than about 0.001 m are ignored, which avoids dividing by a
                 // near-zero length.
-                if (length < 1e-6f) return;
-                var t = Mathf.Clamp01(Vector2.Dot(p - a, d) / length);
+                if (lengthSq < 1e-6f) return;
+                var t = Mathf.Clamp01(Vector2.Dot(p - a, d) / lengthSq);
                 var dist = (p - (a + d * t)).sqrMagnitude;
                 if (dist >= best) return;
                 best = dist;
@@ -294,7 +297,7 @@ namespace Welrelor.Indoor.Game.World
         }
 
         /// <summary>
-        /// 이 영역 곁으로 해안선이 지나는가.
+        /// Whether a coast line passes near this area.
         /// </summary>
         public bool NearShore(Rect area)
         {
@@ -309,7 +312,7 @@ namespace Welrelor.Indoor.Game.World
         }
 
         /// <summary>
-        /// 이 자리가 물인가.
+        /// Whether this spot is water.
         /// </summary>
         public bool Covers(float x, float z)
         {
@@ -329,18 +332,18 @@ namespace Welrelor.Indoor.Game.World
         }
 
         /// <summary>
-        /// 이 자리의 지형 높이를 물에 맞춰 다듬는다. 물 쪽은 바닥으로 깎고, 땅 쪽 기슭은 수면 위로 완만히 올린다.
+        /// Shapes the ground height at this spot to the water. The water side is cut down to the bed,
+        /// and the land-side bank is raised gently above the surface.
         /// </summary>
         public float Shape(float x, float z, float h)
         {
-            const float BottomDrop = 6f;
-        const float CutCheckM = 1.6f;
+            const float ShoreDepthM = 1.6f;
             if (this.Level == null || this.wet.Count == 0 || !this.Area.Contains(new Vector2(x, z))) return h;
             var level = this.Level.Value;
             var side = this.Side(x, z, NearM, out var distance);
-            // Far from the coast, a wet cell is cut BottomDrop below the level and dry ground is
+            // Far from the coast, a wet cell is cut DepthM below the level and dry ground is
             // left alone.
-            if (side == 0f) return this.Wet(x, z) ? Mathf.Min(h, level - BottomDrop) : h;
+            if (side == 0f) return this.Wet(x, z) ? Mathf.Min(h, level - DepthM) : h;
             // Ground within a quarter of DryRouteM of a road is never reshaped.
             if (this.road != null && this.road.Within(x, z, DryRouteM * 0.25f)) return h;
             if (side > 0f)
@@ -348,7 +351,7 @@ namespace Welrelor.Indoor.Game.World
                 if (this.ground.RawAt(x, z) > level + FloodAboveM) return h;
                 // The depth grows with distance from the coast. For example, 20 m out gives 1.6 +
                 // 1.6 = 3.2 m below the level, and the full DepthM of 6 m is reached at 55 m.
-                return Mathf.Min(h, level - Mathf.Min(DepthM, CutCheckM + distance * 0.08f));
+                return Mathf.Min(h, level - Mathf.Min(DepthM, ShoreDepthM + distance * 0.08f));
             }
             // The land-side bank reaches BankM, 24 m, inland. Its floor rises from level + 0.10 at
             // the line to level + 1.06 at 24 m, and it blends smoothly back to the original
@@ -359,7 +362,8 @@ namespace Welrelor.Indoor.Game.World
         }
 
         /// <summary>
-        /// 수면 메시를 만든다. 물 칸은 한 장씩 깔고, 물가 바깥 칸은 5 m 조각으로 채운다.
+        /// Builds the water surface mesh. Each wet cell is laid as one quad, and the cells just outside
+        /// the shore are filled with 5 m patches.
         /// </summary>
         public Mesh Surface()
         {
@@ -384,12 +388,12 @@ namespace Welrelor.Indoor.Game.World
             // dry neighbours for finer filling.
             foreach (var (cx, cz) in this.wet)
             {
-                var inland = false;
-                for (int dx = -1; dx <= 1 && !inland; dx++)
+                var border = false;
+                for (int dx = -1; dx <= 1 && !border; dx++)
                     for (int dz = -1; dz <= 1; dz++)
-                        if (!this.wet.Contains((cx + dx, cz + dz))) { inland = true; break; }
+                        if (!this.wet.Contains((cx + dx, cz + dz))) { border = true; break; }
 
-                if (!inland)
+                if (!border)
                 {
                     Quad(cx * CellM, cz * CellM, CellM);
                     continue;

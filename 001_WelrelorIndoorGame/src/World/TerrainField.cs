@@ -90,7 +90,7 @@ namespace Welrelor.Indoor.Game.World
             bool hasDem = dem != null && dem.IsValid;
             // Without a DEM the estimated land is built once and then queried per cell. With a DEM
             // it is never built.
-            System.Func<float, float, float> land = hasDem ? (System.Func<float, float, float>)null : LandFromRoad(path, road);
+            System.Func<float, float, float> land = hasDem ? null : LandFromRoad(path, road);
 
             for (int z = 0; z < Nz; z++)
             {
@@ -132,7 +132,7 @@ namespace Welrelor.Indoor.Game.World
             var cnt = new int[nx * nz];
             // The track is sampled every 25 m. Each sample falls into the nearest coarse cell, and
             // points outside the grid are clamped into the edge cells.
-            foreach (Vector3 v in path.Samples(TunnelBlendM))
+            foreach (Vector3 v in path.Samples(25f))
             {
                 int x = Mathf.Clamp(Mathf.RoundToInt((v.x - Min.x) / 200f), 0, nx - 1);
                 int z = Mathf.Clamp(Mathf.RoundToInt((v.z - Min.y) / 200f), 0, nz - 1);
@@ -358,7 +358,7 @@ namespace Welrelor.Indoor.Game.World
             }
             var p = new UnityEngine.Vector2(x, z);
             float d = 0;
-            bool? isRoaded = null;
+            bool? nearRoad = null;
             foreach (int idx in list)
             {
                 Carve c = carves[idx];
@@ -379,11 +379,11 @@ namespace Welrelor.Indoor.Game.World
                     // The road test is made at most once per point, and only if a carve that
                     // spares the road actually reaches it. Near a road (within 7.5 m), every
                     // sparing carve is skipped.
-                    if (isRoaded == null)
+                    if (nearRoad == null)
                     {
-                        isRoaded = road != null && road.Within(x, z, 7.5f);
+                        nearRoad = road != null && road.Within(x, z, 7.5f);
                     }
-                    if (isRoaded == true)
+                    if (nearRoad == true)
                     {
                         continue;
                     }
@@ -529,8 +529,8 @@ namespace Welrelor.Indoor.Game.World
             }
             // raw times the length gives metres from the segment's start. For example, raw 0.1 on
             // an 80 m segment is 8 m in, exactly at the portal limit.
-            float side = raw * len;
-            if (t.First && raw >= 0f && side <= TunnelPortalM)
+            float fromStartM = raw * len;
+            if (t.First && raw >= 0f && fromStartM <= TunnelPortalM)
             {
                 return true;
             }
@@ -663,7 +663,7 @@ namespace Welrelor.Indoor.Game.World
         {
             min = new Vector2(float.MaxValue, float.MaxValue);
             max = new Vector2(float.MinValue, float.MinValue);
-            foreach (Vector3 p in path.Samples(CarveCellM))
+            foreach (Vector3 p in path.Samples(50f))
             {
                 min = Vector2.Min(min, new Vector2(p.x, p.z));
                 max = Vector2.Max(max, new Vector2(p.x, p.z));

@@ -73,7 +73,7 @@ namespace Welrelor.Indoor.Game.World
                     var rect = terrain.TileRect(i, j);
                     // Shore tiles get the 8 m step, tiles near the road 10 m, and the rest match
                     // the 40 m field spacing.
-                    terrain.Make(i, j, terrain.Shore(rect) ? FineM : field.NearRoad(rect) ? RoadM : 40f);
+                    terrain.Make(i, j, terrain.Shore(rect) ? FineM : field.NearRoad(rect) ? RoadM : TerrainField.CellM);
                 }
             }
             field.Carved += terrain.Rebuild;
@@ -97,7 +97,7 @@ namespace Welrelor.Indoor.Game.World
         {
             // Tiles cover CellsPerTile field cells of 40 m each, so a tile is 16 × 40 = 640 m
             // square.
-            var size = CellsPerTile * 40f;
+            var size = CellsPerTile * TerrainField.CellM;
             return new Rect(field.Min.x + i * size, field.Min.y + j * size, size, size);
         }
 
@@ -132,7 +132,7 @@ namespace Welrelor.Indoor.Game.World
             {
                 var rect = TileRect(key.Item1, key.Item2);
                 if (rect.Overlaps(area))
-                    Make(key.Item1, key.Item2, Shore(rect) || fine.Contains(key) ? FineM : field.NearRoad(rect) ? RoadM : 40f);
+                    Make(key.Item1, key.Item2, Shore(rect) || fine.Contains(key) ? FineM : field.NearRoad(rect) ? RoadM : TerrainField.CellM);
             }
         }
 
@@ -267,7 +267,7 @@ namespace Welrelor.Indoor.Game.World
             lod[key] = (mesh, null);
             // Only steps finer than 40 m join the fine set, which Update handles; coarse tiles
             // never get a far mesh.
-            if (step < 40f)
+            if (step < TerrainField.CellM)
                 fine.Add(key);
             if (portal)
             {
@@ -279,11 +279,11 @@ namespace Welrelor.Indoor.Game.World
 
         private Mesh Mesh(int i, int j, float step, bool portal)
         {
-            var size = CellsPerTile * 40f;
+            var size = CellsPerTile * TerrainField.CellM;
             var x0 = field.Min.x + i * size;
             var z0 = field.Min.y + j * size;
-            var maxX = field.Min.x + (field.Nx - 1) * 40f;
-            var maxZ = field.Min.y + (field.Nz - 1) * 40f;
+            var maxX = field.Min.x + (field.Nx - 1) * TerrainField.CellM;
+            var maxZ = field.Min.y + (field.Nz - 1) * TerrainField.CellM;
             // The last tile is clipped to the field edge, e.g. 39 cells give a final tile 7 cells,
             // 280 m, wide.
             var x1 = Mathf.Min(x0 + size, maxX);

@@ -14,8 +14,8 @@ namespace Welrelor.Indoor.Game.World
             // Road and Curbs sample frames with the same arguments, so their vertices line up
             // frame for frame.
             var frames = RoadFrames.Adaptive(path, 10f, 0.043633234f, 0.025f, 8, 12000);
-            var limits = RoadFrames.InnerOffsetLimits(frames, 0.85f);
-            var same = RoadFrames.Duplicates(frames, path.Length, 4.5f, 0.75f, 60f, 0.7f);
+            var limits = RoadFrames.InnerOffsetLimits(frames, RoadFrames.InnerOffsetSafety);
+            var same = RoadFrames.Duplicates(frames, path.Length, RoadFrames.HalfWidth, 0.75f, 60f, 0.7f);
             var count = frames.Count;
             var vertices = new Vector3[count * 2];
             var uv = new Vector2[count * 2];
@@ -25,11 +25,11 @@ namespace Welrelor.Indoor.Game.World
                 var frame = frames[i];
                 // Frames flagged as duplicate road are lowered by 2 cm so overlapping road strips
                 // do not flicker against each other.
-                var y = frame.P.y + RoadSurfaceOffset - (same[i] ? 0.02f : 0f);
+                var y = frame.P.y + RoadSurfaceOffset - (same[i] ? RoadFrames.RetraceDepthBias : 0f);
                 // The offset is 4.5 m to each side, a 9 m road, clamped so the inside of tight
                 // bends does not fold over.
-                var rightOffset = RoadFrames.ClampOffset(limits, i, 4.5f);
-                var leftOffset = RoadFrames.ClampOffset(limits, i, -4.5f);
+                var rightOffset = RoadFrames.ClampOffset(limits, i, RoadFrames.HalfWidth);
+                var leftOffset = RoadFrames.ClampOffset(limits, i, -RoadFrames.HalfWidth);
                 vertices[i * 2] = new Vector3(frame.P.x + frame.Nx * rightOffset, y, frame.P.z + frame.Nz * rightOffset);
                 vertices[i * 2 + 1] = new Vector3(frame.P.x + frame.Nx * leftOffset, y, frame.P.z + frame.Nz * leftOffset);
                 // V runs in units of 9 m along the route, so the texture keeps the road width
@@ -68,8 +68,8 @@ namespace Welrelor.Indoor.Game.World
             {
                 for (var i = 0; i < nx; i++)
                 {
-                    var x = field.Min.x + i * 40f;
-                    var z = field.Min.y + j * 40f;
+                    var x = field.Min.x + i * TerrainField.CellM;
+                    var z = field.Min.y + j * TerrainField.CellM;
                     vertices[j * nx + i] = new Vector3(x, field.HeightAt(x, z), z);
                     uv[j * nx + i] = new Vector2(x / 20f, z / 20f);
                 }
@@ -99,8 +99,8 @@ namespace Welrelor.Indoor.Game.World
         public static Mesh Curbs(RoutePath path, System.Func<float, float, float> groundAt = null)
         {
             var frames = RoadFrames.Adaptive(path, 10f, 0.043633234f, 0.025f, 8, 12000);
-            var limits = RoadFrames.InnerOffsetLimits(frames, 0.85f);
-            var same = RoadFrames.Duplicates(frames, path.Length, 4.5f, 0.75f, 60f, 0.7f);
+            var limits = RoadFrames.InnerOffsetLimits(frames, RoadFrames.InnerOffsetSafety);
+            var same = RoadFrames.Duplicates(frames, path.Length, RoadFrames.HalfWidth, 0.75f, 60f, 0.7f);
             var n = frames.Count;
             var vertices = new List<Vector3>(n * 8);
             var colors = new List<Color32>(n * 8);
@@ -116,9 +116,9 @@ namespace Welrelor.Indoor.Game.World
                 for (var i = 0; i < n; i++)
                 {
                     var frame = frames[i];
-                    var y = frame.P.y + lift - (same[i] ? 0.02f : 0f);
-                    var innerOffset = RoadFrames.ClampOffset(limits, i, side * 4.5f);
-                    var outerOffset = RoadFrames.ClampOffset(limits, i, side * (4.5f + CurbWidthM));
+                    var y = frame.P.y + lift - (same[i] ? RoadFrames.RetraceDepthBias : 0f);
+                    var innerOffset = RoadFrames.ClampOffset(limits, i, side * RoadFrames.HalfWidth);
+                    var outerOffset = RoadFrames.ClampOffset(limits, i, side * (RoadFrames.HalfWidth + CurbWidthM));
                     var outerX = frame.P.x + frame.Nx * outerOffset;
                     var outerZ = frame.P.z + frame.Nz * outerOffset;
                     // With no ground function, the ground is taken as 18 cm below the road centre.

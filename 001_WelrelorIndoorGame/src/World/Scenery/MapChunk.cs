@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 namespace Welrelor.Indoor.Game.World.Scenery
 {
     /// One streamed map chunk: footprints, ways, water, land use and
-    /// the props placed on them, as longitude/latitude pairs.
+    /// the props placed on them, as latitude/longitude pairs.
     public sealed class MapChunk
     {
         /// <summary>
@@ -61,7 +61,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
     {
         [JsonProperty("id")] public long? Id;
         /// <summary>
-        /// Centre and ring points are longitude/latitude pairs, like every coordinate in a chunk.
+        /// Centre and ring points are latitude/longitude pairs, like every coordinate in a chunk.
         /// </summary>
         [JsonProperty("c")] public double[] Centre;
         [JsonProperty("r")] public float Radius;

@@ -51,13 +51,12 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 if (chunk.Tags == null) continue;
                 foreach (var tag in chunk.Tags)
                 {
-                    var t = tag;
                     // Only horizontal distance counts; height is ignored.
-                    float dx = t.At.x - at.x, dz = t.At.z - at.z;
+                    float dx = tag.At.x - at.x, dz = tag.At.z - at.z;
                     float d2 = dx * dx + dz * dz;
                     // Distance is strictly less than the radius, so a tag exactly at the radius is
                     // left out.
-                    if (d2 < r2) into.Add((t, Mathf.Sqrt(d2)));
+                    if (d2 < r2) into.Add((tag, Mathf.Sqrt(d2)));
                 }
             }
         }

@@ -173,7 +173,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
         /// The sea mesh is counted from its first submesh only.
         /// </summary>
         public long SeaTris => sea != null && sea.GetComponent<MeshFilter>().sharedMesh != null
-            ? (long)(sea.GetComponent<MeshFilter>().sharedMesh.GetIndexCount(0) / 3) : 0;
+            ? sea.GetComponent<MeshFilter>().sharedMesh.GetIndexCount(0) / 3 : 0;
 
         // Triangles of every enabled renderer in the loaded chunks, for the budget view.
         // Slow because it walks every renderer.
@@ -189,7 +189,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                         if (mesh == null) continue;
                         // Index counts are unsigned; the integer division by three gives whole
                         // triangles per submesh.
-                        for (int s = 0; s < mesh.subMeshCount; s++) total += (long)(mesh.GetIndexCount(s) / 3);
+                        for (int s = 0; s < mesh.subMeshCount; s++) total += mesh.GetIndexCount(s) / 3;
                     }
                 return total;
             }
@@ -197,20 +197,20 @@ namespace Welrelor.Indoor.Game.World.Scenery
 
         public string StaticBreakdown(int top = 6)
         {
-            var take = new Dictionary<string, long>();
+            var trisByName = new Dictionary<string, long>();
             foreach (var chunk in chunks.Values)
                 foreach (var r in chunk.Root.GetComponentsInChildren<MeshRenderer>())
                 {
                     var mesh = r.enabled ? r.GetComponent<MeshFilter>()?.sharedMesh : null;
                     if (mesh == null) continue;
                     long t = 0;
-                    for (int s = 0; s < mesh.subMeshCount; s++) t += (long)(mesh.GetIndexCount(s) / 3);
+                    for (int s = 0; s < mesh.subMeshCount; s++) t += mesh.GetIndexCount(s) / 3;
                     // Objects are grouped by the first word of their name, so numbered copies add
                     // up under one key.
                     string key = r.gameObject.name.Split(' ')[0]; // "Building 402" -> "Building"
-                    take[key] = take.TryGetValue(key, out var v) ? v + t : t;
+                    trisByName[key] = trisByName.TryGetValue(key, out var v) ? v + t : t;
                 }
-            var sorted = new List<KeyValuePair<string, long>>(take);
+            var sorted = new List<KeyValuePair<string, long>>(trisByName);
             sorted.Sort((a, b) => b.Value.CompareTo(a.Value));
             var strings = sorted.GetRange(0, Mathf.Min(top, sorted.Count))
                 .ConvertAll(p => $"{p.Key} {p.Value / 1000}k");
@@ -318,7 +318,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                     if (r == null) continue;
                     float d2 = r.bounds.SqrDistance(eye);
                     // Casters shadow only within 160 m but stay drawn out to the tree distance.
-                    r.shadowCastingMode = d2 < DetailRange.M(160f) * DetailRange.M(160f)
+                    r.shadowCastingMode = d2 < DetailRange.M(CasterShadowM) * DetailRange.M(CasterShadowM)
                         ? ShadowCastingMode.On : ShadowCastingMode.Off;
                     r.enabled = d2 < DetailRange.M(TreeDrawM) * DetailRange.M(TreeDrawM);
                 }
@@ -372,14 +372,14 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 // shadows.
                 if (d > DetailRange.M(350f) && farMeshes != null)
                 {
-                    TreeTris += (long)((farMeshes[batch.Model].GetIndexCount(1) / 3u) * batch.Matrices.Length);
+                    TreeTris += (farMeshes[batch.Model].GetIndexCount(1) / 3u) * batch.Matrices.Length;
                     var rp = new RenderParams(canopy) { worldBounds = batch.Bounds, shadowCastingMode = ShadowCastingMode.Off };
                     Graphics.RenderMeshInstanced(rp, farMeshes[batch.Model], 1, batch.Matrices);
                     continue;
                 }
 
                 var mesh = meshes[batch.Model];
-                TreeTris += (long)(((mesh.GetIndexCount(0) + mesh.GetIndexCount(1)) / 3u) * batch.Matrices.Length);
+                TreeTris += ((mesh.GetIndexCount(0) + mesh.GetIndexCount(1)) / 3u) * batch.Matrices.Length;
                 var a = new RenderParams(trunk) { worldBounds = batch.Bounds, shadowCastingMode = shadow };
                 Graphics.RenderMeshInstanced(a, mesh, 0, batch.Matrices);
                 var b = new RenderParams(canopy) { worldBounds = batch.Bounds, shadowCastingMode = shadow };
