@@ -30,7 +30,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 var cause = request.Exception?.GetBaseException();
                 // The server's own delay is used when it reports the chunk as not ready; otherwise
                 // the wait grows 2, 4, 6 s up to 30 s.
-                var wait = cause is SceneryNotReady waits ? waits.RetryAfterSeconds : Mathf.Min(30f, 2f * (attempt + 1));
+                var wait = cause is SceneryNotReady notReady ? notReady.RetryAfterSeconds : Mathf.Min(30f, 2f * (attempt + 1));
                 if (cause is not SceneryNotReady) UnityEngine.Debug.LogWarning($"[scenery] chunk {index}: {cause?.Message}; retrying in {wait:0}s");
                 yield return new WaitForSeconds(wait);
                 attempt++;
