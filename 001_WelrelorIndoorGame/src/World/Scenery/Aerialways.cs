@@ -95,9 +95,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
             }
             // Each end gets a station 9 m beyond its last pylon, pointing away from the
             // neighbouring one.
-            foreach (var (tower, end) in new[] { (supports[0], supports[1]), (supports[supports.Count - 1], supports[supports.Count - 2]) })
+            foreach (var (tower, neighbour) in new[] { (supports[0], supports[1]), (supports[supports.Count - 1], supports[supports.Count - 2]) })
             {
-                var dir = tower.Top - end.Top;
+                var dir = tower.Top - neighbour.Top;
                 dir.y = 0;
                 dir.Normalize();
                 var at = tower.Top + dir * 9f;

@@ -50,7 +50,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
             float half = Width(a) / 2;
             // The asphalt sits 5 cm up, under the paint at 8 cm, so the bars are drawn on top
             // rather than fighting the surface.
-            Ways.Ribbon(line, half, 5e-2f, Asphalt, ctx, mesh);
+            Ways.Ribbon(line, half, 0.05f, Asphalt, ctx, mesh);
             // Taxiways get the strip alone and no bars.
             if (a.Kind == "taxiway") return;
 
@@ -62,7 +62,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
             for (int i = 0; i + 1 < along.Count; i += 2)
             {
                 var bar = new List<Vector2> { along[i], along[i + 1] };
-                Ways.Ribbon(bar, 0.25f, 8e-2f, Paint, ctx, mesh);
+                Ways.Ribbon(bar, 0.25f, 0.08f, Paint, ctx, mesh);
             }
         }
 
@@ -71,7 +71,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
             if (line == null || line.Count < 2) return;
             // At 4.5 cm the grass sits just under a runway's 5 cm, so a runway drawn over it stays
             // on top.
-            Ways.Ribbon(line, PisteHalfW, 4.5e-2f, PisteGrass, ctx, mesh);
+            Ways.Ribbon(line, PisteHalfW, 0.045f, PisteGrass, ctx, mesh);
         }
 
         /// <summary>
@@ -99,8 +99,8 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 // The 0.75 m slab is centred 10 cm below half the platform height, so it runs from
                 // 0.475 m below the ground up to 0.275 m above it; its length gets 10 cm extra so
                 // neighbouring pieces overlap at bends.
-                Solid.Box(mesh, Slab, new Vector3(mid.x, y + PlatformH / 2 - 1e-1f, mid.y),
-                          dir, PlatformHalfW * 2, 0.75f, len + 1e-1f);
+                Solid.Box(mesh, Slab, new Vector3(mid.x, y + PlatformH / 2 - 0.1f, mid.y),
+                          dir, PlatformHalfW * 2, 0.75f, len + 0.1f);
                 // Only placed pieces count, so gaps by the road or off the ground push the next
                 // canopy further along.
                 sinceCanopy += len;

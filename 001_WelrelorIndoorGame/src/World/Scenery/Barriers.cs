@@ -46,7 +46,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 case "retaining_wall": return new Profile { Height = 2.4f, Thickness = 0.5f, Colour = Hex(0x9a978f) , KeepOut = true};
                 case "city_wall": return new Profile { Height = 4.5f, Thickness = 0.9f, Colour = Hex(0xa79f8d) , KeepOut = true};
                 case "hedge": return new Profile { Height = 1.2f, Thickness = 0.7f, Colour = Hex(0x5c7d43) };
-                case "fence": return new Profile { Height = 1.0f, Thickness = 1e-1f, Colour = Hex(0x6b5f52) };
+                case "fence": return new Profile { Height = 1.0f, Thickness = 0.1f, Colour = Hex(0x6b5f52) };
                 case "guard_rail": return new Profile { Height = 0.32f, Thickness = 0.12f, Colour = Hex(0xa8adb2), Rail = true, RailTopM = 0.75f };
                 case "dam": return new Profile { Height = 6.0f, Thickness = 4.0f, Colour = Hex(0xa8a49c), KeepOut = true, Wet = true, SinkM = 2.5f};
                 case "weir": return new Profile { Height = 1.4f, Thickness = 2.2f, Colour = Hex(0xa8a49c), KeepOut = true, Wet = true, SinkM = 1.0f};
@@ -91,9 +91,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
             var any = false;
             foreach (var spot in Walk(line, SegmentM))
             {
-                // The loop variable can't be assigned, so a copy is taken.
-                var s = spot;
-                float x = s.At.x, z = s.At.y;
+                float x = spot.At.x, z = spot.At.y;
                 if (!ctx.Ground.Contains(x, z)) { Skipped++; continue; }
                 // Nothing on or right beside the road, nor on a surface
                 // already claimed
@@ -109,11 +107,11 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 {
                     // the rail band up to RailTopM, and a post 10 cm
                     // square under it
-                    Box(mesh, profile.Colour, s.At, s.Dir, profile.Thickness, s.Length + 6e-2f,
+                    Box(mesh, profile.Colour, spot.At, spot.Dir, profile.Thickness, spot.Length + 0.06f,
                         y + profile.RailTopM - profile.Height, y + profile.RailTopM);
-                    Box(mesh, PostColour, s.At, s.Dir, 1e-1f, 1e-1f, y, y + profile.RailTopM);
+                    Box(mesh, PostColour, spot.At, spot.Dir, 0.1f, 0.1f, y, y + profile.RailTopM);
                 }
-                else Box(mesh, profile.Colour, s.At, s.Dir, profile.Thickness, s.Length + 6e-2f,
+                else Box(mesh, profile.Colour, spot.At, spot.Dir, profile.Thickness, spot.Length + 0.06f,
                          y - profile.SinkM, y + profile.Height - profile.SinkM);
                 any = true;
             }

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using MoB = Welrelor.Indoor.Game.Route.RoutePath;
+using Welrelor.Indoor.Game.Route;
 
 namespace Welrelor.Indoor.Game.World.Scenery
 {
@@ -45,14 +45,14 @@ namespace Welrelor.Indoor.Game.World.Scenery
             return roll < 0.65f ? Kind.Arch : Kind.Beam;
         }
 
-        public static void Build(MoB path, float alongM, float spanM, MeshAccumulator mesh, TerrainField ground)
+        public static void Build(RoutePath path, float alongM, float spanM, MeshAccumulator mesh, TerrainField ground)
         {
             var st = new List<Vector3>();
             // At least two bays: a 30 m span gives ceil(6.67) = 7 bays, so 8 points centred on
             // alongM.
             int bays = Mathf.Max(2, Mathf.CeilToInt(spanM / BayM));
             for (int i = 0; i <= bays; i++)
-                st.Add(path.PointAt(alongM - spanM / 2 + spanM * i / bays) + Vector3.up * 5e-2f);
+                st.Add(path.PointAt(alongM - spanM / 2 + spanM * i / bays) + Vector3.up * 0.05f);
             // The roll is seeded from the rounded middle point, so the same place always gets the
             // same kind.
             var roll = Buildings.Random(Mathf.Round(st[bays / 2].x), Mathf.Round(-st[bays / 2].z));
@@ -75,8 +75,8 @@ namespace Welrelor.Indoor.Game.World.Scenery
             if (along.Count > MaxBays + 1) along = along.GetRange(0, MaxBays + 1);
 
             // the deck runs straight between the ground at its two ends
-            float y0 = ctx.Ground.HeightAt(along[0].x, along[0].y) + 5e-2f;
-            float y1 = ctx.Ground.HeightAt(along[along.Count - 1].x, along[along.Count - 1].y) + 5e-2f;
+            float y0 = ctx.Ground.HeightAt(along[0].x, along[0].y) + 0.05f;
+            float y1 = ctx.Ground.HeightAt(along[along.Count - 1].x, along[along.Count - 1].y) + 0.05f;
             var st = new List<Vector3>();
             for (int i = 0; i < along.Count; i++)
             {
@@ -88,7 +88,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 {
                     var (d, ry) = ctx.Road.Nearest(along[i].x, along[i].y, 60f);
                     // Points with no route within 60 m keep the straight line's height.
-                    if (d < 60f) y = ry + 5e-2f;
+                    if (d < 60f) y = ry + 0.05f;
                 }
                 st.Add(new Vector3(along[i].x, y, along[i].y));
             }
@@ -96,8 +96,6 @@ namespace Welrelor.Indoor.Game.World.Scenery
             if (!ridden) Clear(st, ctx.Road);
 
             float span = (along[along.Count - 1] - along[0]).magnitude;
-            // This roll's value is not used.
-            Buildings.Random(Mathf.Round(st[st.Count / 2].x), Mathf.Round(-st[st.Count / 2].z))();
             var kind = tag switch
             {
                 "arch" => Kind.Arch,
@@ -152,7 +150,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 Vector3 a = st[i], b = st[i + 1], d = b - a, flat = new Vector3(d.x, 0, d.z);
                 var across = Vector3.Cross(Vector3.up, flat.normalized);
                 var mid = (a + b) / 2;
-                Solid.Box(mesh, deck, mid - Vector3.up * deckT / 2, d, dw, deckT, d.magnitude + 8e-2f);
+                Solid.Box(mesh, deck, mid - Vector3.up * deckT / 2, d, dw, deckT, d.magnitude + 0.08f);
 
                 float k = halfW + 0.25f, kh = arch ? 0.42f : 0.26f, kt = arch ? 0.95f : 0.8f;
                 foreach (float s in new[] { 1f, -1f })
@@ -217,7 +215,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                     Vector3 p = At((float)s / n), q = At((float)(s + 1) / n);
                     var across = Vector3.Cross(Vector3.up, new Vector3(b.x - a.x, 0, b.z - a.z).normalized);
                     Solid.Box(mesh, col, (p + q) / 2, q - p, deckW * 0.85f, 0.55f,
-                              (q - p).magnitude + 1e-1f, across);
+                              (q - p).magnitude + 0.1f, across);
                 }
             }
         }
@@ -234,7 +232,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 foreach (float s in new[] { 1f, -1f })
                 {
                     Vector3 off = across * (k * s);
-                    Solid.Box(mesh, col, mid + off + Vector3.up * th, d, cw, 0.3f, d.magnitude + 5e-2f);
+                    Solid.Box(mesh, col, mid + off + Vector3.up * th, d, cw, 0.3f, d.magnitude + 0.05f);
                     // Verticals stand at each bay's start point only, so the far end has no
                     // closing post.
                     Solid.Box(mesh, col, a + off + Vector3.up * th / 2, Vector3.up, 0.2f, 0.2f, th);
@@ -259,7 +257,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
             float ph = 14f; // above the deck
             // The cable starts 14 m above the deck at each pylon and sags up to 4 m at midway,
             // following any slope in the deck.
-            System.Func<int, float> Sag = n => st[n].y + ph - 4.0f * Mathf.Sin(Mathf.PI * Mathf.Clamp01((n - t0) / (float)(t1 - t0)));
+            System.Func<int, float> CableY = n => st[n].y + ph - 4.0f * Mathf.Sin(Mathf.PI * Mathf.Clamp01((n - t0) / (float)(t1 - t0)));
             // Needs at least two bays between pylons and a point after the far pylon; otherwise
             // the bridge gets no supports above the deck.
             if (t1 - t0 < 2 || t1 >= bays) return;
@@ -285,7 +283,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 foreach (float s in new[] { 1f, -1f })
                 {
                     Vector3 off = across * (k * s);
-                    Vector3 p = new Vector3(a.x, Sag(i), a.z) + off, q = new Vector3(b.x, Sag(i + 1), b.z) + off;
+                    Vector3 p = new Vector3(a.x, CableY(i), a.z) + off, q = new Vector3(b.x, CableY(i + 1), b.z) + off;
                     Solid.Box(mesh, col, (p + q) / 2, q - p, 0.18f, 0.18f, (q - p).magnitude);
 
                     // hangers every other bay - enough to read, half the thin boxes

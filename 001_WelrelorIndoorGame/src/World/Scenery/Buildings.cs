@@ -152,7 +152,6 @@ namespace Welrelor.Indoor.Game.World.Scenery
 
         public static bool Extrude(MapBuilding b, Context ctx, MeshAccumulator mesh)
         {
-            Footing _;
             return Extrude(b, ctx, mesh, out _);
         }
 
@@ -237,16 +236,16 @@ namespace Welrelor.Indoor.Game.World.Scenery
             // buried by 0.35 m. The seat and the eaves are taken from the highest ground sample,
             // so the roof clears the ground everywhere.
             var baseY = baseMax;
-            var topY = baseMin - HeadroomM;
+            var footY = baseMin - HeadroomM;
             // Without a tagged height, a footprint over 900 m2 gets 4.5 m and anything smaller
             // gets 6.5 m. Either way the height is never below MinWallM.
-            var h = Mathf.Max(MinWallM, (b.H > 0f) ? b.H : (area > 900f) ? 4.5f : MaxRidgeM);
+            var h = Mathf.Max(MinWallM, (b.H > 0f) ? b.H : (area > 900f) ? 4.5f : 6.5f);
 
             // The seeds use the mirrored z, so the same building always gets the same roof and colours
-            var signedCz = -cz;
+            var mirroredCz = -cz;
             // The rand() calls must keep this order, roof roll first and then ridge variation, or
             // every building's roof and ridge would change.
-            var rand = Random(JsRound(cx) * 7 + 101, JsRound(signedCz) * 3 - 53);
+            var rand = Random(JsRound(cx) * 7 + 101, JsRound(mirroredCz) * 3 - 53);
             var roof = ChooseRoof(b.Roof, h, area, rand());
             // A pyramid over a concave ring would slope outside the walls from the apex, so a
             // concave ring falls back to flat.
@@ -278,12 +277,12 @@ namespace Welrelor.Indoor.Game.World.Scenery
             };
 
             //   The body first, the roof over it
-            var pick = Random(cx, signedCz);
+            var pick = Random(cx, mirroredCz);
             // An unparseable or missing tagged colour falls back to the palette; the pick for the
             // roof colour is only drawn for pitched roofs.
             var wall = Hex(b.WallColour) ?? Colour(WallColours[((int)(pick() * WallColours.Length)) % WallColours.Length]);
             var top = Hex(b.RoofColour) ?? ((roof == Roof.Flat) ? Colour(FlatRoofColour) : Colour(PitchedRoofColours[((int)(pick() * PitchedRoofColours.Length)) % PitchedRoofColours.Length]));
-            Walls(mesh, wall, ring, topY, eavesY);
+            Walls(mesh, wall, ring, footY, eavesY);
 
             // Openings: One quad per aperture, measured off the real perimeter
             Facades(ctx.Facades ?? mesh, ring, cx, cz, baseY, eavesY, area, ctx, b.Kind);
@@ -304,8 +303,8 @@ namespace Welrelor.Indoor.Game.World.Scenery
                     break;
                 case Roof.Gable:
                     // Sized to the building's box, scaled down when the box reaches further than the footprint
-                    var leys = RoofFitScale(ring, cx, cz, b.W > 0f ? b.W : span, b.D > 0f ? b.D : span);
-                    Gable(mesh, wall, top, cx, cz, ((b.W > 0f) ? b.W : span) * leys, ((b.D > 0f) ? b.D : span) * leys, b.A, eavesY, eavesY + ridge);
+                    var fit = RoofFitScale(ring, cx, cz, b.W > 0f ? b.W : span, b.D > 0f ? b.D : span);
+                    Gable(mesh, wall, top, cx, cz, ((b.W > 0f) ? b.W : span) * fit, ((b.D > 0f) ? b.D : span) * fit, b.A, eavesY, eavesY + ridge);
 
                     //   The footprint is closed at the eaves under the gable
                     FlatTop(mesh, top, ring, eavesY);
@@ -567,13 +566,11 @@ namespace Welrelor.Indoor.Game.World.Scenery
             // buildings of one block share them
             var band = Mathf.FloorToInt(wallH / HeightBandM);
             // The block is a 70 m grid cell and the band is a 14 m step of wall height.
-            // PitchedMaxHeightM is used here only as a multiplier in the seed.
-            var rand = Random(Mathf.Floor(cx / BlockM) * PitchedMaxHeightM + (band * 7), Mathf.Floor(-cz / BlockM) * 17 - (band * 3));
+            var rand = Random(Mathf.Floor(cx / BlockM) * 13f + (band * 7), Mathf.Floor(-cz / BlockM) * 17 - (band * 3));
             var spacing = MinSpacingM + (rand() * (MaxSpacingM - MinSpacingM));
-            // MinPierM (0.9) doubles as a scale base here, so windows are 0.9 to 1.15 times
-            // WindowW wide.
-            var winW = WindowW * (MinPierM + (rand() * 0.25f));
-            var winH = WindowH * (MinPierM + (rand() * 0.3f));
+            // Windows are 0.9 to 1.15 times WindowW wide.
+            var winW = WindowW * (0.9f + (rand() * 0.25f));
+            var winH = WindowH * (0.9f + (rand() * 0.3f));
             var glass = Colour((uint)GlassColours[((int)(rand() * GlassColours.Length)) % GlassColours.Length]);
             var trim = Colour((uint)TrimColours[((int)(rand() * TrimColours.Length)) % TrimColours.Length]);
 
@@ -586,9 +583,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 // The edge with the smallest first item from Nearest within 200 m is taken; if no
                 // edge gets below float.MaxValue, nearEdge stays -1 and no wall gets a door.
                 var near = ctx.Road.Nearest(mid.x, mid.y, 200f);
-                if (near.Item1 < nearDist)
+                if (near.distanceM < nearDist)
                 {
-                    nearDist = near.Item1;
+                    nearDist = near.distanceM;
                     nearEdge = e;
                 };
             };
@@ -599,7 +596,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
             // The fascia colour uses its own seed per building, not the block seed, so
             // neighbouring shops differ.
             var fascia = Colour((uint)FasciaColours[((int)(Random(cx * 3f, cz * 5f)() * FasciaColours.Length)) % FasciaColours.Length]);
-            var pivotOut = new Vector2(cx, cz);
+            var centre = new Vector2(cx, cz);
             var budget = 0;
             // MaxOpenings caps the quads for the whole building at 150, counted across every wall.
             for (var e = 0; e < ring.Count && budget < MaxOpenings; e++)
@@ -616,7 +613,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 var outward = new Vector2(along.y, -along.x);
 
                 // Whichever side faces away from the footprint centroid
-                if (Vector2.Dot(outward, ((a + b) / 2f) - pivotOut) < 0f)
+                if (Vector2.Dot(outward, ((a + b) / 2f) - centre) < 0f)
                 {
                     outward *= -1f;
                 };
@@ -638,11 +635,11 @@ namespace Welrelor.Indoor.Game.World.Scenery
                     mesh.Quad(o.Door ? DoorColour : glass, new Vector3(l.x, lo, l.y), new Vector3(l.x, hi, l.y), new Vector3(rt.x, hi, rt.y), new Vector3(rt.x, lo, rt.y));
                     if (o.Shop)
                     {
-                        var lsb = hi + 0.12f;
-                        var ltp = lsb + FasciaH;
-                        var ls = l - (along * 0.15f) + (outward * 0.03f);
-                        var lp = rt + (along * 0.15f) + (outward * 0.03f);
-                        mesh.Quad(fascia, new Vector3(ls.x, lsb, ls.y), new Vector3(ls.x, ltp, ls.y), new Vector3(lp.x, ltp, lp.y), new Vector3(lp.x, lsb, lp.y));
+                        var fasciaLo = hi + 0.12f;
+                        var fasciaHi = fasciaLo + FasciaH;
+                        var fasciaL = l - (along * 0.15f) + (outward * 0.03f);
+                        var fasciaR = rt + (along * 0.15f) + (outward * 0.03f);
+                        mesh.Quad(fascia, new Vector3(fasciaL.x, fasciaLo, fasciaL.y), new Vector3(fasciaL.x, fasciaHi, fasciaL.y), new Vector3(fasciaR.x, fasciaHi, fasciaR.y), new Vector3(fasciaR.x, fasciaLo, fasciaR.y));
                     }
                     else
                     {
@@ -735,11 +732,11 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 };
                 // The points along an edge are about every 4 m, with at most 11 of them. An edge
                 // under 8 m is only checked at its corners.
-                var storeys = Mathf.Min(MaxStoreys, Mathf.FloorToInt(Vector2.Distance(a, b) / 4f));
-                for (var s = 1; s < storeys; s++)
+                var steps = Mathf.Min(MaxStoreys, Mathf.FloorToInt(Vector2.Distance(a, b) / 4f));
+                for (var s = 1; s < steps; s++)
                 {
-                    var from = Vector2.Lerp(a, b, s / (float)storeys);
-                    if (!Clear(from.x, from.y))
+                    var p = Vector2.Lerp(a, b, s / (float)steps);
+                    if (!Clear(p.x, p.y))
                     {
                         return false;
                     };
@@ -813,10 +810,10 @@ namespace Welrelor.Indoor.Game.World.Scenery
             var vz = Mathf.Cos(heading);
             // P mirrors z, rotates, and mirrors back, so the heading turns the same way as in
             // Footprint's box.
-            var webCz = -cz;
+            var mirroredCz = -cz;
             Vector3 P(float s, float t, float y)
             {
-                return new Vector3(cx + (s * ux) + (t * vx), y, -(webCz + (s * uz) + (t * vz)));
+                return new Vector3(cx + (s * ux) + (t * vx), y, -(mirroredCz + (s * uz) + (t * vz)));
             };
             var e0 = P(-halfLong, -halfShort, eavesY);
             var e1 = P(halfLong, -halfShort, eavesY);

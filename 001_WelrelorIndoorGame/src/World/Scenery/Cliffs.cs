@@ -53,7 +53,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 var r = Buildings.Random(mid.x, -mid.y)();
 
                 // The slab's centre, set off the line along its normal
-                var toward = mid + (nrm * (0.6f + (r * 0.4f)));
+                var centre = mid + (nrm * (0.6f + (r * 0.4f)));
 
                 // The top stands a little above the ground at the segment's middle, the rest sinks into it
                 var baseY = ctx.Ground.HeightAt(mid.x, mid.y);
@@ -61,10 +61,10 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 // so most of the slab is buried.
                 var h = FaceHeightM * (0.8f + (r * 0.4f));
                 var topY = baseY + 0.4f + (r * 0.5f);
-                var size = new Vector3(axis.x, 0f, axis.y);
+                var along = new Vector3(axis.x, 0f, axis.y);
                 // The length is extended by 0.3 m so that neighbouring slabs overlap without gaps
                 // at the joints.
-                Solid.Box(mesh, Rock[(int)(r * 3f) % 3], new Vector3(toward.x, topY - (h / 2f), toward.y), size, FaceThickM * (0.9f + (r * 0.5f)), h, len + 0.3f, new Vector3(nrm.x, 0f, nrm.y));
+                Solid.Box(mesh, Rock[(int)(r * 3f) % 3], new Vector3(centre.x, topY - (h / 2f), centre.y), along, FaceThickM * (0.9f + (r * 0.5f)), h, len + 0.3f, new Vector3(nrm.x, 0f, nrm.y));
                 Slabs++;
             };
         }

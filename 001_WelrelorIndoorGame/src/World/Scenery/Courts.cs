@@ -56,16 +56,16 @@ namespace Welrelor.Indoor.Game.World.Scenery
  
             // Court angle A turns the local axes; u is the long axis and v lies at right angles to
             // it on the ground.
-            var slopeRight = new Vector3(Mathf.Cos(court.A), 0f, -Mathf.Sin(court.A));
-            var slopeUp = new Vector3(-slopeRight.z, 0f, slopeRight.x);
+            var u = new Vector3(Mathf.Cos(court.A), 0f, -Mathf.Sin(court.A));
+            var v = new Vector3(-u.z, 0f, u.x);
             var c = new Vector3(centre.x, top, centre.y);
             if (football)
             {
-                Football(mesh, c, slopeRight, slopeUp, court.W, court.D, low);
+                Football(mesh, c, u, v, court.W, court.D, low);
             }
             else
             {
-                Basketball(mesh, c, slopeRight, slopeUp, low);
+                Basketball(mesh, c, u, v, low);
             }
  
             Built++;

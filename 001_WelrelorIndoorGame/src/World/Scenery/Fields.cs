@@ -312,10 +312,10 @@ namespace Welrelor.Indoor.Game.World.Scenery
                     }
                     foreach (var (p, q) in new[] { (l0, tip), (tip, l1) })
                     {
-                        Vector3 b = p + Vector3.down * 0.15f, bq = q + Vector3.down * 0.15f;
-                        Vector3 qq = q + Vector3.up * 0.75f, p2 = p + Vector3.up * 0.75f;
-                        mesh.Quad(black ? HullDark : Hull, b, bq, qq, p2);
-                        mesh.Quad(black ? HullDark : Hull, b, p2, qq, bq);
+                        Vector3 pLo = p + Vector3.down * 0.15f, qLo = q + Vector3.down * 0.15f;
+                        Vector3 qHi = q + Vector3.up * 0.75f, pHi = p + Vector3.up * 0.75f;
+                        mesh.Quad(black ? HullDark : Hull, pLo, qLo, qHi, pHi);
+                        mesh.Quad(black ? HullDark : Hull, pLo, pHi, qHi, qLo);
                     }
                     Solid.Box(mesh, Cabin, hullAt - bow * 0.6f + Vector3.up * 1.15f, bow,
                               1.6f, 0.8f, length * 0.35f, across: A);

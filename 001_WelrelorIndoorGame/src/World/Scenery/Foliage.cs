@@ -124,7 +124,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
         static void Blob(ColouredMesh m, System.Random r, Vector3 centre, float radius,
             float squash, Color32 colour, float jitter = 0.18f)
         {
-            var ico = new[]
+            var corners = new[]
             {
                 Vector3.up, Vector3.down, Vector3.left, Vector3.right, Vector3.forward, Vector3.back,
             };
@@ -149,9 +149,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
             Color shade = colour;
             for (int f = 0; f < 8; f++)
             {
-                var v0 = ico[faces[f, 0]];
-                var v1 = ico[faces[f, 1]];
-                var v2 = ico[faces[f, 2]];
+                var v0 = corners[faces[f, 0]];
+                var v1 = corners[faces[f, 1]];
+                var v2 = corners[faces[f, 2]];
                 var m01 = v0 + v1;
                 var m12 = v1 + v2;
                 var m20 = v2 + v0;
@@ -167,8 +167,8 @@ namespace Welrelor.Indoor.Game.World.Scenery
                     col.a = 255;
                     int ia = m.Vertex(pa, col), ib = m.Vertex(pb, col), ic = m.Vertex(pc, col);
                     // winding by outward normal so back faces are not the only ones
-                    var out1 = (pa + pb + pc) / 3f - (centre + Vector3.up * radius * squash * 0.8f);
-                    if (Vector3.Dot(Vector3.Cross(pb - pa, pc - pa), out1) >= 0)
+                    var outward = (pa + pb + pc) / 3f - (centre + Vector3.up * radius * squash * 0.8f);
+                    if (Vector3.Dot(Vector3.Cross(pb - pa, pc - pa), outward) >= 0)
                     {
                         m.Triangle(ia, ib, ic);
                     }
@@ -281,7 +281,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 var bounds = new Bounds(matrices[0].GetColumn(3), Vector3.one * 2f);
                 foreach (var m in matrices)
                 {
-                    bounds.Encapsulate(new Bounds((Vector3)(m.GetColumn(3) + new Vector4(0, 0.6f, 0, 0)), Vector3.one * 2.4f));
+                    bounds.Encapsulate(new Bounds(m.GetColumn(3) + new Vector4(0, 0.6f, 0, 0), Vector3.one * 2.4f));
                 }
                 for (int i = 0; i < matrices.Count; i += InstanceBatch)
                 {

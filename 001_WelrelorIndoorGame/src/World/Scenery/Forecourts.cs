@@ -20,7 +20,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
         const float SlabT = 0.34f;
         const float FasciaH = 0.85f, FasciaT = 0.18f;
         const float ColumnW = 0.44f;
-        const float ApronT = 0.12f;
+        const float GlassT = 0.12f;
         const float IslandW = 1.5f, IslandH = 0.2f;
         const float PumpH = 1.8f;
         const float Setback = 1.5f;
@@ -48,15 +48,15 @@ namespace Welrelor.Indoor.Game.World.Scenery
             {
                 return false;
             }
-            var (junction, axis) = hit.Value;
-            var outward = centre - junction;
+            var (onRoad, axis) = hit.Value;
+            var outward = centre - onRoad;
             outward = outward.sqrMagnitude > 1e-4f ? outward.normalized : new Vector2(axis.y, -axis.x);
             var side = new Vector2(-outward.y, outward.x);
             // The lot's area decides the station's SCALE: a large lot gets the
             // extra island.
             bool wide = (s.W > 0 ? s.W : 24f) * (s.D > 0 ? s.D : CanopyW) >= 700f;
             float width = wide ? CanopyW + 4f : CanopyW;
-            var origin = junction + outward * 7.3f;
+            var origin = onRoad + outward * 7.3f;
             // nine probes: across the lot and outward from the road
             float span = CanopyD + 3f;
             float low = float.MaxValue, high = float.MinValue;
@@ -129,11 +129,11 @@ namespace Welrelor.Indoor.Game.World.Scenery
             // the shop stands beside the canopy — most stations only
             if ((int)(roll * 1000f) % 5 != 0)
             {
-                float shopZ = -(width * 0.5f + ShopW * 0.5f + 1.2f);
-                Put(ShopWall, shopZ, ShopH * 0.5f, slab, ShopW, ShopH, ShopD);
-                Put(colour, shopZ, ShopH + SlabT * 0.5f, slab, CanopyD, SlabT, 7f);
-                Put(Glass, shopZ + ShopW * 0.5f - 0.05f, ShopH * 0.55f, slab,
-                    ApronT, ShopH * 0.62f, ShopD * 0.78f);
+                float shopX = -(width * 0.5f + ShopW * 0.5f + 1.2f);
+                Put(ShopWall, shopX, ShopH * 0.5f, slab, ShopW, ShopH, ShopD);
+                Put(colour, shopX, ShopH + SlabT * 0.5f, slab, CanopyD, SlabT, 7f);
+                Put(Glass, shopX + ShopW * 0.5f - 0.05f, ShopH * 0.55f, slab,
+                    GlassT, ShopH * 0.62f, ShopD * 0.78f);
             }
             Stations++;
             return true;

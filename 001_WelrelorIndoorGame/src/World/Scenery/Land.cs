@@ -126,9 +126,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
         {
             // The colour is packed as 0xRRGGBB in the low 24 bits.
             ToHsl(new Color(((rgb >> 16) & 255) / 255f, ((rgb >> 8) & 255) / 255f, (rgb & 255) / 255f), out var h, out var s, out var l);
-            // Hue wraps around the colour wheel instead of clamping; it reuses LiftM, so hue moves
-            // by at most ±0.025 of a turn.
-            h = Mathf.Repeat(h + ((float)random.NextDouble() - 0.5f) * LiftM, 1f);
+            // Hue wraps around the colour wheel instead of clamping, and moves by at most ±0.025
+            // of a turn.
+            h = Mathf.Repeat(h + ((float)random.NextDouble() - 0.5f) * 0.05f, 1f);
             // Saturation moves by at most ±0.08 and lightness by at most ±0.055, both kept within
             // 0 to 1.
             s = Mathf.Clamp01(s + ((float)random.NextDouble() - 0.5f) * 0.16f);

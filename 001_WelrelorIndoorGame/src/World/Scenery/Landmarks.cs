@@ -44,18 +44,18 @@ namespace Welrelor.Indoor.Game.World.Scenery
             if (!ok) return false;
 
             // A missing width or depth is taken as 10 m.
-            var long_ = b.W > 0 ? b.W : 10f;
-            var short_ = b.D > 0 ? b.D : 10f;
+            var length = b.W > 0 ? b.W : 10f;
+            var breadth = b.D > 0 ? b.D : 10f;
             // Belfry is twice the building height, kept between 16 and 45 m; for example a 12 m
             // body gives 24 m.
             var belfry = Mathf.Clamp((b.H > 0 ? b.H : 12f) * 2f, 16f, 45f);
-            var size = Mathf.Clamp(Mathf.Min(long_, short_) * 0.55f, 3f, 7f);
+            var size = Mathf.Clamp(Mathf.Min(length, breadth) * 0.55f, 3f, 7f);
 
             var (u, v) = Axes(b.A);
             // Moves the tower along u toward one end of the body, 85% of the way while keeping it
             // inside. Example: a 20 m long body with a 5.5 m tower gives an offset of −0.85 × 7.25
             // ≈ −6.2 m.
-            var at = footing.Centre + u * (-0.85f * (long_ / 2f - size / 2f));
+            var at = footing.Centre + u * (-0.85f * (length / 2f - size / 2f));
 
             // A tower that would stand on a road is left out; the body
             // alone stays.
@@ -74,7 +74,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
         {
             var wall = b.WallColour;
             var roof = b.Roof;
-            var eave = b.H;
+            var savedH = b.H;
             // The roof is forced flat so the battlements have an edge to stand on; colour, roof
             // and height are all put back after extrusion.
             b.WallColour = b.WallColour ?? "#d6cdba";
@@ -84,17 +84,17 @@ namespace Welrelor.Indoor.Game.World.Scenery
             var ok = Buildings.Extrude(b, ctx, mesh, out var footing);
             b.WallColour = wall;
             b.Roof = roof;
-            b.H = eave;
+            b.H = savedH;
             if (!ok) return false;
 
             // The merlons run along the extruded outline at the eaves.
             Battlements(mesh, footing.Ring, footing.EavesY);
 
-            var half = Mathf.Max(b.W > 0 ? b.W : 14f, b.D > 0 ? b.D : 14f);
+            var longest = Mathf.Max(b.W > 0 ? b.W : 14f, b.D > 0 ? b.D : 14f);
             // The keep is 5 m taller than the body, kept between 14 and 40 m. It reads the
             // restored height, so a missing height gives 20 m, not 17 m.
             var height = Mathf.Clamp((b.H > 0 ? b.H : 15f) + 5f, 14f, 40f);
-            var size = Mathf.Clamp(half * 0.16f, 4f, 9f);
+            var size = Mathf.Clamp(longest * 0.16f, 4f, 9f);
 
             var (u, v) = Axes(b.A);
             // The keep sits off-centre in the footprint.
@@ -187,16 +187,15 @@ namespace Welrelor.Indoor.Game.World.Scenery
             foreach (var d in new[] { u, -u, v, -v })
             {
                 var side = new Vector2(-d.y, d.x);
-                // Louvres stand 5 cm proof of the wall face so they do not fight it.
+                // Louvres stand 5 cm proud of the wall face so they do not fight it.
                 var face = at + d * (size / 2f + 0.05f);
-                // Top is below bottom here; Outward fixes the winding either way.
-                var top = y1 - size * 0.9f;
-                var bottom = y1 - size * 0.25f;
+                var low = y1 - size * 0.9f;
+                var high = y1 - size * 0.25f;
                 var w = size * 0.18f;
-                var p0 = new Vector3(face.x - side.x * w, top, face.y - side.y * w);
-                var p1 = new Vector3(face.x + side.x * w, top, face.y + side.y * w);
-                Outward(mesh, Louvre, p0, p1, new Vector3(p1.x, bottom, p1.z), new Vector3(p0.x, bottom, p0.z),
-                    new Vector3(at.x, (top + bottom) / 2f, at.y));
+                var p0 = new Vector3(face.x - side.x * w, low, face.y - side.y * w);
+                var p1 = new Vector3(face.x + side.x * w, low, face.y + side.y * w);
+                Outward(mesh, Louvre, p0, p1, new Vector3(p1.x, high, p1.z), new Vector3(p0.x, high, p0.z),
+                    new Vector3(at.x, (low + high) / 2f, at.y));
             }
         }
 
@@ -241,8 +240,8 @@ namespace Welrelor.Indoor.Game.World.Scenery
         {
             // The face centre is measured against a point inside the solid; a non-negative dot
             // keeps a,b,c,d order, otherwise it is reversed.
-            var outward = (a + b + c) / 3f;
-            if (Vector3.Dot(Vector3.Cross(b - a, c - a), outward - inside) >= 0) mesh.Quad(colour, a, b, c, d);
+            var faceCentre = (a + b + c) / 3f;
+            if (Vector3.Dot(Vector3.Cross(b - a, c - a), faceCentre - inside) >= 0) mesh.Quad(colour, a, b, c, d);
             else mesh.Quad(colour, a, d, c, b);
         }
     }
