@@ -4,7 +4,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace Welrelor.Indoor.Game.World.Scenery
 {

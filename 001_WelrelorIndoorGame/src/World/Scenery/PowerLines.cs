@@ -22,17 +22,17 @@ namespace Welrelor.Indoor.Game.World.Scenery
             float h = minor ? 8.5f : 28f;                 // structure height; the wire hangs just under the cross-arms
             // Example: pylons give 28 × 0.78 = 21.84 m, poles 8.5 × 0.92 = 7.82 m, level with the
             // pole cross-arm.
-            float sag = h * (minor ? .92f : .78f);        // wire height above ground at the supports
+            float hangHeight = h * (minor ? .92f : .78f); // wire height above ground at the supports
             var nodes = new List<Node>();
             foreach (var (p, normal) in Sample(line, spacing))
             {
                 // Stations off the chunk or 320 m or more from the route are dropped entirely,
                 // leaving a gap the wires will not span.
-                if (!ctx.Ground.Contains(p.x, p.y) || ctx.Road.Nearest(p.x, p.y, MaxFromRouteM).Item1 >= MaxFromRouteM) continue;
+                if (!ctx.Ground.Contains(p.x, p.y) || ctx.Road.Nearest(p.x, p.y, MaxFromRouteM).distanceM >= MaxFromRouteM) continue;
                 float ground = ctx.Ground.HeightAt(p.x, p.y);
                 // The hang point is kept even where no support stands, so wires still run over
                 // roads and paved ground.
-                nodes.Add(new Node { Hang = new Vector3(p.x, ground + sag, p.y), Normal = normal });
+                nodes.Add(new Node { Hang = new Vector3(p.x, ground + hangHeight, p.y), Normal = normal });
                 if (ctx.Road.Within(p.x, p.y, 8.5f) || ctx.Surfaces.Covers(p.x, p.y, 2f)) continue;
                 if (minor) Pole(mesh, new Vector3(p.x, ground, p.y), normal, h);
                 else Pylon(mesh, new Vector3(p.x, ground, p.y), normal, h);
@@ -67,11 +67,10 @@ namespace Welrelor.Indoor.Game.World.Scenery
             }
             foreach (var (sa, sb) in new[] { (-1f, -1f), (1f, -1f), (1f, 1f), (-1f, 1f) })
             {
-                // Leg(0) is at the foot and Leg(1) at the mast despite the names; only the
-                // midpoint and length are used.
-                var top = Leg(0f, sa, sb); var bot = Leg(1f, sa, sb);
-                Solid.Box(mesh, Steel, (top + bot) / 2f,
-                    bot - top, .28f, .28f, (bot - top).magnitude);
+                // Leg(0) is at the foot and Leg(1) at the mast; only the midpoint and length are used.
+                var legFoot = Leg(0f, sa, sb); var legHead = Leg(1f, sa, sb);
+                Solid.Box(mesh, Steel, (legFoot + legHead) / 2f,
+                    legHead - legFoot, .28f, .28f, (legHead - legFoot).magnitude);
             }
             // Bracing: tapered steel squares on all four faces at three levels.
             foreach (float level in new[] { .30f, .55f, .78f })

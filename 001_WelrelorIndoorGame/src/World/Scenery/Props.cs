@@ -17,7 +17,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
         public static int Placed;
 
         /// <summary>
-        /// Unused by the shown members; it equals 2π in single precision.
+        /// 2π in single precision.
         /// </summary>
         private const float Tau = 6.2831855f;
 
@@ -125,9 +125,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
 
             // Posts stand at ±1.8 m along the road and ±0.75 m across it. Each post is 2.45 m tall
             // and centred at half that height, so it stands on the ground.
-            foreach (float py in new[] { -1.8f, 1.8f })
-                foreach (float pxo in new[] { -0.75f, 0.75f })
-                    Put(py, 1.225f, pxo, 0.09f, 2.45f, 0.09f, steel);
+            foreach (float along in new[] { -1.8f, 1.8f })
+                foreach (float across in new[] { -0.75f, 0.75f })
+                    Put(along, 1.225f, across, 0.09f, 2.45f, 0.09f, steel);
 
             // The canopy at 2.52 m rests on the 2.45 m post tops, since 2.45 plus half of 0.14 is
             // 2.52. It overhangs the post grid slightly: 4.04 m against 3.6 m, and 1.94 m against
@@ -254,12 +254,12 @@ namespace Welrelor.Indoor.Game.World.Scenery
             {
                 // a 2.6m post with a cross-arm, and a little roof over the top
                 var post = Hex(0x6B4F34);
-                var pale = Hex(0x8A4A38);
+                var roofCol = Hex(0x8A4A38);
                 float yaw = rand() * Mathf.PI * 2;
                 b.Box(0.16f, 2.6f, 0.16f, b.X, b.Y + 1.3f, b.Z, yaw, post);
                 // The cross-arm is centred 0.6 m below the post top.
                 b.Box(1.1f, 0.16f, 0.16f, b.X, b.Y + 2.6f - 0.6f, b.Z, yaw, post);
-                b.Box(0.8f, 0.10f, 0.5f, b.X, b.Y + 2.6f + 0.08f, b.Z, yaw, pale);
+                b.Box(0.8f, 0.10f, 0.5f, b.X, b.Y + 2.6f + 0.08f, b.Z, yaw, roofCol);
             },
 
             ["wayside_shrine"] = (b, rand) =>
@@ -280,7 +280,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
             {
                 // a wooden cabin up on four legs, with a little roof
                 var wood = Hex(0x7A5C3E);
-                var ladderCol = Hex(0x5F4632);
+                var trimCol = Hex(0x5F4632);
                 float yaw = rand() * Mathf.PI * 2;
                 float cos = Mathf.Cos(yaw), sin = Mathf.Sin(yaw);
                 // four legs standing on the ground
@@ -289,9 +289,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 // the cabin on top of the legs, a window in front and the roof over it
                 b.Box(1.9f, 1.4f, 1.9f, b.X, b.Y + 2.8f + 0.7f, b.Z, yaw, wood);
                 // The window is pushed 0.96 m along the box's local z, so it sits on the front of
-                // the 1.9 m cabin. Its colour is the one named ladderCol.
-                b.Piece(yaw, 0, 2.8f + 0.9f, 0.96f, 0.9f, 0.5f, 0.12f, ladderCol);
-                b.Box(2.2f, 0.1f, 2.2f, b.X, b.Y + 2.8f + 1.45f, b.Z, yaw, ladderCol);
+                // the 1.9 m cabin.
+                b.Piece(yaw, 0, 2.8f + 0.9f, 0.96f, 0.9f, 0.5f, 0.12f, trimCol);
+                b.Box(2.2f, 0.1f, 2.2f, b.X, b.Y + 2.8f + 1.45f, b.Z, yaw, trimCol);
             },
 
             ["beehive"] = (b, rand) =>
@@ -618,14 +618,14 @@ namespace Welrelor.Indoor.Game.World.Scenery
             public void Tilted(float sx, float sy, float sz, float cx, float cy, float cz,
                                float yaw, float pitch, Color32 colour)
             {
-                // Pitch tilts y and z about the slab's own x before the yaw turn; Web then applies
-                // the same yaw convention Box uses.
+                // Pitch tilts y and z about the slab's own x before the yaw turn; SlabToWorld then
+                // applies the same yaw convention Box uses.
                 float cp = Mathf.Cos(pitch), sp = Mathf.Sin(pitch);
                 float c = Mathf.Cos(yaw), s = Mathf.Sin(yaw);
 
                 // rotate a point on the slab's own axes into world space, in the same
                 // y-up space Cylinder emits
-                Vector3 Web(float lx, float ly, float lz)
+                Vector3 SlabToWorld(float lx, float ly, float lz)
                 {
                     // lean about its own x: y,z swing by the pitch
                     float ry = ly * cp - lz * sp, rz = ly * sp + lz * cp;
@@ -638,9 +638,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 // Bits 0, 1 and 2 of i pick the x, y and z sign, so corner 7 is (+, +, +). The
                 // face index tuples below depend on this ordering.
                 for (int i = 0; i < 8; i++)
-                    corners[i] = Web((i & 1) == 0 ? -sx / 2 : sx / 2,
-                                     (i & 2) == 0 ? -sy / 2 : sy / 2,
-                                     (i & 4) == 0 ? -sz / 2 : sz / 2);
+                    corners[i] = SlabToWorld((i & 1) == 0 ? -sx / 2 : sx / 2,
+                                             (i & 2) == 0 ? -sy / 2 : sy / 2,
+                                             (i & 4) == 0 ? -sz / 2 : sz / 2);
 
                 // Face winds each quad so its normal points away from this centre, which works
                 // because the shape is convex.

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Vector2 = UnityEngine.Vector2;
-using Vector3 = UnityEngine.Vector3;
 
 namespace Welrelor.Indoor.Game.World.Scenery
 {
@@ -223,13 +221,13 @@ namespace Welrelor.Indoor.Game.World.Scenery
         /// </summary>
         private static void Up(MeshAccumulator mesh, Color32 c, Vector3 a, Vector3 b, Vector3 d, Vector3 e)
         {
-            if (Vector3.Cross((Vector3)b - a, (Vector3)d - a).y >= 0) mesh.Quad(c, a, b, d, e);
+            if (Vector3.Cross(b - a, d - a).y >= 0) mesh.Quad(c, a, b, d, e);
             else mesh.Quad(c, a, e, d, b);
         }
 
         private static void UpTriangle(MeshAccumulator mesh, Color32 c, Vector3 a, Vector3 b, Vector3 d)
         {
-            if (Vector3.Cross((Vector3)b - a, (Vector3)d - a).y >= 0) mesh.Triangle(c, a, b, d);
+            if (Vector3.Cross(b - a, d - a).y >= 0) mesh.Triangle(c, a, b, d);
             else mesh.Triangle(c, a, d, b);
         }
 

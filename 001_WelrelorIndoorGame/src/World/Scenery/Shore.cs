@@ -105,15 +105,15 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 // Central difference of the neighbours; at either end it falls back to a one-sided
                 // step.
                 var dir = (fwdP - back).normalized;
-                // The right-hand perpendicular of the line direction. "inland" here points toward
-                // the seaward vertex, and the beach extends along its negation.
-                var inland = new Vector2(dir.y, -dir.x);
+                // The right-hand perpendicular of the line direction. It points toward the seaward
+                // vertex, and the beach extends along its negation.
+                var toSea = new Vector2(dir.y, -dir.x);
                 var material = zones.MaterialAt(p.x, p.y, out var ring);
 
                 // A break in the strip: marinas, materials with no Character, and ground more than
                 // 6 m above sea level 10 m landward, the side the beach extends to.
                 if ((material == "marina" || !Characters.TryGetValue(material, out bed))
-                    || ctx.Ground.RawAt(p.x - inland.x * 10f, p.y - inland.y * 10f) > b + 6f)
+                    || ctx.Ground.RawAt(p.x - toSea.x * 10f, p.y - toSea.y * 10f) > b + 6f)
                 {
                     Flush();
                     fromRock = float.MaxValue;
@@ -132,14 +132,14 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 // Inside a mapped ring, the width is the ring's own depth measured landward. For
                 // example, 12 m clamped to 2.5..40 is kept at 12, then scaled by 0.85..1.15 from
                 // the roll.
-                var inside = ring != null ? WidthIn(ring, p, -inland) : 0f;
+                var inside = ring != null ? WidthIn(ring, p, -toSea) : 0f;
                 var width = inside > 0f ? Mathf.Clamp(inside, 2.5f, 40f) : bed.Width;
                 width *= 0.85f + roll * 0.3f;
 
                 var at = mesh.VertexCount;
-                var seaward = p + inland * SeawardM;
-                var inner = p - inland * width * 0.5f;
-                var back2 = p - inland * width;
+                var seaward = p + toSea * SeawardM;
+                var inner = p - toSea * width * 0.5f;
+                var back2 = p - toSea * width;
 
                 mesh.Vertex(new Vector3(seaward.x, b - ToeDropM, seaward.y), bed.Wet);
                 mesh.Vertex(new Vector3(p.x, b + WaterlineLiftM, p.y), bed.Wet);
@@ -160,7 +160,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 // without resetting the distance.
                 if (RockSpacing.TryGetValue(material, out var spacing) && fromRock >= spacing && roll > 0.35f)
                 {
-                    var spot = p + inland * (1.5f + roll * 3f);
+                    var spot = p + toSea * (1.5f + roll * 3f);
                     Rock(rocks, new Vector3(spot.x, b - 0.6f, spot.y), 0.6f + roll * 1.1f, roll);
                     fromRock = 0f;
                 }

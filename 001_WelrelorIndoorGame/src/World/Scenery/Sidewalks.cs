@@ -48,7 +48,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 run = new List<Sample>();
             }
 
-            var inUrban = false;
+            var seenOutside = false;
             for (var d = fromM; d <= toM + 0.001f; d += SampleM)
             {
                 var p = path.PointAt(d);
@@ -62,12 +62,12 @@ namespace Welrelor.Indoor.Game.World.Scenery
                     // sample its side offset direction.
                     var across = new Vector2(heading.z, -heading.x);
                     var normal = across.normalized;
-                    if (run.Count == 0) startReal = inUrban;
+                    if (run.Count == 0) startReal = seenOutside;
                     run.Add(new Sample { P = p, N = normal });
                 }
                 else
                 {
-                    inUrban = true;
+                    seenOutside = true;
                     Flush(endReal: true);
                 }
             }
@@ -81,9 +81,9 @@ namespace Welrelor.Indoor.Game.World.Scenery
 
             // Offsets measured from the route centreline: the kerb face at 4.44 m, the kerb top
             // band out to 4.74 m, and the walkway out to 7.24 m.
-            var top = 4.44f;
-            var bandOuter = top + Mathf.Min(KerbBandM, WidthM);
-            var walkTop = top + WidthM;
+            var kerbFace = 4.44f;
+            var bandOuter = kerbFace + Mathf.Min(KerbBandM, WidthM);
+            var walkOuter = kerbFace + WidthM;
 
             var cum = new float[run.Count];
             for (var i = 1; i < run.Count; i++)
@@ -114,17 +114,17 @@ namespace Welrelor.Indoor.Game.World.Scenery
 
                 for (var i = 0; i < run.Count - 1; i++)
                 {
-                    var lo = LiftAt(i);
-                    var loB = LiftAt(i + 1);
+                    var lift = LiftAt(i);
+                    var liftB = LiftAt(i + 1);
 
-                    var outerLo = Point(i, top, 0f);
-                    var outerLoB = Point(i + 1, top, 0f);
-                    var outerHi = Point(i, top, lo);
-                    var outerHiB = Point(i + 1, top, loB);
-                    var bandHi = Point(i, bandOuter, lo);
-                    var bandHiB = Point(i + 1, bandOuter, loB);
-                    var innerHi = Point(i, walkTop, lo);
-                    var innerHiB = Point(i + 1, walkTop, loB);
+                    var outerLo = Point(i, kerbFace, 0f);
+                    var outerLoB = Point(i + 1, kerbFace, 0f);
+                    var outerHi = Point(i, kerbFace, lift);
+                    var outerHiB = Point(i + 1, kerbFace, liftB);
+                    var bandHi = Point(i, bandOuter, lift);
+                    var bandHiB = Point(i + 1, bandOuter, liftB);
+                    var innerHi = Point(i, walkOuter, lift);
+                    var innerHiB = Point(i + 1, walkOuter, liftB);
 
                     // The kerb face is emitted with both windings so it renders from either side.
                     mesh.Quad(KerbColour, outerLo, outerHi, outerHiB, outerLoB);

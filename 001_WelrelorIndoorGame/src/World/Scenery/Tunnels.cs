@@ -30,21 +30,21 @@ namespace Welrelor.Indoor.Game.World.Scenery
         {
             // Springing height is at least 0.5 m and at most half the height. Example: half 5,
             // height 6 gives min(3, 1.75) = 1.75.
-            float crown = Mathf.Max(0.5f, Mathf.Min(height * 0.5f, height - half * 0.85f));
+            float springing = Mathf.Max(0.5f, Mathf.Min(height * 0.5f, height - half * 0.85f));
             // The rest of the height becomes the arch rise, at least 0.3 m; with the example above
             // it is 4.25.
-            float arch = Mathf.Max(0.3f, height - crown);
+            float arch = Mathf.Max(0.3f, height - springing);
             // Side walls start 0.05 m below the station so the floor, dropped 0.03 m, meets them
             // without a visible gap.
-            var s = new List<Vector2> { new Vector2(-half, -0.05f), new Vector2(-half, crown) };
+            var s = new List<Vector2> { new Vector2(-half, -0.05f), new Vector2(-half, springing) };
             for (int i = 1; i < ArchSteps; i++)
             {
                 // Sweeps from pi down toward 0, left to right. The end angles are skipped because
                 // the springing points are added explicitly.
                 float a = Mathf.PI - i / (float)ArchSteps * Mathf.PI;
-                s.Add(new Vector2(Mathf.Cos(a) * half, crown + Mathf.Sin(a) * arch));
+                s.Add(new Vector2(Mathf.Cos(a) * half, springing + Mathf.Sin(a) * arch));
             }
-            s.Add(new Vector2(half, crown));
+            s.Add(new Vector2(half, springing));
             s.Add(new Vector2(half, -0.05f));
             return s;
         }
@@ -99,9 +99,8 @@ namespace Welrelor.Indoor.Game.World.Scenery
 
             // The lining faces a point three metres above the middle of each segment.
             const float sink = 3f;
-            // Section starts at the left floor corner, so bottom is minus the half-width, and
-            // Across times bottom reaches the left wall.
-            var bottom = profile[0].x;
+            // leftX is minus the half-width, so Across times leftX reaches the left wall.
+            var leftX = profile[0].x;
             for (int i = 0; i + 1 < st.Count; i++)
             {
                 var a = st[i]; var b = st[i + 1];
@@ -118,10 +117,10 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 var fl = Vector3.down * 0.03f;
                 // Emitted in both windings so the floor shows from above and below whatever the
                 // station direction.
-                mesh.Quad(Floor, a.At + a.Across * bottom + fl, b.At + b.Across * bottom + fl,
-                                 b.At - b.Across * bottom + fl, a.At - a.Across * bottom + fl);
-                mesh.Quad(Floor, a.At + a.Across * bottom + fl, a.At - a.Across * bottom + fl,
-                                 b.At - b.Across * bottom + fl, b.At + b.Across * bottom + fl);
+                mesh.Quad(Floor, a.At + a.Across * leftX + fl, b.At + b.Across * leftX + fl,
+                                 b.At - b.Across * leftX + fl, a.At - a.Across * leftX + fl);
+                mesh.Quad(Floor, a.At + a.Across * leftX + fl, a.At - a.Across * leftX + fl,
+                                 b.At - b.Across * leftX + fl, b.At + b.Across * leftX + fl);
             }
 
             Portal(mesh, st[0], profile);

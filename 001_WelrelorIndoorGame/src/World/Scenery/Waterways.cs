@@ -49,24 +49,23 @@ namespace Welrelor.Indoor.Game.World.Scenery
             // A null class falls through to the defaults: 1.4 m wide, scale 1, no minimum. A
             // tagged river of 10 m gives 10 × 1.4 = 14, raised to the 16 m minimum; an untagged
             // canal gives 9 × 1.25 = 11.25.
-            var waterway2 = waterway ?? "";
+            var key = waterway ?? "";
             return Mathf.Max(
-                (tagged > 0f ? tagged : DefaultWidth.TryGetValue(waterway2, out var d) ? d : 1.4f)
-                    * (WidthScale.TryGetValue(waterway2, out var s) ? s : 1f),
-                MinWidth.TryGetValue(waterway2, out var m) ? m : 0f);
+                (tagged > 0f ? tagged : DefaultWidth.TryGetValue(key, out var d) ? d : 1.4f)
+                    * (WidthScale.TryGetValue(key, out var s) ? s : 1f),
+                MinWidth.TryGetValue(key, out var m) ? m : 0f);
         }
 
         /// <summary>Half-width of a path by class.</summary>
         public static float PathHalfWidth(string cls)
         {
-            float num = cls switch
+            return cls switch
             {
                 "pedestrian" => 1.6f,
                 "cycleway"   => 1.2f,
                 "steps"      => 0.7f,
                 _            => 0.9f,
             };
-            return num;
         }
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace Welrelor.Indoor.Game.World.Scenery
         /// </summary>
         public static float HalfWidth(string cls, string surface, float? width)
         {
-            float num = cls switch
+            float byClass = cls switch
             {
                 "motorway" or "trunk" or "primary" or "motorway_link" or "trunk_link" or "primary_link" => 4.4f,
                 "secondary" or "secondary_link" => 3.7f,
@@ -42,11 +42,11 @@ namespace Welrelor.Indoor.Game.World.Scenery
                 "track" or "service" or "road" => 2.4f,
                 _ => 3f
             };
-            if (surface != "gravel") return num;
+            if (surface != "gravel") return byClass;
             // A tagged gravel width is halved and clamped to 1.1–4 m; an untagged gravel way is
             // narrowed to at most 1.8 m.
             if (width is > 0f) return Mathf.Clamp(width.Value / 2f, 1.1f, 4f);
-            return Mathf.Min(num, 1.8f);
+            return Mathf.Min(byClass, 1.8f);
         }
 
         public static bool RedrawsRoute(List<Vector2> line, RouteProximity road)
