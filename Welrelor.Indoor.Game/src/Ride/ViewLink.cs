@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Welrelor.Indoor.Game.Ride
 {
     // Author-to-viewer sharing: the camera you were looking through travels to anyone who opens the link.
-    //   <site>/?route=<id>&at=<s>&cam=x,y,z&quat=x,y,z,w[&mood=<m>]
+    //   <site>/?route=<id>&at=<metres>&cam=x,y,z&quat=x,y,z,w[&mood=<m>]
     // camPos is /boot's local ENU convention (start at origin, +x east, +y up, -z north) — game-frame,
     // not world, so the link survives the start basis collapsing; the rig adds the route start itself.
     public sealed class ViewLink
@@ -33,7 +33,7 @@ namespace Welrelor.Indoor.Game.Ride
             var baseUrl = queryAt >= 0 ? pageUrl.Substring(0, queryAt) : pageUrl;
             // Position is written to 2 decimals and the quaternion to 4, which keeps the link
             // short.
-            var s = $"{baseUrl}?route={Route}&at={Mathf.RoundToInt(At)}" +   // whole s — the WebGL build can't parse a fractional `at` (parse_fail at 1262.89s)
+            var s = $"{baseUrl}?route={Route}&at={Mathf.RoundToInt(At)}" +   // whole metres — the WebGL build can't parse a fractional `at` (parse_fail at 1262.89s)
                     $"&cam={F(Cam.x, "0.##")},{F(Cam.y, "0.##")},{F(Cam.z, "0.##")}" +
                     $"&quat={F(Rotation.x, "0.####")},{F(Rotation.y, "0.####")},{F(Rotation.z, "0.####")},{F(Rotation.w, "0.####")}";
             if (!string.IsNullOrEmpty(Mood)) s += $"&mood={Uri.EscapeDataString(Mood)}";
